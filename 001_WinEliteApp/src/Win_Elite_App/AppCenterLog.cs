@@ -1,5 +1,4 @@
 using System;
-using Microsoft.AppCenter.Analytics;
 
 namespace Win_Elite_App
 {

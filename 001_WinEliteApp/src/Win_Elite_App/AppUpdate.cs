@@ -1,4 +1,3 @@
-using ATAClass;
 using Newtonsoft.Json;
 using System;
 using System.Diagnostics;
@@ -10,7 +9,6 @@ using System.Reflection;
 using System.Threading;
 
 
-using Microsoft.AppCenter;
 
 namespace Win_Elite_App
 {

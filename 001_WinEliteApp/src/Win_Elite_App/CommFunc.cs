@@ -12,10 +12,7 @@ using Win_Elite_App.Resources;
 
 using FirstFloor.ModernUI.Windows.Controls;
 
-using ExcelDataReader;
 
-using SevenZip;//Reference add packages SevenZipSharp
-using Microsoft.WindowsAPICodePack.Dialogs;
 using System.Collections.Generic;
 
 
@@ -122,11 +119,11 @@ namespace Win_Elite_App
             return global_var.bYesNo;
         }
 
-        public static void MessageDialogwithOK(string dialogTitle, string imageURI, string contentText)
+        public static void MessageDialogwithOK(string dialogTitle, string imagePath, string contentText)
         {
             Infodialogcontent infodialog = new Infodialogcontent();
 
-            infodialog.InfoContentImage.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(imageURI, UriKind.Relative));
+            infodialog.InfoContentImage.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(imagePath, UriKind.Relative));
 
             infodialog.InfoContentTB.Text = contentText;
 

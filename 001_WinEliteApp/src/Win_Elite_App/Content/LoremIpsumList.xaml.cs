@@ -46,8 +46,15 @@ namespace Win_Elite_App.Content
         /// that the layout pass has already applied the enabled colours once.
         /// </summary>
         private bool firstTimeToShow, bFirstTime;
+
+        /// <summary>
+        /// The menu on screen (the one in the main window), for the pages that switch or colour it.
+        /// </summary>
+        public static LoremIpsumList Current;
+
         public LoremIpsumList()
         {
+            Current = this;
             firstTimeToShow = true;
             InitializeComponent();
 
@@ -319,7 +326,7 @@ namespace Win_Elite_App.Content
         {
             try
             {
-                setFunctionListColor(CheckProduct.bGalvoniaUSB);
+                setFunctionListColor(CheckProduct.bTranscendUSB);
                 global_var.isEliteToolBusy = false;
             }
             catch
@@ -348,7 +355,7 @@ namespace Win_Elite_App.Content
             }
             // The menu stays locked while any long operation runs or while no supported drive has
             // been detected, and is unlocked again on the first layout pass after both clear.
-            if (global_var.isEliteToolBusy || !CheckProduct.bGalvoniaUSB)
+            if (global_var.isEliteToolBusy || !CheckProduct.bTranscendUSB)
             {
                 ModernTabControl.IsEnabled = false;
             }

@@ -7,7 +7,6 @@ using Win_Elite_App.Content;
 using Win_Elite_App.Resources;
 using Win_Elite_App.Utilities;
 using Ini;
-using Win_Elite_App.Pages.EvbeNia;
 using IniFile = Ini.IniFile;
 using Win_Elite_App.Pages.Device;
 using ProgressBar = System.Windows.Controls.ProgressBar;
@@ -77,7 +76,7 @@ namespace Win_Elite_App.Pages
         private void ReScanDrive_Click(object sender, RoutedEventArgs e)
         {
             Win_Elite_App.Pages.Device.Device device = new Win_Elite_App.Pages.Device.Device();
-            CheckProduct.bTelsaNex = CheckProduct.CheckTelsaNex();
+            CheckProduct.bTranscendUSB = CheckProduct.CheckTranscendUSB();
             device.ReScanDrive();
         }
 

@@ -6,8 +6,6 @@ using System.Windows.Controls;
 using System.Management;
 using System.Runtime.InteropServices;
 using ATALibrary;
-using Win_Elite_App.Common.Units;
-using Movsms;
 using System.Xml.Linq;
 using static Win_Elite_App.Common.USB;
 

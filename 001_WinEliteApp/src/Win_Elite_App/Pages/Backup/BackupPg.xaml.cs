@@ -1082,7 +1082,7 @@ namespace Win_Elite_App.Pages.Backup
             if (global_var.bOTBFrom)
             {
                 global_var.bOTBFrom = false;
-                Win_Elite_App.Content.LoremIpsumList loremIpsumList = new Win_Elite_App.Content.LoremIpsumList();
+                Win_Elite_App.Content.LoremIpsumList loremIpsumList = Win_Elite_App.Content.LoremIpsumList.Current;
                 loremIpsumList.goOTBbackup();
             }
         }

@@ -85,7 +85,7 @@ namespace Win_Elite_App.Pages.Device
                 {
                     DeviceTabGrid.Visibility = Visibility.Hidden;
                     DeviceInsertGrid.Visibility = Visibility.Visible;
-                    LoremIpsumList fnClass = new LoremIpsumList();
+                    LoremIpsumList fnClass = LoremIpsumList.Current;
                     fnClass.enableFunctionList(false);
                 }
                 
@@ -241,10 +241,9 @@ namespace Win_Elite_App.Pages.Device
                 {
                     return;
                 }
-                // SelectedIndex is used directly as an index into DeviceDiskList, which is only
-                // correct while no disk has been skipped as a "dp" model. An index that is out of
-                // range ends up in the empty catch.
-                idiskindex = tabDynamic.SelectedIndex;
+                // Each tab carries the index of its disk in DeviceDiskList, since "dp" disks have
+                // no tab.
+                idiskindex = (int)((TabItem)tabDynamic.SelectedItem).Tag;
                 TBDiskLabel.Text = DiskLabelName(global_var.DeviceDiskList[idiskindex][1] + global_var.DeviceDiskList[idiskindex][2]);
                 TBDiskLetter.Text = global_var.DeviceDiskList[idiskindex][2];
                 if (!TBDiskLetter.Text.Contains(":"))
@@ -570,9 +569,11 @@ namespace Win_Elite_App.Pages.Device
             tabcount = 0;
 
             bool isCloudStorageDisk = false;
+            int diskListIndex = 0;
             foreach (string[] del in global_var.DeviceDiskList.ToArray())
             {
                 _tabAdd = new TabItem();
+                _tabAdd.Tag = diskListIndex++;
                 isCloudStorageDisk = false;
                 string Label_DiskLabelName = DiskLabelName(del[1] + del[2]);
                 if (string.IsNullOrEmpty(Label_DiskLabelName))
@@ -588,8 +589,7 @@ namespace Win_Elite_App.Pages.Device
                     else if (del[3].ToLower().Contains("dp"))
                     {
                         // Disks whose WMI model contains "dp" get no tab but stay in
-                        // DeviceDiskList. From then on, tab indexes and list indexes no longer
-                        // line up.
+                        // DeviceDiskList; the tabs keep their disk's list index in Tag.
                         isCloudStorageDisk = true;
                     }
                     else if (del[3].ToLower().Contains("jetdrive") || del[3].ToLower().Contains("jdg"))
@@ -647,7 +647,7 @@ namespace Win_Elite_App.Pages.Device
             }
             else
             {
-                LoremIpsumList fnClass = new LoremIpsumList();
+                LoremIpsumList fnClass = LoremIpsumList.Current;
                 fnClass.enableFunctionList(true);
                 DeviceTabGrid.Visibility = Visibility.Visible;
                 DeviceInsertGrid.Visibility = Visibility.Hidden;
@@ -782,9 +782,11 @@ namespace Win_Elite_App.Pages.Device
             _tabItems = new List<TabItem>();
             tabcount = 0;
             bool isCloudStorageDisk = false;
+            int diskListIndex = 0;
             foreach (string[] del in global_var.DeviceDiskList.ToArray())
             {
                 _tabAdd = new TabItem();
+                _tabAdd.Tag = diskListIndex++;
                 isCloudStorageDisk = false;
                 string Label_DiskLabelName = DiskLabelName(del[1] + del[2]);
                 if (Label_DiskLabelName == "")
@@ -1203,8 +1205,8 @@ namespace Win_Elite_App.Pages.Device
             // Lock Disk
             if (!string.IsNullOrEmpty(TBDiskLetter.Text) && (TBDiskLetter.Text.Contains("Lock")))
             {
-                global_var.fDevicePage = tabDynamic.SelectedIndex;
-                LoremIpsumList fnClass = new LoremIpsumList();
+                global_var.fDevicePage = idiskindex;
+                LoremIpsumList fnClass = LoremIpsumList.Current;
                 fnClass.goDisklock();
             }
             else if (TBDiskLetter.Text.IndexOf(")") - llTemp > 2)

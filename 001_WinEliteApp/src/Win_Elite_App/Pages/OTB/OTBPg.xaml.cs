@@ -661,14 +661,14 @@ namespace Win_Elite_App.Pages.OTB
         private void AddTaskButton_Click(object sender, RoutedEventArgs e)
         {
             global_var.bOTBFrom = true;
-            LoremIpsumList p = new LoremIpsumList();
+            LoremIpsumList p = LoremIpsumList.Current;
             p.gobackup();
         }
 
         private void AddBackupTaskButton_Click(object sender, RoutedEventArgs e)
         {
             global_var.bOTBFrom = true;
-            LoremIpsumList p = new LoremIpsumList();
+            LoremIpsumList p = LoremIpsumList.Current;
             p.gobackup();
         }
         /// <summary>

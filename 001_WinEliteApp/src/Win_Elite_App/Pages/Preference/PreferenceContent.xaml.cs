@@ -16,7 +16,7 @@ namespace Win_Elite_App.Pages.Preference
 {
     public partial class PreferenceContent : UserControl
     {
-        Common.Common_Function common = new Common.Common_Function();
+        global::Common.Common_Function common = new global::Common.Common_Function();
         public static bool isLangChanged = false;
 
         /// <summary>

@@ -549,7 +549,7 @@ namespace Win_Elite_App.Pages.Restore
 
         private void AddTaskButton_Click(object sender, RoutedEventArgs e)
         {
-            Win_Elite_App.Content.LoremIpsumList ipsumList = new Win_Elite_App.Content.LoremIpsumList();
+            Win_Elite_App.Content.LoremIpsumList ipsumList = Win_Elite_App.Content.LoremIpsumList.Current;
             ipsumList.gobackup();
         }
 
