@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Threading;
 
-namespace Win_Elite_App.Pages.Backup
+namespace Win_Elite_App
 {
     /// <summary>
     /// Lets long work on the UI thread show updates without returning to the dispatcher loop.
