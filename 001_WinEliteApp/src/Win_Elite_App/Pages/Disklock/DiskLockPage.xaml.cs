@@ -14,12 +14,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
 using System.Windows.Threading;
-using TranscendElite.Models;
-using Win_Elite_App.Core;
 
 namespace Win_Elite_App.Pages.Disklock
 {
-    public partial class DiskLockPg : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+    public partial class DiskLockPg : System.Windows.Controls.UserControl, System.Windows.Markup.IStyleConnector
     {
         private async void SetPWBtn_Click(bool isOTP = false)
         {
@@ -27,7 +25,7 @@ namespace Win_Elite_App.Pages.Disklock
 
             if (isOTP == false) 
             {
-                if (PWBox.Password == ConfirmPWBox.Password && PWBox.Password.Length > 3 && PWBox.Password.Length < 17 && !PWBox.Password.Contains(" ")) 
+                if (DiskLockRules.IsValidNewPassword(PWBox.Password, ConfirmPWBox.Password)) 
                 {
                     var passHasGoogleData = UseGoogleLock;
 
@@ -140,6 +138,9 @@ namespace Win_Elite_App.Pages.Disklock
                         deviceRing.IsActive = false;
 
                         if (isOTPConnected == true) {
+                            // The short model name (from "ESD" on, e.g. ESD310C) goes into the bind mail.
+                            int esdAt = modelName.ToUpper().IndexOf("ESD");
+                            ESD_ModelNameShort = esdAt >= 0 ? modelName.Substring(esdAt).ToUpper() : modelName;
                             MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, imagePath: "/Images/ic_log_success.png", contentText: Win_Elite_App.Resources.Resources.LockSuccess);
                             ShowPageState(8);
 
@@ -259,13 +260,12 @@ namespace Win_Elite_App.Pages.Disklock
 
                     CountDownLabel.Visibility = Visibility.Hidden;
 
-                    ResendBtn_ForgetPW.Content = Win_Elite_App.Resources.Resources.LResend;
+                    ResendBtn.Content = Win_Elite_App.Resources.Resources.LResend;
 
-                    ResendBtn_ForgetPW.IsEnabled = true;
-                    CountDownLabel_ForgetPW.Visibility = Visibility.Hidden;
+                    ResendBtn.IsEnabled = true;
 
-                    Validationcode1_ForgetPW.Text = Validationcode2_ForgetPW.Text = Validationcode3_ForgetPW.Text = Validationcode4_ForgetPW.Text = Validationcode5_ForgetPW.Text = Validationcode6_ForgetPW.Text = "";
-                    this.validationCodeForgetPW = "";
+                    Validationcode1.Text = Validationcode2.Text = Validationcode3.Text = Validationcode4.Text = Validationcode5.Text = Validationcode6.Text = "";
+                    this.validationCode = "";
 
                     string message = connected ? Win_Elite_App.Resources.Resources.LFailed + Win_Elite_App.Resources.Resources.MSG_ValidationAgain : Win_Elite_App.Resources.Resources.MSG_PleaseCheckInternetConnection + Win_Elite_App.Resources.Resources.MSG_ValidationAgain;
                     MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, imagePath: "/Images/ic_log_fail.png", contentText: message);
@@ -275,7 +275,7 @@ namespace Win_Elite_App.Pages.Disklock
 
         private void SetPWBtn_Click_1(object sender, RoutedEventArgs e)
         {
-            if (PWBox.Password == ConfirmPWBox.Password && PWBox.Password.Length > 3 && PWBox.Password.Length < 17 && !PWBox.Password.Contains(" ")) 
+            if (DiskLockRules.IsValidNewPassword(PWBox.Password, ConfirmPWBox.Password)) 
             {
                 if (LockButton.Content.ToString() == Win_Elite_App.Resources.Resources.LNext)
                 {
@@ -469,21 +469,24 @@ namespace Win_Elite_App.Pages.Disklock
                 }
             });
 
-            Task<bool> otpTask = System.Threading.Tasks.Task.Run(() =>
+            Task<List<JsonData>> otpTask = System.Threading.Tasks.Task.Run(() =>
             {
                 try
                 {
-                    List<JsonData> otpDatas = OTPFunctions.queryData(sn);
-                    return otpDatas != null && otpDatas.Count > 0 && otpDatas[0].email != null;
+                    return OTPFunctions.queryData(sn);
                 }
                 catch (Exception)
                 {
-                    return false;
+                    return null;
                 }
             });
 
             bool hasGoogleData = await googleTask;
-            bool hasOTPData = await otpTask;
+            List<JsonData> otpDatas = await otpTask;
+            bool hasOTPData = otpDatas != null && otpDatas.Count > 0 && otpDatas[0].email != null;
+
+            // The records are kept for the forgotten-password e-mail check.
+            returnJsonData = otpDatas;
 
             unlockInfoSN = sn;
             unlockInfoHasGoogle = hasGoogleData;

@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using ATALibrary;
 using Common;
 using FirstFloor.ModernUI.Windows;
-using Win_Elite_App.Pages.DiskEncrypt;
 using Common_Function = Common.Common_Function;
 using Resources = Win_Elite_App.Resources.Resources;
 

@@ -11,10 +11,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Win_Elite_App.Pages.SecureEraseFlow.SE;
-using Win_Elite_App.Pages.Overview;
-using CloudDriveAPI;
-using Win_Elite_App.CloudDrive;
 
 namespace Win_Elite_App.Pages.Disklock
 {
@@ -117,7 +113,7 @@ namespace Win_Elite_App.Pages.Disklock
                                     byte[] block = new byte[512];
                                     byte[] result = new byte[16];
                                     NVME.NVMECmd nvme = new NVME.NVMECmd();
-                                    Common.Common_Function comFun = new Common.Common_Function();
+                                    global::Common.Common_Function comFun = new global::Common.Common_Function();
                                     // The handle is opened and closed for this one command.
                                     IntPtr handle = comFun.Create_Handle(tmpPhyDrv);
                                     nvme.Nvme_Send_CommandVendor(handle, select, ref block, ref result, ref ErrorCode);
@@ -597,17 +593,19 @@ namespace Win_Elite_App.Pages.Disklock
                     ConfirmPWBoxText.Text = "";
                     PWBoxDisablePW.Password = "";
                     PWBoxTextDisablePW.Text = "";
+                    PWBoxOriginModifyPW.Password = PWBoxModifyPW.Password = ConfirmPWBoxModifyPW.Password = "";
+                    PWBoxTextOriginModifyPW.Text = PWBoxTextModifyPW.Text = ConfirmPWBoxTextModifyPW.Text = "";
                     ButtonUnlockPW.IsEnabled = false;
                     LockHint.Text = "";
                     //auto hint
                     UnlockHintOpenButtonDisable.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));//自動叫出Hint
                     ApplyLockHintVisibility(value != null);
 
-                    // The page is chosen by matching status text: 6 for a drive that unlocks with
-                    // a password, 3 otherwise.
+                    // The page is chosen by matching status text: 2 (unlock, change or remove the
+                    // password) for a drive that unlocks with a password, 3 otherwise.
                     if (diskType.Contains("unlock with password"))
                     {
-                        ShowPageState(6);
+                        ShowPageState(2);
                     }
                     else
                     {

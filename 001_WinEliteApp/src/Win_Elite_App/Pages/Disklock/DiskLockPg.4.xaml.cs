@@ -14,8 +14,6 @@ using System.Windows.Input;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using System.Threading;
-using Win_Elite_App.Windows.Dialogs;
-using static Win_Elite_App.Param.Param;
 using System.Threading.Tasks;
 
 namespace Win_Elite_App.Pages.Disklock
@@ -282,19 +280,71 @@ namespace Win_Elite_App.Pages.Disklock
         {
             if (ConfirmPWBoxModifyPW.Password == PWBoxModifyPW.Password)
             {
-                PasswordsMatch.Visibility = Visibility.Visible;
-                CharLimiteMsgTxBlk.Visibility = Visibility.Collapsed;
+                PasswordsMatchModifyPW.Visibility = Visibility.Visible;
+                CharLimiteMsgTxBlkModifyPW.Visibility = Visibility.Collapsed;
             }
             else
             {
-                PasswordsMatch.Visibility = Visibility.Collapsed;
-                CharLimiteMsgTxBlk.Visibility = Visibility.Visible;
+                PasswordsMatchModifyPW.Visibility = Visibility.Collapsed;
+                CharLimiteMsgTxBlkModifyPW.Visibility = Visibility.Visible;
             }
         }
 
-        private void ButtonModifyPW_Click(object sender, RoutedEventArgs e)
+        /// <summary>
+        /// Changes the drive password: unlocks with the old password, then sets the new one
+        /// (master first, then user) through the same library calls as unlock and lock.
+        /// </summary>
+        private async void ButtonModifyPW_Click(object sender, RoutedEventArgs e)
         {
+            string oldPassword = PWBoxOriginModifyPW.Password;
+            string newPassword = PWBoxModifyPW.Password;
+            if (!DiskLockRules.IsValidNewPassword(newPassword, ConfirmPWBoxModifyPW.Password))
+            {
+                string message = newPassword != ConfirmPWBoxModifyPW.Password ? Win_Elite_App.Resources.Resources.MSG_PasswordNotMatch : Win_Elite_App.Resources.Resources.MSG_PWLimition;
+                MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_info.png", message);
+                return;
+            }
+            idd = DriveListBox.SelectedIndex;
+            if (idd == -1 || idd >= DiskList.Count)
+            {
+                MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_info.png", Win_Elite_App.Resources.Resources.LnotSelected);
+                return;
+            }
+            string devicePath = DiskList[idd][0];
+            bool isNVMe_M = DiskList[idd][4] == "NVMe";
+            string sn = DiskList[selectedDiskIndex][6];
 
+            ((App)Application.Current).Copying = true;
+            mainGrid.IsEnabled = false;
+            deviceRing.IsActive = true;
+            bool changed = await RunDiskCommandAsync(() =>
+            {
+                return SetDiskUnLockCore(0, oldPassword, devicePath, isNVMe_M) && SetDiskLock(1, newPassword, devicePath, isNVMe_M) && SetDiskLock(0, newPassword, devicePath, isNVMe_M);
+            }, "ChangeDiskPW");
+            if (changed)
+            {
+                // As after an unlock, a single OTP record is given the drive's password now in force.
+                List<JsonData> otpDatas = await Task.Run(() => { return OTPFunctions.queryData(sn); });
+                if (otpDatas != null && otpDatas.Count == 1)
+                {
+                    JsonData otpData = otpDatas[0];
+                    await Task.Run(() => { return OTPFunctions.registerData(sn, otpData.email, otpData.otpCode, newPassword); });
+                }
+            }
+            ((App)Application.Current).Copying = false;
+            mainGrid.IsEnabled = true;
+            deviceRing.IsActive = false;
+            PWBoxOriginModifyPW.Password = PWBoxModifyPW.Password = ConfirmPWBoxModifyPW.Password = "";
+            if (changed)
+            {
+                MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_success.png", Win_Elite_App.Resources.Resources.LChangePW + ": " + Win_Elite_App.Resources.Resources.LDone);
+            }
+            else
+            {
+                MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_fail.png", Win_Elite_App.Resources.Resources.LChangePW + ": " + Win_Elite_App.Resources.Resources.LFailed);
+            }
+            ReturnBtn_Click(null, null);
+            ReScanDrive_Click(null, null);
         }
 
         private void btn_select1(object sender, MouseButtonEventArgs e)
@@ -496,6 +546,9 @@ namespace Win_Elite_App.Pages.Disklock
                 string str = string.Format(Win_Elite_App.Resources.Resources.MSG_EmailSended, email);
                 MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_success.png", str);
                 ShowPageState((int)Pages.OTPPage);
+                remainingCountDownTime = TimeSpan.FromMinutes(5);
+                CountDownLabel.Visibility = Visibility.Visible;
+                countDownTimer.Start();
                 StartLinkPolling(sendResult, (int)Pages.OTPPage);
             }
             else
@@ -648,10 +701,11 @@ namespace Win_Elite_App.Pages.Disklock
         {
             StopLinkPolling();
             string mail = emailAdr.Text;
+            string otp = OTP;
             string modelNameShort = ESD_ModelNameShort;
             Task.Run(() =>
             {
-                OTPFunctions.sendOTPMail(mail, mail, OTPType.Bind.ToString(), modelNameShort);
+                OTPFunctions.sendOTPMail(otp, mail, OTPType.Bind.ToString(), modelNameShort);
             });
             MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_success.png", Win_Elite_App.Resources.Resources.MSG_ValidationSuccess);
             SetPWBtn_Click(true);
@@ -712,7 +766,7 @@ namespace Win_Elite_App.Pages.Disklock
 
         private void emailAdr_TextChanged(object sender, TextChangedEventArgs e)
         {
-            if (IsValidEmail(emailAdr.Text))
+            if (DiskLockRules.IsValidEmail(emailAdr.Text))
             {
                 this.Dispatcher.BeginInvoke((Action)(() =>
                 {
@@ -727,26 +781,6 @@ namespace Win_Elite_App.Pages.Disklock
                 }));
             }
 
-        }
-
-        public static bool IsValidEmail(string address)
-        {
-
-            if (string.IsNullOrWhiteSpace(address))
-                return false;
-
-            const string pattern = @"^[a-zA-Z0-9._%+-]+@[a-zA-Z0-9.-]+\.[a-zA-Z]{2,}$";
-            try
-            {
-                return Regex.IsMatch(address,
-                    pattern,
-                    RegexOptions.None,
-                    TimeSpan.FromMilliseconds(500));
-            }
-            catch (RegexMatchTimeoutException)
-            {
-                return false;
-            }
         }
 
         private async void ResendBtn_Click(object sender, RoutedEventArgs e)
@@ -781,7 +815,17 @@ namespace Win_Elite_App.Pages.Disklock
         {
             if (selectedJsonData == null)
                 return;
-            string email = selectedJsonData.email;
+            await sendForgetPWOTP(selectedJsonData);
+        }
+
+        /// <summary>
+        /// Mails a new code to the record's address; once sent, state 9 shows the code page and
+        /// the countdown and link poll start.
+        /// </summary>
+        private async Task sendForgetPWOTP(JsonData d)
+        {
+            selectedJsonData = d;
+            string email = d.email;
             StopLinkPolling();
             OTP = OTPFunctions.getOTP();
             string otpStr = OTP;
@@ -792,6 +836,7 @@ namespace Win_Elite_App.Pages.Disklock
             }
             else if (sendResult.Success)
             {
+                ShowPageState((int)Pages.ForgetPasswordPage);
                 CountDownLabel_ForgetPW.Visibility = Visibility.Visible;
                 remainingCountDownTime = TimeSpan.FromMinutes(5);
                 countDownTimer.Start();

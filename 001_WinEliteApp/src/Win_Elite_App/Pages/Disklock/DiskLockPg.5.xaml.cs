@@ -2,17 +2,17 @@ using System.Linq;
 
 namespace Win_Elite_App.Pages.Disklock
 {
-    public partial class DiskLockPg : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+    public partial class DiskLockPg : System.Windows.Controls.UserControl, System.Windows.Markup.IStyleConnector
     {
         /// <summary>
-        /// Enables the check button only while the text passes IsValidEmail. The check runs on the
+        /// Enables the check button only while the text passes DiskLockRules.IsValidEmail. The check runs on the
         /// untrimmed text, while the click handler trims it before matching.
         /// </summary>
         private void emailAdrCheck_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
         {
             // Both branches queue the IsEnabled change through BeginInvoke instead of setting it
             // here. Since they run in the order typed, the last queued state wins.
-            if (IsValidEmail(emailAdrCheck.Text))
+            if (DiskLockRules.IsValidEmail(emailAdrCheck.Text))
                 this.Dispatcher.BeginInvoke(new System.Action(() => { ButtonEmailCheck.IsEnabled = true; }));
             else
                 this.Dispatcher.BeginInvoke(new System.Action(() => { ButtonEmailCheck.IsEnabled = false; }));

@@ -78,6 +78,17 @@ namespace Win_Elite_App.Pages.Disklock
         }
 
         /// <summary>
+        /// One box of a six-digit code: it holds one character and is registered under its name,
+        /// which the code handlers read to find the next and previous box.
+        /// </summary>
+        private TextBox CodeBox(Panel parent, string name)
+        {
+            TextBox box = Add(parent, new TextBox { Name = name, MaxLength = 1 });
+            RegisterName(name, box);
+            return box;
+        }
+
+        /// <summary>
         /// Builds the whole visual tree in code. Every page grid is a child of mainGrid, so order
         /// sets z-order: later children draw over earlier ones, and deviceRing, added last, covers
         /// every page. Several controls share handlers (both rescan buttons, LockButton with
@@ -86,6 +97,7 @@ namespace Win_Elite_App.Pages.Disklock
         /// </summary>
         private void InitializeComponent()
         {
+            NameScope.SetNameScope(this, new NameScope());
             mainGrid = new Grid();
             mainGrid.Unloaded += mainGrid_Unloaded;
 
@@ -177,6 +189,7 @@ namespace Win_Elite_App.Pages.Disklock
             TBDiskLetter_LockPg = Add(SetPWGrid, new TextBlock());
             TBDiskLabel_LockPg = Add(SetPWGrid, new TextBlock());
             LockButton = Add(SetPWGrid, new Button());
+            LockButton.Content = Win_Elite_App.Resources.Resources.LLock_Disk;
             LockButton.Click += SetPWBtn_Click_1;
 
             // locked drive
@@ -336,22 +349,22 @@ namespace Win_Elite_App.Pages.Disklock
             Add(ForgetPWGrid, new Button()).Click += ReturnBtn_Click;
             EmailImg_ForgetPW = Add(ForgetPWGrid, new Image());
             ValidationTitle_ForgetPW = Add(ForgetPWGrid, new TextBlock());
-            Validationcode1_ForgetPW = Add(ForgetPWGrid, new TextBox());
+            Validationcode1_ForgetPW = CodeBox(ForgetPWGrid, "Validationcode1_ForgetPW");
             Validationcode1_ForgetPW.TextChanged += ValidationcodeForgetPW_TextChanged;
             Validationcode1_ForgetPW.PreviewKeyDown += Validationcode_PreviewKeyDown;
-            Validationcode2_ForgetPW = Add(ForgetPWGrid, new TextBox());
+            Validationcode2_ForgetPW = CodeBox(ForgetPWGrid, "Validationcode2_ForgetPW");
             Validationcode2_ForgetPW.TextChanged += ValidationcodeForgetPW_TextChanged;
             Validationcode2_ForgetPW.PreviewKeyDown += Validationcode_PreviewKeyDown;
-            Validationcode3_ForgetPW = Add(ForgetPWGrid, new TextBox());
+            Validationcode3_ForgetPW = CodeBox(ForgetPWGrid, "Validationcode3_ForgetPW");
             Validationcode3_ForgetPW.TextChanged += ValidationcodeForgetPW_TextChanged;
             Validationcode3_ForgetPW.PreviewKeyDown += Validationcode_PreviewKeyDown;
-            Validationcode4_ForgetPW = Add(ForgetPWGrid, new TextBox());
+            Validationcode4_ForgetPW = CodeBox(ForgetPWGrid, "Validationcode4_ForgetPW");
             Validationcode4_ForgetPW.TextChanged += ValidationcodeForgetPW_TextChanged;
             Validationcode4_ForgetPW.PreviewKeyDown += Validationcode_PreviewKeyDown;
-            Validationcode5_ForgetPW = Add(ForgetPWGrid, new TextBox());
+            Validationcode5_ForgetPW = CodeBox(ForgetPWGrid, "Validationcode5_ForgetPW");
             Validationcode5_ForgetPW.TextChanged += ValidationcodeForgetPW_TextChanged;
             Validationcode5_ForgetPW.PreviewKeyDown += Validationcode_PreviewKeyDown;
-            Validationcode6_ForgetPW = Add(ForgetPWGrid, new TextBox());
+            Validationcode6_ForgetPW = CodeBox(ForgetPWGrid, "Validationcode6_ForgetPW");
             Validationcode6_ForgetPW.TextChanged += ValidationcodeForgetPW_TextChanged;
             Validationcode6_ForgetPW.PreviewKeyDown += Validationcode_PreviewKeyDown;
             ResendBtn_ForgetPW = Add(ForgetPWGrid, new Button());
@@ -362,22 +375,22 @@ namespace Win_Elite_App.Pages.Disklock
             ValidationGrid = Add(mainGrid, new Grid());
             Add(ValidationGrid, new Button()).Click += ReturnBtn_Click;
             ValidationTitle1 = Add(ValidationGrid, new TextBlock());
-            Validationcode1 = Add(ValidationGrid, new TextBox());
+            Validationcode1 = CodeBox(ValidationGrid, "Validationcode1");
             Validationcode1.PreviewKeyDown += Validationcode_PreviewKeyDown;
             Validationcode1.TextChanged += Validationcode_TextChanged;
-            Validationcode2 = Add(ValidationGrid, new TextBox());
+            Validationcode2 = CodeBox(ValidationGrid, "Validationcode2");
             Validationcode2.PreviewKeyDown += Validationcode_PreviewKeyDown;
             Validationcode2.TextChanged += Validationcode_TextChanged;
-            Validationcode3 = Add(ValidationGrid, new TextBox());
+            Validationcode3 = CodeBox(ValidationGrid, "Validationcode3");
             Validationcode3.PreviewKeyDown += Validationcode_PreviewKeyDown;
             Validationcode3.TextChanged += Validationcode_TextChanged;
-            Validationcode4 = Add(ValidationGrid, new TextBox());
+            Validationcode4 = CodeBox(ValidationGrid, "Validationcode4");
             Validationcode4.PreviewKeyDown += Validationcode_PreviewKeyDown;
             Validationcode4.TextChanged += Validationcode_TextChanged;
-            Validationcode5 = Add(ValidationGrid, new TextBox());
+            Validationcode5 = CodeBox(ValidationGrid, "Validationcode5");
             Validationcode5.PreviewKeyDown += Validationcode_PreviewKeyDown;
             Validationcode5.TextChanged += Validationcode_TextChanged;
-            Validationcode6 = Add(ValidationGrid, new TextBox());
+            Validationcode6 = CodeBox(ValidationGrid, "Validationcode6");
             Validationcode6.PreviewKeyDown += Validationcode_PreviewKeyDown;
             Validationcode6.TextChanged += Validationcode_TextChanged;
             CountDownLabel = Add(ValidationGrid, new Label());

@@ -8,12 +8,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.Win32;
-using Win_Elite_App.LanguageSelect;
-using Win_Elite_App.Pages.Erase;
 using Win_Elite_App.Properties;
 using Win_Elite_App.Resources;
-using Win_Elite_App.SoftwareUpdate;
-using Win_Elite_App.webPage;
 
 namespace Win_Elite_App.Pages.Disklock
 {
@@ -44,7 +40,7 @@ namespace Win_Elite_App.Pages.Disklock
 			}
 		}
 
-		private async void UnlockDiskWithPassword(string password) {
+		private async Task UnlockOTP(string password) {
 			Assembly executingAssembly = Assembly.GetExecutingAssembly();
 			Version version = executingAssembly.GetName().Version;
 			if (password == null || password.Length <= 3)
@@ -200,20 +196,76 @@ namespace Win_Elite_App.Pages.Disklock
 			SecurityErase_byUser,
 			SecurityErase_byMaster
 		}
-	}
+		private enum Pages
+		{
+			ForgetPasswordPage = PageState.ForgetPWState,
+			OTPPage = PageState.ValidationState,
+			ReInsertPage = PageState.SkipState
+		}
+		private enum PageStateDef
+		{
+			STATE_OTB_AWS_FORGETPW_START = PageState.ForgetPWState,
+			STATE_OTB_AWS_EMAIL_CHECK = PageState.ValidationState
+		}
 
-	public class GoogleFileItem
-	{
-		public bool bIsChecked { get; set; }
+		/// <summary>
+		/// Shows the grid of one page state (numbered as PageState) and collapses all the others.
+		/// State 9 shows the e-mail check until a forgotten-password mail has gone to a checked
+		/// address, then the code page. Entering state 4 drops that address and loads the unlock
+		/// page's options before the page shows.
+		/// </summary>
+		private void ShowPageState(int state)
+		{
+			nowPageState = state;
+			if (state == (int)PageState.UnLockPWState)
+			{
+				selectedJsonData = null;
+			}
+			bool mailSent = selectedJsonData != null;
+			Func<bool, Visibility> show = visible => visible ? Visibility.Visible : Visibility.Collapsed;
+			FirstGrid.Visibility = disklockGrid.Visibility = show(state == (int)PageState.FirstState);
+			DeviceInsertGrid.Visibility = show(state == (int)PageState.NoDeivceState);
+			LockedGrid.Visibility = show(state == (int)PageState.LockedState);
+			SetPWGrid.Visibility = show(state == (int)PageState.SetPWState);
+			UnLockPWGrid.Visibility = show(state == (int)PageState.UnLockPWState);
+			ModifyPWGrid.Visibility = show(state == (int)PageState.ModifyPWState);
+			DisablePWGrid.Visibility = show(state == (int)PageState.DisablePWState);
+			ASMHintGrid.Visibility = show(state == (int)PageState.ASMHintState);
+			EmailAuthGrid.Visibility = show(state == (int)PageState.EmailValidationState);
+			ForgetPWGrid.Visibility = show(state == (int)PageState.ForgetPWState && mailSent);
+			ValidationGrid.Visibility = show(state == (int)PageState.ValidationState);
+			EmailCheckGrid.Visibility = show(state == (int)PageState.EmailCheck || (state == (int)PageState.ForgetPWState && !mailSent));
+			if (state == (int)PageState.UnLockPWState)
+			{
+				LoadAndShowUnlockPage();
+			}
+			else if (state == (int)PageState.ASMHintState)
+			{
+				ChangeModel(asm_selectedDiskIndex);
+			}
+		}
 
-		public Uri uri_ImgUri { get; set; }
+		private void ReScanDrive_Click(object sender, RoutedEventArgs e)
+		{
+			if (global_var.isEliteToolBusy == false)
+			{
+				global_var.isEliteToolBusy = true;
+				AppLog.LogCrash("\r\n" + "ReScan Event" + "----------");
+				RescanDrive();
+				global_var.isEliteToolBusy = false;
+			}
+		}
 
-		public string sFileName { get; set; }
-
-		public string sSize { get; set; }
-
-		public string sLastModified { get; set; }
-
-		public Google.Apis.Drive.v2.Data.File GFile { get; set; }
+		private void RescanDrive()
+		{
+			try
+			{
+				LoadDriveList();
+			}
+			catch (Exception ex)
+			{
+				AppLog.LogEX("LLoadDriveList Fail", ex.ToString());
+			}
+		}
 	}
 }

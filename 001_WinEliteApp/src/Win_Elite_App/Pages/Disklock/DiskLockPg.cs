@@ -1,7 +1,4 @@
 using Common;
-using FontAwesome.WPF;
-using Google.Apis.Drive.v2;
-using Google.Apis.Drive.v2.Data;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;
@@ -452,7 +449,7 @@ namespace Win_Elite_App.Pages.Disklock
             // A password is accepted only when it matches the confirmation, has 4 to 16 characters
             // and contains no space. Example: "abc" fails with 3 characters; 16 characters passes
             // and 17 fails.
-            if (this.PWBox.Password == this.ConfirmPWBox.Password && this.PWBox.Password.Length > 3 && this.PWBox.Password.Length < 17 && !this.PWBox.Password.Contains(" "))
+            if (DiskLockRules.IsValidNewPassword(this.PWBox.Password, this.ConfirmPWBox.Password))
             {
                 this.PasswordsMatch.Visibility = Visibility.Visible;
                 this.CharLimiteMsgTxBlk.Visibility = Visibility.Collapsed;
@@ -466,7 +463,7 @@ namespace Win_Elite_App.Pages.Disklock
             }
             // The disable box uses the same 4 to 16 character, no-space rule but needs no
             // confirmation.
-            if (this.PWBoxDisablePW.Password.Length > 3 && this.PWBoxDisablePW.Password.Length < 17 && !this.PWBoxDisablePW.Password.Contains(" "))
+            if (DiskLockRules.IsValidPassword(this.PWBoxDisablePW.Password))
             {
                 this.ButtonDisablePW.IsEnabled = true;
                 return;
@@ -497,7 +494,7 @@ namespace Win_Elite_App.Pages.Disklock
         {
             // The length and space checks test PWBox, not ConfirmPWBox; equality makes the two
             // equivalent once they match.
-            if (this.ConfirmPWBox.Password == this.PWBox.Password && this.PWBox.Password.Length > 3 && this.PWBox.Password.Length < 17 && !this.PWBox.Password.Contains(" "))
+            if (DiskLockRules.IsValidNewPassword(this.PWBox.Password, this.ConfirmPWBox.Password))
             {
                 this.PasswordsMatch.Visibility = Visibility.Visible;
                 this.CharLimiteMsgTxBlk.Visibility = Visibility.Collapsed;
@@ -525,7 +522,7 @@ namespace Win_Elite_App.Pages.Disklock
             {
                 this.Validationcode1_ForgetPW.Text = (this.Validationcode2_ForgetPW.Text = (this.Validationcode3_ForgetPW.Text = (this.Validationcode4_ForgetPW.Text = (this.Validationcode5_ForgetPW.Text = (this.Validationcode6_ForgetPW.Text = "")))));
                 this.validationCodeForgetPW = "";
-                this.CountDownLabel.Visibility = Visibility.Hidden;
+                this.CountDownLabel_ForgetPW.Visibility = Visibility.Hidden;
                 this.ShowPageState(4);
                 return;
             }
@@ -574,7 +571,7 @@ namespace Win_Elite_App.Pages.Disklock
 
         private void PWBoxUnlock_PasswordChanged(object sender, RoutedEventArgs e)
         {
-            if (this.PWBoxUnlockPW.Password.Length > 3 && this.PWBoxUnlockPW.Password.Length < 17 && !this.PWBoxUnlockPW.Password.Contains(" "))
+            if (DiskLockRules.IsValidPassword(this.PWBoxUnlockPW.Password))
             {
                 this.ButtonUnlockPW.IsEnabled = true;
                 return;
@@ -783,16 +780,16 @@ namespace Win_Elite_App.Pages.Disklock
 
         private void PWBoxModify_PasswordChanged(object sender, RoutedEventArgs e)
         {
-            // Modify only compares the two boxes; it does not apply the length or space rules used
-            // for setting a password.
+            // Modify only compares the two boxes; ButtonModifyPW_Click applies the length and space
+            // rules used for setting a password.
             if (this.ConfirmPWBoxModifyPW.Password == this.PWBoxModifyPW.Password)
             {
-                this.PasswordsMatch.Visibility = Visibility.Visible;
-                this.CharLimiteMsgTxBlk.Visibility = Visibility.Collapsed;
+                this.PasswordsMatchModifyPW.Visibility = Visibility.Visible;
+                this.CharLimiteMsgTxBlkModifyPW.Visibility = Visibility.Collapsed;
                 return;
             }
-            this.PasswordsMatch.Visibility = Visibility.Collapsed;
-            this.CharLimiteMsgTxBlk.Visibility = Visibility.Visible;
+            this.PasswordsMatchModifyPW.Visibility = Visibility.Collapsed;
+            this.CharLimiteMsgTxBlkModifyPW.Visibility = Visibility.Visible;
             return;
         }
         private void ButtonGoogleUnlockPW_Click(object sender, RoutedEventArgs e)

@@ -224,8 +224,6 @@ namespace Win_Elite_App.Pages.Disklock
 
                     RescanDrive();
 
-                    // If RescanDrive throws, this line is skipped and the busy flag stays set,
-                    // which blocks all later insert and remove rescans.
                     global_var.isEliteToolBusy = false;
                 }
             }

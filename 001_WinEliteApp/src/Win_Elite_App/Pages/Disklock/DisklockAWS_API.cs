@@ -3,6 +3,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -11,12 +12,17 @@ using System.Text;
 namespace Win_Elite_App.Pages.Disklock
 {
 
-    class DisklockAWS_API
+    public class DisklockAWS_API
     {
         /// <summary>
-        /// Endpoint names are appended directly, so this must end with a slash.
+        /// Base address of the drive-record server (App.config DiskLockRecordUrl). Endpoint names
+        /// are appended directly, so this must end with a slash.
         /// </summary>
-        public static string AWS_URL = "https://api.vendor-cloud.example/elite/";
+        public static string AWS_URL = ConfigurationManager.AppSettings["DiskLockRecordUrl"];
+        /// <summary>
+        /// host:port that the connectivity probe connects to (App.config DiskLockProbeAddress).
+        /// </summary>
+        public static string ProbeAddress = ConfigurationManager.AppSettings["DiskLockProbeAddress"];
         /// <summary>
         /// Returns the response's "result" value, or "" when no connection was detected. A response
         /// without "result" throws.
@@ -102,7 +108,8 @@ namespace Win_Elite_App.Pages.Disklock
             try
             {
                 // Any connect failure falls through to false.
-                System.Net.Sockets.TcpClient tcpClient = new System.Net.Sockets.TcpClient("www.google.com", 80);
+                Uri probe = new Uri("tcp://" + ProbeAddress);
+                System.Net.Sockets.TcpClient tcpClient = new System.Net.Sockets.TcpClient(probe.Host, probe.Port);
                 tcpClient.Close();
                 return true;
             }

@@ -3,6 +3,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Management;
 using System.Net;
@@ -26,8 +27,9 @@ namespace Win_Elite_App.Pages.Disklock {
         public string PollSecret;
         public bool HasLink { get { return !string.IsNullOrEmpty( SessionId ) && !string.IsNullOrEmpty( PollSecret ); } }
     }
-    class OTPFunctions {
-        public static string AWS_URL = "https://otp-api.example/beta/";
+    public class OTPFunctions {
+        // Base address of the OTP and e-mail server (App.config DiskLockOTPUrl).
+        public static string AWS_URL = ConfigurationManager.AppSettings[ "DiskLockOTPUrl" ];
         private static byte[] key = Encoding.UTF8.GetBytes( "REPLACE_ME_KEY16" );
         private static byte[] iv = Encoding.UTF8.GetBytes( "REPLACE_ME_IV_16" );
         public static List<JsonData> queryData( string sn ) {
