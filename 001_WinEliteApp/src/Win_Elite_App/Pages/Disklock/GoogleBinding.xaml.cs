@@ -378,7 +378,7 @@ namespace Win_Elite_App.Pages.Disklock
 
         /// <summary>
         /// Runs on a worker thread started by CheckAuthStart. Building the loopback request happens
-        /// there, and only the browser updates are dispatched to the UI thread.
+        /// there; the browser updates and the error dialog are dispatched to the UI thread.
         /// </summary>
         private async void CheckAuth()
         {
@@ -403,9 +403,10 @@ namespace Win_Elite_App.Pages.Disklock
             {
                 AppLog.LogEX("Google Drive CheckAuth", e.ToString());
 
-                MessageDialog.MessageDialogwithOK(MyStrings.LInformation, "/Images/ic_log_fail.png", MyStrings.LCloudError);
+                // The dialog is a window, so it is shown from the UI thread, not this worker.
                 this.Dispatcher.BeginInvoke(new Action(() =>
                 {
+                    MessageDialog.MessageDialogwithOK(MyStrings.LInformation, "/Images/ic_log_fail.png", MyStrings.LCloudError);
                     CloudPg.TriggerGoogleDriveLogout();
                     Close();
                 }));
