@@ -25,8 +25,8 @@ namespace Win_Elite_App.Pages.Sync
         private SyncPlan syncplan = new SyncPlan();
 
         /// <summary>
-        /// Only runs started from the button are kept here. Threads started by ReSyncByLaunch are
-        /// not stored, so stopping cannot abort them.
+        /// The running catch-up thread (started from the button or by ReSyncByLaunch), so that
+        /// stopping can abort it.
         /// </summary>
         public Thread t_current_Sync;
         public FileSystemWatcher sourceWatcher;
@@ -43,12 +43,20 @@ namespace Win_Elite_App.Pages.Sync
         public MainWindow _mainWnd;
         public static GoogleTracker Gtracker;
         private bool bSyncStarted;
+        /// <summary>
+        /// The page MainWindow makes at start to resume a sync that was running when the program
+        /// closed. A page opened later from the menu shows that sync without starting it again,
+        /// and its Stop stops this page's sync too.
+        /// </summary>
+        public static SyncPg resumedAtStart;
 
         public SyncPg()
         {
             InitializeComponent();
             // The tracker is static, so each new page replaces the instance shared by all pages.
             Gtracker = new GoogleTracker("UA-XXXXXXXX-X");
+            // Backup, restore and encryption refuse to start while the saved sync key exists.
+            global_var.bUseSync = true;
             DataContext = syncplan;
             // Setting this raises OneWayRBtn_Checked before ReSyncByLaunch runs. If a two-way run
             // is saved, that handler switches the choice to RBTwoWay.
@@ -95,13 +103,15 @@ namespace Win_Elite_App.Pages.Sync
                 else if (syncType.Equals("1"))
                 {
                     Thread t = new Thread(ReSyncOneWay);
-                    t.Start();
+                    t_current_Sync = t;
+                    if (resumedAtStart == null) t.Start();
                 }
                 else if (syncType.Equals("2"))
                 {
                     RBTwoWay.IsChecked = true;
                     Thread t2 = new Thread(ReSyncTwoWay);
-                    t2.Start();
+                    t_current_Sync = t2;
+                    if (resumedAtStart == null) t2.Start();
                 }
             }
         }
@@ -590,12 +600,12 @@ namespace Win_Elite_App.Pages.Sync
         }
 
         /// <summary>
-        /// The button toggles bSyncStarted. The branch that starts a sync runs when the toggled
-        /// flag is false, and the else branch runs the stop steps.
+        /// The button starts a sync while it reads "Sync" and stops it while it reads "Stop sync"
+        /// (also after a resumed sync or a failed start set the caption).
         /// </summary>
         private void StartSyncBtn_Click(object sender, RoutedEventArgs e)
         {
-            bSyncStarted = !bSyncStarted;
+            bSyncStarted = syncplan.sSyncAction != Win_Elite_App.Resources.Resources.LSync;
             if (!bSyncStarted)
             {
                 syncplan.sSyncAction = Win_Elite_App.Resources.Resources.LStopSync;
@@ -657,6 +667,11 @@ namespace Win_Elite_App.Pages.Sync
             }
             else
             {
+                if (resumedAtStart != null && resumedAtStart != this)
+                {
+                    resumedAtStart.StopSyncBtn_Click(null, null);
+                    resumedAtStart = null;
+                }
                 syncplan.sSyncAction = Win_Elite_App.Resources.Resources.LSync;
                 if (t_current_Sync != null && t_current_Sync.IsAlive)
                 {

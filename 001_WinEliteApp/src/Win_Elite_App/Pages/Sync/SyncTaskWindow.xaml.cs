@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Timers;
-namespace win_elite_csharp
+namespace Win_Elite_App.Pages.Sync
 {
     /// <summary>
     /// SyncTaskWindow.xaml 的互動邏輯
@@ -20,7 +20,7 @@ namespace win_elite_csharp
         public SyncTaskWindow(SyncPg sync)
         {
             InitializeComponent();
-            InfoTB.Text = ((string)Application.Current.FindResource("LRealTimeSync"));
+            InfoTB.Text = Win_Elite_App.Resources.Resources.LRealTimeSync;
         }
 
         /// <summary>
@@ -62,7 +62,7 @@ namespace win_elite_csharp
             CopyCompleted = true;
             this.Dispatcher.Invoke(new Action(() =>
             {
-                InfoTB.Text = ((string)Application.Current.FindResource("SyncFailed"));
+                InfoTB.Text = Win_Elite_App.Resources.Resources.SyncFailed;
                 CloseAnimation();
             }));
         }
@@ -92,7 +92,7 @@ namespace win_elite_csharp
                 this.Dispatcher.Invoke(new Action(() =>
                 {
                     // With "#.##", a value of 0 prints as an empty string, so the text shows ":%".
-                    InfoTB.Text = ((string)Application.Current.FindResource("LRealTimeSync") + ":" + percent.ToString("#.##") + "%");
+                    InfoTB.Text = (Win_Elite_App.Resources.Resources.LRealTimeSync + ":" + percent.ToString("#.##") + "%");
                 }));
             }
             else
@@ -106,7 +106,7 @@ namespace win_elite_csharp
         {
             this.Dispatcher.Invoke(new Action(() =>
             {
-                InfoTB.Text = ((string)Application.Current.FindResource("SyncSuccessfully"));
+                InfoTB.Text = Win_Elite_App.Resources.Resources.SyncSuccessfully;
                 CloseAnimation();
             }));
             // Dispatcher.Invoke is synchronous, so this flag is set only after the fade has
