@@ -12,11 +12,14 @@ using System.Windows.Media;
 using FirstFloor.ModernUI.Windows.Controls;
 using Microsoft.Win32;
 
-using Win_Elite_App.Pages.SyncManager;
-
 
 namespace Win_Elite_App.Pages.Restore
 {
+    /// <summary>
+    /// A plan's registry Result: 0 not run yet, 1 last backup completed, 2 it failed.
+    /// </summary>
+    public enum RunningResultType { NOTRUNNING, COMPLETED, FAILED }
+
     public partial class RestorePg : UserControl
     {
         private MainWindow _mainWindow;
@@ -124,8 +127,8 @@ namespace Win_Elite_App.Pages.Restore
 
                             string Schedule;
                             int t = (int)rk.GetValue("ScheduleType");
-                            int d = (int)rk.GetValue("ScheduleDayOfWeek");
-                            int m = (int)rk.GetValue("ScheduleDayOfMonth");
+                            string d = rk.GetValue("ScheduleDayOfWeek") as string;
+                            string m = rk.GetValue("ScheduleDayOfMonth") as string;
                             switch (t)
                             {
                                 case 0: Schedule = Win_Elite_App.Resources.Resources.LNone; ScheduleTip = ""; break;
@@ -225,7 +228,7 @@ namespace Win_Elite_App.Pages.Restore
             parameters.Add(EventParameter.Value, Value.Restore);
             GA4tracker.trackEventAsync(EventName.CommonAction, ref parameters, null);
 
-            RestoreNow rsNow;
+            RestorePlanWindow rsNow;
 
             if (global_var.bUseSync)
             {
@@ -309,7 +312,7 @@ namespace Win_Elite_App.Pages.Restore
 				}
 
 								
-				rsNow = new RestoreNow(curPlan.sID, s_CurrentDrive, strLastDoTime);
+				rsNow = new RestorePlanWindow(curPlan.sID, s_CurrentDrive, strLastDoTime);
 				rsNowDialog = new ModernDialog
 				{
 					Title = Win_Elite_App.Resources.Resources.LRestore,
@@ -330,6 +333,8 @@ namespace Win_Elite_App.Pages.Restore
 					}
 					else
 					{
+						if (rsNow.rs_process != null)
+							rsNow.rs_process.RestoreCanceled();
 						rsNowDialog.DialogResult = false;
 						parameters.Add(EventParameter.Result, Result.Cancel);
 						GA4tracker.trackEventAsync(EventName.RestoreResult, ref parameters, null);

@@ -13,7 +13,7 @@ using AppResources = Win_Elite_App.Resources.Resources;
 
 namespace Win_Elite_App.Pages.Restore
 {
-    public partial class RestorePlanWindow : Window
+    public partial class RestorePlanWindow : UserControl
     {
         public bool b_PlanNameClicked;
         public int i_fileCount;
@@ -91,20 +91,6 @@ namespace Win_Elite_App.Pages.Restore
 
             PWPanel.Visibility = restoreType == 2 ? Visibility.Visible : Visibility.Collapsed;
             DuplicateStackPN.Visibility = restoreType == 0 ? Visibility.Visible : Visibility.Hidden;
-
-            if (i_RsType == 2)
-            {
-                if (string.IsNullOrEmpty(PWBox.Password))
-                {
-                    MessageDialog.MessageDialogwithOK(AppResources.LInformation, "/Images/ic_log_fail.png", AppResources.MSG_PasswordCannotBeBlank);
-                    return;
-                }
-                if (!TextEncrypt.MD5Hasher(PWBox.Password, 1).Equals(s_PW))
-                {
-                    MessageDialog.MessageDialogwithOK(AppResources.LInformation, "/Images/ic_log_fail.png", AppResources.MSG_PasswordDoesNotMatch);
-                    return;
-                }
-            }
 
             FirstGrid.Visibility = Visibility.Collapsed;
             SecondGrid.Visibility = Visibility.Visible;
@@ -201,7 +187,18 @@ namespace Win_Elite_App.Pages.Restore
         private void SetAndStartRestoreProcess()
         {
             rs_process = new RestoreProcess();
+            Overwrite overwrite = Overwrite.KeepNew;
+            if (OverwriteBtn.IsChecked.GetValueOrDefault())
+            {
+                overwrite = Overwrite.OverWrite;
+            }
+            else if (SkipBtn.IsChecked.GetValueOrDefault())
+            {
+                overwrite = Overwrite.Skip;
+            }
             s_SourceDir = s_currentDrive + s_SourceDir.Remove(0, 3);
+            rs_process.SetupPlanContents(s_SourceDir, s_PlanName, i_RsType, !OtherPathBtn.IsChecked.GetValueOrDefault(), DestTB.Text, overwrite, s_PW,
+                UpdateUI, PlanFinish, FailedUIHandle);
             rs_process.Start();
         }
 
@@ -287,6 +284,23 @@ namespace Win_Elite_App.Pages.Restore
             AppLog.LogPN(s_PlanName, AppResources.MSG_RestoreComplete);
         }
 
+        public void FailedUIHandle(Exception e)
+        {
+            Dispatcher.Invoke(new Action(() =>
+            {
+                timer.Stop();
+                PauseBtn.Visibility = Visibility.Collapsed;
+                ResumeBtn.Visibility = Visibility.Collapsed;
+                CancelBtn.Visibility = Visibility.Collapsed;
+                ExitBtn.Visibility = Visibility.Visible;
+                IsRestoreFinished = true;
+                RestoreStatusTB.Text = AppResources.LFailed;
+                MessageDialog.MessageDialogwithOK(AppResources.LInformation, "/Images/ic_log_fail.png",
+                    e is FileNotFoundException ? AppResources.MSG_CannotFindBackupFiles : e.Message);
+            }));
+            AppLog.LogPN(s_PlanName, e.Message);
+        }
+
         private void AddFolderBtn_Click(object sender, RoutedEventArgs e)
         {
             CommonOpenFileDialog dialog = new CommonOpenFileDialog();
@@ -360,6 +374,20 @@ namespace Win_Elite_App.Pages.Restore
         private void CancelBtn_Click(object sender, RoutedEventArgs e)
         {
             rs_process.RestoreCanceled();
+        }
+
+        private void PauseBtn_Click(object sender, RoutedEventArgs e)
+        {
+            rs_process.Pause();
+            PauseBtn.Visibility = Visibility.Collapsed;
+            ResumeBtn.Visibility = Visibility.Visible;
+        }
+
+        private void ResumeBtn_Click(object sender, RoutedEventArgs e)
+        {
+            rs_process.Resume();
+            PauseBtn.Visibility = Visibility.Visible;
+            ResumeBtn.Visibility = Visibility.Collapsed;
         }
 
         private void ExitBtn_Click(object sender, RoutedEventArgs e)
