@@ -65,7 +65,6 @@ namespace Win_Elite_App
         public static string sPWConfirmencryptTask = "";
         public static string sPWdecryptTask = "";
         public static IEnumerable<FileSystemObjectInfo> FileSystemObjectInfos = null;
-        public static FileSystemObjectInfo selectedFileSystemObjectInfos = null;
         #endregion
 
         #region Backup and one-touch backup

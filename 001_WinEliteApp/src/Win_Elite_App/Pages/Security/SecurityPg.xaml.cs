@@ -1,6 +1,8 @@
 using FirstFloor.ModernUI.Windows.Controls;
 using Microsoft.WindowsAPICodePack.Dialogs;
-using SevenZip;
+using SharpSevenZip;
+using SharpSevenZip.EventArguments;
+using SharpSevenZip.Exceptions;
 using Win_Elite_App.Resources;
 using System;
 using System.Collections.Generic;
@@ -16,11 +18,8 @@ using System.Xml.Xsl;
 
 using FirstFloor.ModernUI.Windows.Navigation;
 using System.Runtime.CompilerServices;
-using Google.Apis.Drive.v2;
 using System.ComponentModel;
 using System.Windows.Threading;
-using Win_Elite_App.Models.CustomClass;
-using Win_Elite_App.Models.GoogleAnalytics;
  
 using Microsoft.Win32;
 using System.Xml.XPath;
@@ -56,7 +55,7 @@ namespace Win_Elite_App.Pages.Security
         public Thread t_current_Decrypt;
         public string s_LastExtractingFile = string.Empty;
         public string s_LastExtractedFile = string.Empty;
-        public SevenZipExtractor current_Exractor;
+        public SharpSevenZipExtractor current_Exractor;
         public bool b_EX_FailFlag = false;
         public static ModernDialog DecNowDialog;
         private DecryptNow DecNow = new DecryptNow();
@@ -79,14 +78,14 @@ namespace Win_Elite_App.Pages.Security
 
             if (IF.DialogResult == false) return;
 
-            if (global_var.selectedFileSystemObjectInfos == null)
+            if (global_var.FileSystemObjectInfos == null || !global_var.FileSystemObjectInfos.Any())
             {
                 MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_fail.png", Win_Elite_App.Resources.Resources.MSG_PleaseSelectFilesFolders);
                 return;
             }
             else
             {
-                var currentlocal = global_var.selectedFileSystemObjectInfos.FileSystemInfo.FullName;
+                var currentlocal = global_var.FileSystemObjectInfos.First().FileSystemInfo.FullName;
 
                 //第 1 個判斷點：如果是根目錄則送出錯誤訊息
                 if (currentlocal.Length == 3)
@@ -97,7 +96,7 @@ namespace Win_Elite_App.Pages.Security
 
                 if (currentlocal != null)
                 {
-                    global_var.selectedFileSystemObjectInfos = null;
+                    global_var.FileSystemObjectInfos = null;
 
                     s_SourcePath = currentlocal;  // 加密的路徑
 
@@ -155,7 +154,7 @@ namespace Win_Elite_App.Pages.Security
                             // Rejects a folder whose files total zero bytes. For a single file,
                             // GetFiles throws, the empty catch swallows it, and the flow
                             // continues. The same happens for any folder that cannot be listed.
-                            long folderSize = Directory.GetFiles(s_SourcePath, "*", SearchOption.AllDirectories).Sum(t => (new FileInfo(t).Length));
+                            long folderSize = Directory.GetFiles(s_SourcePath, "*", SearchOption.AllDirectories).Sum(f => (new FileInfo(f).Length));
                             if(folderSize == 0)
                             {
                                 MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_fail.png", Win_Elite_App.Resources.Resources.MSG_emptyFolder);
@@ -300,8 +299,8 @@ namespace Win_Elite_App.Pages.Security
             {
                 // The 7z.dll path is set on every run, on this worker thread, before any
                 // compressor is created, so the native library is loaded from the application
-                // folder and not from the search path.
-                SevenZipBase.SetLibraryPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "7z.dll"));
+                // folder (its x64 or x86 subfolder, matching the process) and not from the search path.
+                SharpSevenZipBase.SetLibraryPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Environment.Is64BitProcess ? "x64" : "x86", "7z.dll"));
 
                 // The archive key is the hashed password, not the typed one. DecryptThreadFunction
                 // applies the same MD5Hasher(s_PW, 3) step, so both sides must keep it identical
@@ -336,7 +335,7 @@ namespace Win_Elite_App.Pages.Security
                     // Any failure after this point must dispose fs before the partial archive can
                     // be deleted. Both catch blocks below do that, in that order.
                     fs = new FileStream(SnResult, FileMode.Create);
-                    SevenZipCompressor compressor = new SevenZipCompressor
+                    SharpSevenZipCompressor compressor = new SharpSevenZipCompressor
                     {
                         CompressionMethod = CompressionMethod.Ppmd,
                         CompressionLevel = CompressionLevel.Normal,
@@ -356,7 +355,7 @@ namespace Win_Elite_App.Pages.Security
                     // This overrides the false set in the initializer, so the folder itself
                     // becomes the top entry in the archive and extraction recreates it by name.
                     compressor.PreserveDirectoryRoot = true;
-                    compressor.CompressDirectory(s_SourcePath, fs,true, s_PW);
+                    compressor.CompressDirectory(s_SourcePath, fs, s_PW, "*", true);
                     fs.Dispose();
 
                 }
@@ -380,7 +379,7 @@ namespace Win_Elite_App.Pages.Security
                     // the output file of a single-file encryption.
                     current_fs = fs;
 
-                    SevenZipCompressor compressor = new SevenZipCompressor();
+                    SharpSevenZipCompressor compressor = new SharpSevenZipCompressor();
 
                     compressor.CompressionMethod = CompressionMethod.Ppmd;
                     compressor.CompressionLevel = CompressionLevel.Normal;
@@ -409,7 +408,7 @@ namespace Win_Elite_App.Pages.Security
 
                 AppLog.LogIN("MSG_EncryptionCompleted(" + s_SourcePath + ")");
             }
-            catch (SevenZipInvalidFileNamesException er)
+            catch (SharpSevenZipInvalidFileNamesException er)
             {
                 if (fs != null)
                 {
@@ -567,7 +566,7 @@ namespace Win_Elite_App.Pages.Security
         /// Sets the bar from the library's real percentage. It is wired to no compressor event
         /// here, so encryption progress comes only from the timer.
         /// </summary>
-        private void UpdateProgress(object sender, SevenZip.ProgressEventArgs e)
+        private void UpdateProgress(object sender, SharpSevenZip.EventArguments.ProgressEventArgs e)
         {
             Dispatcher.Invoke(() =>
             {
@@ -655,9 +654,7 @@ namespace Win_Elite_App.Pages.Security
                             SizeToContent = SizeToContent.WidthAndHeight
                         };
 
-                        // This clears the encrypt flag, not DecNow.IsDecryptFinished. The decrypt
-                        // cancel handler tests the latter.
-                        EncNow.IsEncryptFinished = false; // 加密進度百分比清除、避免使用者在同一個程式上按取消加密、再重新加密、進度為0可是要顯示100、導致卡住
+                        DecNow.IsDecryptFinished = false; // 加密進度百分比清除、避免使用者在同一個程式上按取消加密、再重新加密、進度為0可是要顯示100、導致卡住
 
                         var cancelBtn = new Button { Content = Win_Elite_App.Resources.Resources.LCancel, Style = new System.Windows.Style(typeof(Button), FindResource("PawButton") as Style) };
                         cancelBtn.Click += (s, ee) =>
@@ -750,7 +747,7 @@ namespace Win_Elite_App.Pages.Security
 
             try
             {
-                SevenZipBase.SetLibraryPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "7z.dll"));
+                SharpSevenZipBase.SetLibraryPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Environment.Is64BitProcess ? "x64" : "x86", "7z.dll"));
                 String s_HoleFolderPath = string.Empty;
                 s_PW = TextEncrypt.MD5Hasher(s_PW, 3);
 
@@ -761,7 +758,7 @@ namespace Win_Elite_App.Pages.Security
                     // Extraction goes into the folder that holds the archive, so a folder archive
                     // recreates the folder beside it.
                     s_HoleFolderPath = fi.DirectoryName;
-                    using (SevenZipExtractor extractor = new SevenZipExtractor(s_SourcePath, s_PW))
+                    using (SharpSevenZipExtractor extractor = new SharpSevenZipExtractor(s_SourcePath, s_PW))
                     {
                         int i = 0;
                         // Check() tests the archive against the password, but its result only
@@ -901,6 +898,8 @@ namespace Win_Elite_App.Pages.Security
                 DecNowDialog.Visibility = Visibility.Hidden;
                 Boolean isRemoveOriginal = MessageDialog.MessageDialogwithCheckBoxOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_success.png", Win_Elite_App.Resources.Resources.MSG_DecryptionCompleted, Win_Elite_App.Resources.Resources.MSG_RemoveOriginalFile, "");
 
+                DecNow.IsDecryptFinished = true;
+
                 CloseDecryptNowDialog();
                 Thread.Sleep(200);
                 Application.Current.MainWindow.Topmost = false;
@@ -920,7 +919,7 @@ namespace Win_Elite_App.Pages.Security
             });
         }
 
-        private void UpdateDecryptProgress(object sender, SevenZip.ProgressEventArgs e)
+        private void UpdateDecryptProgress(object sender, SharpSevenZip.EventArguments.ProgressEventArgs e)
         {
             Dispatcher.Invoke(() =>
             {
