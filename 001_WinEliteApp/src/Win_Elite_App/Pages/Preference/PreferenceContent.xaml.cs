@@ -242,8 +242,8 @@ namespace Win_Elite_App.Pages.Preference
                     RwIni.WriteValue(global_var.GDSection, global_var.wordEmail, "");
                     RwIni.WriteValue(global_var.GDSection, global_var.wordPhoto, "");
                     //General Setting
-                    RwIni.WriteValue("Setting", "Minimized", "FALSE");
-                    RwIni.WriteValue("Setting", "Startup", "FALSE");
+                    minimizeToggle_Unchecked(sender, e);
+                    startupToggle_Unchecked(sender, e);
                     RwIni.WriteValue(global_var.IniOTBSection, global_var.IniOTBKey, "");
                     RwIni.WriteValue(global_var.IniOTBSection, global_var.IniOTBEnable, "FALSE");
                     RwIni.WriteValue(global_var.IniOTBSection, global_var.IniOTBHideHint, "FALSE");
