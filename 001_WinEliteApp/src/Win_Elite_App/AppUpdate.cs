@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -12,8 +13,12 @@ using System.Threading;
 
 namespace Win_Elite_App
 {
-    class AppUpdate
+    public class AppUpdate
     {
+        // The update server's base address and the support page, from App.config (<!-- Update -->).
+        public static string UpdateServer = ConfigurationManager.AppSettings["UpdateServer"];
+        public static string SupportPage = ConfigurationManager.AppSettings["UpdateSupportPage"];
+
         public class AskDLPath_RequestBody
         {
             public string action { get; set; }
@@ -62,7 +67,7 @@ namespace Win_Elite_App
             {
                 wc.Encoding = System.Text.Encoding.UTF8;
 
-                wc.Headers.Add(HttpRequestHeader.Host, "app.galvoniacloud.com");
+                wc.Headers.Add(HttpRequestHeader.Host, new Uri(UpdateServer).Authority);
                 wc.Headers.Add(HttpRequestHeader.ContentType, "application/json");
                 wc.Headers.Add(HttpRequestHeader.Authorization, "x-galvonia-server");
 
@@ -87,7 +92,7 @@ namespace Win_Elite_App
                 string json = JsonConvert.SerializeObject(requestBody);
                 try
                 {
-                    string response = wc.UploadString("https://app.galvoniacloud.com/v1/api/get/version", json);
+                    string response = wc.UploadString(UpdateServer + "/v1/api/get/version", json);
 
                     Thread.CurrentThread.CurrentCulture = culture;
                     Thread.CurrentThread.CurrentUICulture = culture;
@@ -234,7 +239,7 @@ namespace Win_Elite_App
             }
             else
             {
-                Process.Start("https://www.galvonia-info.com/support/software/garnovia/");
+                Process.Start(SupportPage);
             }
         }
 
@@ -246,7 +251,7 @@ namespace Win_Elite_App
 
                 wc.Encoding = System.Text.Encoding.UTF8;
 
-                wc.Headers.Add(HttpRequestHeader.Host, "app.galvoniacloud.com");
+                wc.Headers.Add(HttpRequestHeader.Host, new Uri(UpdateServer).Authority);
                 wc.Headers.Add(HttpRequestHeader.ContentType, "application/json");
                 wc.Headers.Add(HttpRequestHeader.Authorization, "x-galvonia-server");
 
@@ -268,7 +273,7 @@ namespace Win_Elite_App
                 string json = JsonConvert.SerializeObject(requestBody);
                 try
                 {
-                    string response = wc.UploadString("https://app.galvoniacloud.com/v1/api/generateLink", json);
+                    string response = wc.UploadString(UpdateServer + "/v1/api/generateLink", json);
 
                     Thread.CurrentThread.CurrentCulture = culture;
                     Thread.CurrentThread.CurrentUICulture = culture;
@@ -293,7 +298,7 @@ namespace Win_Elite_App
             {
                 wc.Encoding = System.Text.Encoding.UTF8;
 
-                wc.Headers.Add(HttpRequestHeader.Host, "app.galvoniacloud.com");
+                wc.Headers.Add(HttpRequestHeader.Host, new Uri(UpdateServer).Authority);
                 wc.Headers.Add(HttpRequestHeader.ContentType, "application/json");
                 wc.Headers.Add(HttpRequestHeader.Authorization, "x-galvonia-server");
 
@@ -315,7 +320,7 @@ namespace Win_Elite_App
                 string json = JsonConvert.SerializeObject(requestBody);
                 try
                 {
-                    string response = wc.UploadString("https://app.galvoniacloud.com/v1/api/generateLink", json);
+                    string response = wc.UploadString(UpdateServer + "/v1/api/generateLink", json);
 
                     Thread.CurrentThread.CurrentCulture = culture;
                     Thread.CurrentThread.CurrentUICulture = culture;

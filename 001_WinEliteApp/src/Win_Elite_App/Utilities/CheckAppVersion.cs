@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -15,12 +16,15 @@ namespace Win_Elite_App.Utilities
     {
         public static RWIni RwIni = new RWIni(AppDomain.CurrentDomain.BaseDirectory + "\\Setting.ini");
         public static GoogleTracker Gtracker;
+        // The version file and the manual page, from App.config (<!-- Update -->).
+        public static string VersionIniUrl = ConfigurationManager.AppSettings["VersionIniUrl"];
+        public static string ManualUrl = ConfigurationManager.AppSettings["ManualUrl"];
         public static string GetVersionCode(bool IsBackgroundCall)
         {
             try
             {
                 string VersionCode = string.Empty;
-                HttpWebRequest Request = (HttpWebRequest)WebRequest.Create("https://updates.example/files/software/ini.xml");
+                HttpWebRequest Request = (HttpWebRequest)WebRequest.Create(VersionIniUrl);
                 // Both limits are 10 seconds, so a stalled server cannot block the caller for
                 // longer than that in each phase.
                 Request.Timeout = 10000;
@@ -91,7 +95,7 @@ namespace Win_Elite_App.Utilities
 
         public static void LaunchCurrentWeb()
         {
-            System.Diagnostics.Process.Start("https://updates.example/Manual/Elite");
+            System.Diagnostics.Process.Start(ManualUrl);
         }
     }
 }

@@ -35,32 +35,16 @@ namespace Win_Elite_App.Pages.Titlelink
             textblock_copyright.Text = copyright?.Copyright ?? string.Empty;
 
             // UI Version
-            Version ui = getAppVersion();
-            bool hasNewVersion = false;
-            AppUpdate.AskVer_Response AWSVersion = AppUpdate.AskVersion();
-            Version AWSFW = null;
-            // Compare Version
-            if (AWSVersion != null)
-            {
-                AWSFW = new Version(AWSVersion.result.version);
-                if (ui.CompareTo(AWSFW) < 0)
-                {
-                    //if AWSVersion is higher
-                    hasNewVersion = true;
-                }
-                else //ui same with AWSFW
-                {
-                    hasNewVersion = false;
-                }
-            }
-            else
-            {
-                hasNewVersion = false;
-            }
+            getAppVersion();
+            // Asks the update server and compares with the installed version; it also keeps the
+            // server's download folder (global_var.AWSFileFolder) that UpdateBtnClick asks for.
+            string AWSFW = "-1";
+            string releaseNote = "";
+            new AppUpdate().hasNewVersion("GarnoVia", ref AWSFW, ref releaseNote);
 
-            if (hasNewVersion && AWSFW != null)
+            if (AWSFW != "-1")
             {
-                string fw = AWSFW.ToString();
+                string fw = AWSFW.TrimStart('v');
                 versionSrc.Visibility = Visibility.Collapsed;
                 versionText.Visibility = Visibility.Collapsed;
                 NewVersionText.Text = "New version " + fw + " is available.";
