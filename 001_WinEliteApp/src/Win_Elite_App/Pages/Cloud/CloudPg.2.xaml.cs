@@ -14,7 +14,6 @@ using System.Windows.Media.Imaging;
 using Win_Elite_App;
 using System.ServiceProcess;
 using System.Net.Http;
-using Win_Elite_Backup;
 using Google.Apis.Drive.v2;
 using Dropbox.Api;
 using Dropbox.Api.Files;
@@ -25,11 +24,9 @@ using Dropbox.Api.Sharing;
 using System.Windows.Resources;
 using ByteSizeLib;
 using Alphaleonis.Win32.Filesystem;
-using ConverterLibrary;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using FileInfo = Alphaleonis.Win32.Filesystem.FileInfo;
 using Microsoft.Identity.Client;
-using AppCenter_Tool;
 using System.Net.Http.Headers;
 
 using Window = System.Windows.Window;
@@ -39,11 +36,9 @@ using System.Collections;
 using System.Windows.Media.Animation;
 using System.Configuration.Install;
 using Microsoft.Web.WebView2.Core;
-using Windows.UI.Notifications;
 using System.Media;
 using System.Windows.Threading;
 using Win_Elite_App.Resources;
-using GarnoVia;
 
 namespace Win_Elite_App.Pages.Cloud
 {
@@ -422,7 +417,8 @@ namespace Win_Elite_App.Pages.Cloud
                 if (PathToLong.Count() > 0)
                 {
                     str = PathToLong.FirstOrDefault();
-                    MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_info.png", str + " File / Folder name is more than 255 characters");
+                    // The dialog is a window, so it is opened on the UI thread.
+                    Dispatcher.Invoke(() => MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_info.png", str + " File / Folder name is more than 255 characters"));
                     // Returning here ends DoWork early, but RunWorkerCompleted still fires. The
                     // completion handler then starts a download with whatever TempDownloadList
                     // holds at that point.

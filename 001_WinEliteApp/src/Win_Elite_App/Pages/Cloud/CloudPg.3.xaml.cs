@@ -15,15 +15,12 @@ using System.Windows.Input;
 using System.Windows.Media;
 
 using Win_Elite_App.Utilities;
-using Win_Elite_App.ATA_Common;
 using Alphaleonis.Win32.Filesystem;
 using Microsoft.Win32;
 using System.Net.NetworkInformation;
 using System.Threading.Tasks;
 using Google.Apis.Drive.v2.Data;
 using Formatting = Newtonsoft.Json.Formatting;
-using User = Google.Apis.Drive.v2.Data.User;
-using About = Google.Apis.Drive.v2.Data.About;
 using File = Google.Apis.Drive.v2.Data.File;
 using Path = Alphaleonis.Win32.Filesystem.Path;
 using System.Runtime.Remoting.Messaging;
@@ -31,7 +28,6 @@ using System.Windows;
 using System.ComponentModel;
 using System.Windows.Documents;
 
-using FontAwesome.WPF;
 
 using Dropbox.Api;
 using Dropbox.Api.Files;
@@ -254,7 +250,7 @@ namespace Win_Elite_App.Pages.Cloud
                     CopyProgress.SetPercent(100, setImmediately: true);
                     ProgressTB.Text = "100%";
                 }
-                CopyStatusTB.Text = Resources.Resources.LCompleted;
+                CopyStatusTB.Text = Win_Elite_App.Resources.Resources.LCompleted;
                 string aaa = string.Format("{0}/{1}", d_CurrentDLCount, d_AllDLCount);
                 FileProgressTB.Text = aaa;
                 string bbb = string.Format("{0}", i_ErrorCount);
@@ -264,7 +260,7 @@ namespace Win_Elite_App.Pages.Cloud
                 DropboxDownloadFinishGrid.Visibility = Visibility.Visible;
                 PRingDropbox.IsActive = false;
             });
-            AppLog.LogPN("Cloud:DropboxDownload", Resources.Resources.LDone.ToString());
+            AppLog.LogPN("Cloud:DropboxDownload", Win_Elite_App.Resources.Resources.LDone.ToString());
         }
 
         /// <summary>
@@ -282,7 +278,7 @@ namespace Win_Elite_App.Pages.Cloud
                     CopyProgress.SetPercent(percent);
                     ProgressTB.Text = ((int)percent).ToString() + "%";
                     CopyProgress.Refresh();
-                    string aaa = string.Format("{0}/{1}" + Resources.Resources.LFilecounter + ", {2}" + Resources.Resources.LFailed, d_CurrentDLCount, d_AllDLCount, i_ErrorCount);
+                    string aaa = string.Format("{0}/{1}" + Win_Elite_App.Resources.Resources.LFilecounter + ", {2}" + Win_Elite_App.Resources.Resources.LFailed, d_CurrentDLCount, d_AllDLCount, i_ErrorCount);
                     FileProgressTB.Text = aaa;
 
                 }
@@ -437,7 +433,7 @@ namespace Win_Elite_App.Pages.Cloud
             }
             else
             {
-                MessageDialog.MessageDialogwithOK(Resources.Resources.LInformation, "/Images/ic_log_info.png", Resources.Resources.MSG_PleaseCheckInternetConnection);
+                MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_info.png", Win_Elite_App.Resources.Resources.MSG_PleaseCheckInternetConnection);
             }
         }
 
@@ -467,7 +463,7 @@ namespace Win_Elite_App.Pages.Cloud
                     parameters.Add(EventParameter.Result, Result.GoogleDriveComplete);
                     GA4tracker.trackEventAsync(EventName.CloudBackupResult, ref parameters);
                 }
-                GoogleDriveCopyStatusTB.Text = Resources.Resources.LCompleted;
+                GoogleDriveCopyStatusTB.Text = Win_Elite_App.Resources.Resources.LCompleted;
                 string aaa = string.Format("{0}/{1}", d_CurrentDLCount, d_AllDLCount);
                 GoogleDriveFileProgressTB.Text = aaa;
                 string bbb = string.Format("{0}", i_ErrorCount);
@@ -484,15 +480,15 @@ namespace Win_Elite_App.Pages.Cloud
                     bool bRetry;
                     if (bCloudLegalPath == false)
                     {
-                        bRetry = MessageDialog.MessageDialogwithOKCancel(Resources.Resources.LWarning, "/Images/ic_log_warning_attention.png", Resources.Resources.MSG_CannotUseSpecialCharInPath + ", " + Resources.Resources.LRetry);
+                        bRetry = MessageDialog.MessageDialogwithOKCancel(Win_Elite_App.Resources.Resources.LWarning, "/Images/ic_log_warning_attention.png", Win_Elite_App.Resources.Resources.MSG_CannotUseSpecialCharInPath + ", " + Win_Elite_App.Resources.Resources.LRetry);
                     }
                     else if (bCreateFolderFail == true)
                     {
-                        bRetry = MessageDialog.MessageDialogwithOKCancel(Resources.Resources.LWarning, "/Images/ic_log_warning_attention.png", Resources.Resources.MSG_CannotBeDestination + ", " + Resources.Resources.LRetry);
+                        bRetry = MessageDialog.MessageDialogwithOKCancel(Win_Elite_App.Resources.Resources.LWarning, "/Images/ic_log_warning_attention.png", Win_Elite_App.Resources.Resources.MSG_CannotBeDestination + ", " + Win_Elite_App.Resources.Resources.LRetry);
                     }
                     else
                     {
-                        bRetry = MessageDialog.MessageDialogwithOKCancel(Resources.Resources.LWarning, "/Images/ic_log_warning_attention.png", Resources.Resources.LRetry);
+                        bRetry = MessageDialog.MessageDialogwithOKCancel(Win_Elite_App.Resources.Resources.LWarning, "/Images/ic_log_warning_attention.png", Win_Elite_App.Resources.Resources.LRetry);
                     }
                     if (bRetry)
                     {
@@ -508,7 +504,7 @@ namespace Win_Elite_App.Pages.Cloud
                         // Always true here, since this is the else branch of bRetry.
                         if (!bRetry)
                         {
-                            MessageDialog.MessageDialogwithOK(Resources.Resources.LInformation, "/Images/ic_log_info.png", Resources.Resources.LDone);
+                            MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_info.png", Win_Elite_App.Resources.Resources.LDone);
                             PRingGoogle.IsActive = false;
                         }                      
                     }
@@ -518,7 +514,7 @@ namespace Win_Elite_App.Pages.Cloud
                     PRingGoogle.IsActive = false;                   
                 }              
             });
-            AppLog.LogPN("Cloud:GoogleDriveDownload", Resources.Resources.LDone.ToString());
+            AppLog.LogPN("Cloud:GoogleDriveDownload", Win_Elite_App.Resources.Resources.LDone.ToString());
         }
 
 
@@ -544,16 +540,16 @@ namespace Win_Elite_App.Pages.Cloud
                 GoogleDriveExitBtn.Visibility = Visibility.Visible;
                 GoogleDriveCopyProgress.SetPercent(100, setImmediately: true);
                 GoogleDriveProgressTB.Text = "100%";
-                GoogleDriveCopyStatusTB.Text = Resources.Resources.LCompleted;
-                string aaa = string.Format("{0}/{1}" + Resources.Resources.LFilecounter, d_CurrentDLCount, d_AllDLCount);
+                GoogleDriveCopyStatusTB.Text = Win_Elite_App.Resources.Resources.LCompleted;
+                string aaa = string.Format("{0}/{1}" + Win_Elite_App.Resources.Resources.LFilecounter, d_CurrentDLCount, d_AllDLCount);
                 GoogleDriveFileProgressTB.Text = aaa;
-                string bbb = string.Format("{0}" + Resources.Resources.LFailed, i_ErrorCount);
+                string bbb = string.Format("{0}" + Win_Elite_App.Resources.Resources.LFailed, i_ErrorCount);
                 GoogleDriveFileProgressFailTB.Text = bbb;
 
                 GoogleDriveDownloadProcessGrid.Visibility = Visibility.Hidden;
                 GoogleDriveDownloadFinishGrid.Visibility = Visibility.Visible;
             });
-            AppLog.LogPN("Cloud:GoogleDriveDownload", Resources.Resources.LDone.ToString());
+            AppLog.LogPN("Cloud:GoogleDriveDownload", Win_Elite_App.Resources.Resources.LDone.ToString());
         }
 
         /// <summary>
@@ -572,14 +568,13 @@ namespace Win_Elite_App.Pages.Cloud
                     GoogleDriveCopyProgress.SetPercent(percent);
                     GoogleDriveProgressTB.Text = ((int)percent).ToString() + "%";
                     GoogleDriveCopyProgress.Refresh();
-                    string aaa = string.Format("{0}/{1}" + Resources.Resources.LFilecounter + ", {2}" + Resources.Resources.LFailed, d_CurrentDLCount, d_AllDLCount, i_ErrorCount);
+                    string aaa = string.Format("{0}/{1}" + Win_Elite_App.Resources.Resources.LFilecounter + ", {2}" + Win_Elite_App.Resources.Resources.LFailed, d_CurrentDLCount, d_AllDLCount, i_ErrorCount);
                     GoogleDriveFileProgressTB.Text = aaa;
 
                 }
             });
         }
 
-        BackgroundWorker backgroundWorkerGoogleDriveBackup;
         /// <summary>
         /// Runs on a worker thread. It gathers the selected Drive files and expands them into
         /// GoogleFileStructList before any download begins.
@@ -617,7 +612,7 @@ namespace Win_Elite_App.Pages.Cloud
                 if (longfnames.Count() > 0)
                 {
                     sname = longfnames.FirstOrDefault();
-                    MessageDialog.MessageDialogwithOK(Resources.Resources.LInformation, "/Images/ic_log_info.png", sname + " File / Folder name is more than 255 characters");
+                    Dispatcher.Invoke(() => MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_info.png", sname + " File / Folder name is more than 255 characters"));
                     // Only this method stops. RunWorkerCompleted still runs, so the download
                     // starts even after this message.
                     return;
@@ -639,8 +634,8 @@ namespace Win_Elite_App.Pages.Cloud
                 ShowPageState(4);
                 GoogleDriveDownloadProcessGrid.Visibility = Visibility.Visible;
                 GoogleDriveDownloadFinishGrid.Visibility = Visibility.Hidden;
-                CopyStatusTB.Text = Resources.Resources.MSG_PleaseWaitForFileCalculationFinish;
-                FileProgressTB.Text = "";
+                GoogleDriveCopyStatusTB.Text = Win_Elite_App.Resources.Resources.MSG_PleaseWaitForFileCalculationFinish;
+                GoogleDriveFileProgressTB.Text = "";
                 // s_DestPath is shared with the Dropbox flow. It is set here at start, so the
                 // destination can be changed between runs.
                 s_DestPath = GoogleDriveDestTB.Text;
@@ -664,17 +659,17 @@ namespace Win_Elite_App.Pages.Cloud
             // are allowed.
             if (lGoogleDriveCapacity > lDiskCapacity)
             {
-                MessageDialog.MessageDialogwithOK(Resources.Resources.LInformation, "/Images/ic_log_info.png", Resources.Resources.MSG_NoEnoughSpace);
+                MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_info.png", Win_Elite_App.Resources.Resources.MSG_NoEnoughSpace);
                 return;
             }
             if (GoogleDriveItemListView.Items.Count == 0)
             {
-                MessageDialog.MessageDialogwithOK(Resources.Resources.LInformation, "/Images/ic_log_info.png", Resources.Resources.MSG_PleaseSelectFilesFolders);
+                MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_info.png", Win_Elite_App.Resources.Resources.MSG_PleaseSelectFilesFolders);
                 return;
             }
             if (GoogleDriveDestTB.Text == "" || GoogleDriveDestTB.Text == null)
             {
-                MessageDialog.MessageDialogwithOK(Resources.Resources.LInformation, "/Images/ic_log_info.png", Resources.Resources.MSG_PleaseSelectDestinationFolder);
+                MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_info.png", Win_Elite_App.Resources.Resources.MSG_PleaseSelectDestinationFolder);
                 return;
             }
             GoogleFileStructList.Clear();

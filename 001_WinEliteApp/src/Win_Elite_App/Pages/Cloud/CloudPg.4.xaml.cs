@@ -14,13 +14,10 @@ using Google.Apis.Services;
 using Google.Apis.Drive.v2.Data;
 
 using Common;
-using Win_Elite_App.Controls;
 
-using iCloud;
 using Win_Elite_App.Resources;
 
 using System.Reflection;
-using Win_Elite_App.Backup;
 
 namespace Win_Elite_App.Pages.Cloud
 {
@@ -165,7 +162,7 @@ namespace Win_Elite_App.Pages.Cloud
                             // HttpClient.
                             if (retryCount > 0)
                             {
-                                combineURL = "https://www.googleapis.com/drive/v3/files/" + Gset.GFile.Id + "?alt=media";
+                                combineURL = System.Configuration.ConfigurationManager.AppSettings["GoogleDriveFilesUrl"] + Gset.GFile.Id + "?alt=media";
                             }
                             else
                             {
@@ -241,6 +238,13 @@ namespace Win_Elite_App.Pages.Cloud
                             {
                                 AppLog.LogEX("HttpRequestException Exception", e.ToString() + "Gset.GFile.Title = " + Gset.GFile.Title);
                                 i_ErrorCount++;
+                                // A failed file is kept for the retry offered at the finish, unless
+                                // its destination is unknown or was refused as outside the folder.
+                                if (DestFile != "" && IsWithinFolder(s_DestPath, DestFile))
+                                {
+                                    backupFailFile.Add(Gset.GFile);
+                                    backupFailDestination.Add(DestFile);
+                                }
                                 if (!bCloudLegalPath)
                                 {
                                     Gtracker.trackEventAsync(Category.CommonAction, WhatEvent.Func_GoogleDrive_Fail, LimitByteLength(Version_Current.ToString() + "-Contains Special Path Character-" + e.Message, 500));
@@ -280,6 +284,13 @@ namespace Win_Elite_App.Pages.Cloud
                             {
                                 AppLog.LogEX("DownloadGoogleDrive Exception", Gset.GFile.Title + "  " + e.ToString());
                                 i_ErrorCount++;
+                                // A failed file is kept for the retry offered at the finish, unless
+                                // its destination is unknown or was refused as outside the folder.
+                                if (DestFile != "" && IsWithinFolder(s_DestPath, DestFile))
+                                {
+                                    backupFailFile.Add(Gset.GFile);
+                                    backupFailDestination.Add(DestFile);
+                                }
                                 if (!bCloudLegalPath)
                                 {
                                     Gtracker.trackEventAsync(Category.CommonAction, WhatEvent.Func_GoogleDrive_Fail, LimitByteLength(Version_Current.ToString() + "-Contains Special Path Character-" + e.Message, 500));
@@ -714,8 +725,8 @@ namespace Win_Elite_App.Pages.Cloud
 
                 this.iCloudDriveDownloadProcessGrid.Visibility = Visibility.Visible;
                 this.iCloudDriveDownloadFinishGrid.Visibility = Visibility.Hidden;
-                this.CopyStatusTB.Text = Win_Elite_App.Resources.Resources.MSG_PleaseWaitForFileCalculationFinish;
-                this.FileProgressTB.Text = "";
+                this.iCloudDriveCopyStatusTB.Text = Win_Elite_App.Resources.Resources.MSG_PleaseWaitForFileCalculationFinish;
+                this.iCloudDriveFileProgressTB.Text = "";
                 // The destination is read from the text box at start time. Later edits do not
                 // affect the run that is already going.
                 s_DestPath = this.iCloudDestTB.Text;
@@ -729,6 +740,7 @@ namespace Win_Elite_App.Pages.Cloud
         }
         private void iCloudBackupBtn_Click(object sender, RoutedEventArgs e)
         {
+            biCloudDriveDownloadCancelled = false;
             if (iCloudItemListView.Items.Count == 0)
             {
                 MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_info.png", Win_Elite_App.Resources.Resources.MSG_PleaseSelectFilesFolders);
@@ -766,13 +778,157 @@ namespace Win_Elite_App.Pages.Cloud
             }));
         }
 
-        #region iCloudDriveExtention
-
-        public class iCloudDriveItem
+        /// <summary>
+        /// Downloads each entry of downloadFileList to s_DestPath\path\name, one file at a time, and
+        /// then always runs iCloudPlanFinish, also after a cancel. A failed file is counted and kept
+        /// in downloadFailList for the retry, and the loop moves on to the next one.
+        /// </summary>
+        private void DownloadiCloudDrive()
         {
-            public string str_FileName { get; set; }
-            public string str_ID { get; set; }
+            iCloudDriveDE = new DownloadEstimator(liCloudDriveCapacity);
+            Dispatcher.Invoke(new Action(() => StartTimer()));
+            d_AllDLCount = downloadFileList.Count;
+            d_CurrentDLCount = 0;
+            i_ErrorCount = 0;
+            downloadFailList = new List<iCloudDownload>();
+            try
+            {
+                foreach (iCloudDownload item in downloadFileList)
+                {
+                    string sRemainTime = iCloudDriveDE.getRemainsTimeString(liCloudDriveCapacityDownloaded);
+                    iCloudDriveUpdateUI(item.name, 100.0 * liCloudDriveCapacityDownloaded / liCloudDriveCapacity, sRemainTime);
+                    try
+                    {
+                        string destFile = Path.Combine(s_DestPath, item.path, item.name);
+                        Directory.CreateDirectory(Path.GetDirectoryName(destFile));
+                        using (System.IO.Stream stream = IcloudDownloader.Instance.Client.GetStreamAsync(item.url).Result)
+                        using (System.IO.FileStream fileStream = Alphaleonis.Win32.Filesystem.File.Create(destFile))
+                        {
+                            byte[] buffer = new byte[1024 * 1024];
+                            int read;
+                            while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
+                            {
+                                // Checked once per chunk; a cancel leaves the partly written file.
+                                _cts.Token.ThrowIfCancellationRequested();
+                                fileStream.Write(buffer, 0, read);
+                                iCloudDriveUpdateUI(item.name, 100.0 * (liCloudDriveCapacityDownloaded + fileStream.Length) / liCloudDriveCapacity, sRemainTime);
+                            }
+                        }
+                        liCloudDriveCapacityDownloaded += item.size;
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        throw;
+                    }
+                    catch (Exception ex)
+                    {
+                        AppLog.LogEX("DownloadiCloudDrive Exception", item.name + "  " + ex.ToString());
+                        i_ErrorCount++;
+                        downloadFailList.Add(item);
+                        Gtracker.trackEventAsync(Category.CommonAction, WhatEvent.Func_iCloud_Fail, LimitByteLength(Version_Current.ToString() + "-" + ex.Message, 500));
+                        AppLog.LogCrash(WhatEvent.Func_iCloud_Fail + ": " + ex.Message);
+                        parameters.Add(EventParameter.Result, Result.iCloudFail);
+                        parameters.Add(EventParameter.Reason, "iCloud-" + LimitByteLength(ex.Message, 500));
+                        GA4tracker.trackEventAsync(EventName.CloudBackupResult, ref parameters);
+                    }
+                    d_CurrentDLCount++;
+                }
+            }
+            catch (OperationCanceledException)
+            {
+                // A cancelled token source stays cancelled, so the next run gets a new one.
+                _cts = new CancellationTokenSource();
+                Dispatcher.Invoke(new Action(() => iCloudBackupButton.IsEnabled = true));
+            }
+            iCloudPlanFinish();
+            iCloudDriveDE.Reset();
         }
-        #endregion
+
+        public void iCloudDriveUpdateUI(string filename, double percent, string remaintime)
+        {
+            Dispatcher.Invoke(() =>
+            {
+                iCloudDrivePlanNameTB.Text = filename;
+                iCloudDriveTimeLeftTB.Text = remaintime;
+                if (percent < 100)
+                {
+                    iCloudDriveCopyProgress.SetPercent(percent);
+                    iCloudDriveProgressTB.Text = ((int)percent).ToString() + "%";
+                    iCloudDriveCopyProgress.Refresh();
+                    iCloudDriveFileProgressTB.Text = string.Format("{0}/{1}" + Win_Elite_App.Resources.Resources.LFilecounter + ", {2}" + Win_Elite_App.Resources.Resources.LFailed, d_CurrentDLCount, d_AllDLCount, i_ErrorCount);
+                }
+            });
+        }
+
+        /// <summary>
+        /// Shows the result of an iCloud run and offers to retry the files that failed.
+        /// </summary>
+        public void iCloudPlanFinish()
+        {
+            Dispatcher.Invoke(() =>
+            {
+                timer.Stop();
+                global_var.IsBackup = false;
+                iCloudDriveDLCancelBtn.Visibility = Visibility.Collapsed;
+                iCloudDriveExitBtn.Visibility = Visibility.Visible;
+                if (biCloudDriveDownloadCancelled)
+                {
+                    iCloudDriveCopyProgress.SetPercent(0, setImmediately: true);
+                    iCloudDriveProgressTB.Text = "0%";
+                }
+                else
+                {
+                    iCloudDriveCopyProgress.SetPercent(100, setImmediately: true);
+                    iCloudDriveProgressTB.Text = "100%";
+                    Gtracker.trackEventAsync(Category.CommonAction, WhatEvent.Func_iCloud_Complete, Version_Current.ToString());
+                    AppLog.LogCrash(WhatEvent.Func_iCloud_Complete);
+                    parameters.Add(EventParameter.Result, Result.iCloudComplete);
+                    GA4tracker.trackEventAsync(EventName.CloudBackupResult, ref parameters);
+                }
+                iCloudDriveCopyStatusTB.Text = Win_Elite_App.Resources.Resources.LCompleted;
+                iCloudDriveFileProgressTB.Text = string.Format("{0}/{1}", d_CurrentDLCount, d_AllDLCount);
+                iCloudDriveFileProgressFailTB.Text = string.Format("{0}", i_ErrorCount);
+                iCloudDriveDownloadProcessGrid.Visibility = Visibility.Hidden;
+                iCloudDriveDownloadFinishGrid.Visibility = Visibility.Visible;
+
+                if (downloadFailList.Count > 0 && MessageDialog.MessageDialogwithOKCancel(Win_Elite_App.Resources.Resources.LWarning, "/Images/ic_log_warning_attention.png", Win_Elite_App.Resources.Resources.LRetry))
+                {
+                    // The retry runs on its own thread over the failed files only.
+                    downloadFileList = downloadFailList;
+                    iCloudDriveFileProgressTB.Text = "";
+                    iCloudDriveCopyProgress.Value = 0;
+                    t_CurrentDLThread = new Thread(() => DownloadiCloudDrive());
+                    t_CurrentDLThread.Start();
+                }
+                else
+                {
+                    PRingiCloud.IsActive = false;
+                }
+            });
+            AppLog.LogPN("Cloud:iCloudDriveDownload", Win_Elite_App.Resources.Resources.LDone);
+        }
+
+        private void iCloudDriveDLCancelBtn_Click(object sender, RoutedEventArgs e)
+        {
+            // Cancel only signals the token. The running download stops at its next chunk and then
+            // calls iCloudPlanFinish itself.
+            _cts.Cancel();
+            biCloudDriveDownloadCancelled = true;
+            this.ShowPageState((int)PageState.iCloudDriveLoginPage);
+            iCloudBackupButton.IsEnabled = false;
+            Gtracker.trackEventAsync(Category.CommonAction, WhatEvent.Func_iCloud_Cancel, Version_Current.ToString());
+            AppLog.LogCrash(WhatEvent.Func_iCloud_Cancel);
+            parameters.Add(EventParameter.Result, Result.iCloudCancel);
+            GA4tracker.trackEventAsync(EventName.CloudBackupResult, ref parameters);
+        }
+
+        private void iCloudDriveExitBtn_Click(object sender, RoutedEventArgs e)
+        {
+            this.ShowPageState((int)PageState.FirstPage);
+            iCloudDriveCopyProgress.SetPercent(0, true);
+            iCloudDriveProgressTB.Text = "0%";
+            iCloudDriveDLCancelBtn.Visibility = Visibility.Visible;
+            iCloudDriveExitBtn.Visibility = Visibility.Collapsed;
+        }
     }
 }

@@ -1,6 +1,5 @@
 using Dropbox.Api;
 using Dropbox.Api.Files;
-using FontAwesome;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Drive.v2;
 using Google.Apis.Drive.v2.Data;
@@ -28,19 +27,19 @@ namespace Win_Elite_App.Pages.Cloud
         /// </summary>
         private enum PageState
         {
-            FirstState,
-            DropboxState,
-            GoogleDriveState,
-            DropboxDownloadState,
-            GoogleDriveDownloadState,
-            iCloudState,
-            iCloudDownloadState,
+            FirstPage,
+            DropBoxPage,
+            GoogleDrivePage,
+            DropBoxDownloadPage,
+            GoogleDriveDownloadPage,
+            iCloudDriveLoginPage,
+            iCloudDriveDownloadPage,
             /// <summary>
             /// A failed iCloud download gets its own state rather than falling back to browsing.
             /// </summary>
             iCloudDownloadFail,
-            OneDriveState,
-            OneDriveDownloadState
+            OneDrivePage,
+            OneDriveDownloadPage
         }
     }
 }

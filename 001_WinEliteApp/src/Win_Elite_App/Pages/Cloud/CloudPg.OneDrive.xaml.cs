@@ -1,5 +1,6 @@
 using Common;
 using Microsoft.Graph;
+using Microsoft.WindowsAPICodePack.Dialogs;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -21,6 +22,84 @@ namespace Win_Elite_App.Pages.Cloud
     public partial class CloudPg : UserControl
     {
         #region OneDrive Methods
+        private void CheckOneDriveBackupButtonEnable()
+        {
+            // Backup is allowed only with both a destination and at least one selected item.
+            if (OneDriveDestTB.Text != null && OneDriveDestTB.Text != "" && OneDriveItemListView.Items != null && OneDriveItemListView.Items.Count != 0)
+            {
+                OneDriveBackupButton.IsEnabled = true;
+            }
+            else
+            {
+                OneDriveBackupButton.IsEnabled = false;
+            }
+        }
+
+        /// <summary>
+        /// Signs in to OneDrive and lists its root in the picker; the items picked there become the
+        /// list to back up.
+        /// </summary>
+        private void OneDriveAddFolderBtn_Click(object sender, RoutedEventArgs e)
+        {
+            if (MainWindow.CheckWebConnection())
+            {
+                onedriveWindow = new OneDriveWindow();
+                onedriveWindow.Owner = Application.Current.MainWindow;
+                onedriveWindow.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+                // Not awaited: the listing fills the picker while it is shown.
+                _ = onedriveWindow.CheckAuthStart();
+                onedriveWindow.ShowDialog();
+
+                if (onedriveWindow.DialogResult == true)
+                {
+                    OneDriveItemListView.Items.Clear();
+                    IList items = onedriveWindow.FileListView.SelectedItems;
+                    // Kept so the backup can still run after the picker's own selection is gone.
+                    tempSelectedItemsOneDrive = items;
+                    tempPathOneDrive = onedriveWindow.Paths;
+                    foreach (dynamic item in items)
+                    {
+                        OneDriveItemListView.Items.Add(new OneDriveItem() { str_FileName = item.sFileName });
+                    }
+                    lOneDriveCapacity = (long)onedriveWindow.OneDriveCapacity;
+                    OneDriveAddFolderBtn.Content = "OneDrive (" + onedriveWindow.ODCapacity + ")";
+                    OneDriveAddFilesImageButton.Visibility = Visibility.Hidden;
+                    CheckOneDriveBackupButtonEnable();
+                }
+            }
+            else
+            {
+                MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_info.png", Win_Elite_App.Resources.Resources.MSG_PleaseCheckInternetConnection);
+            }
+        }
+
+        private void OneDriveSelectDestBtn_Click(object sender, RoutedEventArgs e)
+        {
+            CommonOpenFileDialog folderDialog = new CommonOpenFileDialog();
+            folderDialog.Multiselect = false;
+            folderDialog.IsFolderPicker = true;
+            folderDialog.InitialDirectory = OneDriveDestTB.Text;
+            if (folderDialog.ShowDialog() != CommonFileDialogResult.Ok)
+            {
+                return;
+            }
+            if (folderDialog.FileName != null)
+            {
+                Alphaleonis.Win32.Filesystem.FileInfo fi = new Alphaleonis.Win32.Filesystem.FileInfo(folderDialog.FileName);
+                OneDriveDestTB.Text = fi.FullName;
+
+                Alphaleonis.Win32.Filesystem.DriveInfo DstDrive = new Alphaleonis.Win32.Filesystem.DriveInfo(OneDriveDestTB.Text.Substring(0, 1));
+                if (DstDrive.IsReady)
+                {
+                    lDiskCapacity = DstDrive.AvailableFreeSpace;
+                    OneDriveSelectDestBtnText.Text = " (" + SizeConverter.GetBytesReadable(lDiskCapacity) + ")";
+                }
+                OneDriveSelectDestImageButton.Visibility = Visibility.Hidden;
+            }
+
+            CheckOneDriveBackupButtonEnable();
+        }
+
         private void OneDriveBackupBtn_Click(object sender, RoutedEventArgs e)
         {
             Gtracker.trackEventAsync(Category.CommonAction, WhatEvent.Func_OneDrive, null, null);
@@ -93,7 +172,7 @@ namespace Win_Elite_App.Pages.Cloud
                 if (parts.Count() > 0)
                 {
                     errorFile = parts.FirstOrDefault();
-                    MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_info.png", errorFile + " File / Folder name is more than 255 characters");
+                    Dispatcher.Invoke(() => MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_info.png", errorFile + " File / Folder name is more than 255 characters"));
                     return;
                 }
             }
@@ -151,11 +230,11 @@ namespace Win_Elite_App.Pages.Cloud
                 OneDriveBackupButton.IsEnabled = true;
                 LoadingIndicatorOneDrive.IsBusy = false;
                 lOneDriveCapacityDownloaded = 0;
-                ShowPageState((int)ViewState.OneDriveProcessing);
+                ShowPageState((int)PageState.OneDriveDownloadPage);
                 OneDriveDownloadProcessGrid.Visibility = System.Windows.Visibility.Visible;
                 OneDriveDownloadFinishGrid.Visibility = System.Windows.Visibility.Hidden;
                 OneDriveCopyStatusTB.Text = Win_Elite_App.Resources.Resources.MSG_PleaseWaitForFileCalculationFinish;
-                FileProgressTB.Text = "";
+                OneDriveFileProgressTB.Text = "";
 
                 s_DestPath = OneDriveDestTB.Text;
                 OneDriveShowDestTB.Text = OneDriveDestTB.Text;
@@ -291,6 +370,7 @@ namespace Win_Elite_App.Pages.Cloud
             using (var fileStream = System.IO.File.Create(destFile))
             {
                 long currentFileOffset = 0;
+                int chunkRetries = 0;
                 for (int i = 0; i < numberOfChunks; i++)
                 {
                     // Every chunk but the last is exactly 10240000 bytes; the last one takes
@@ -301,16 +381,18 @@ namespace Win_Elite_App.Pages.Cloud
                         await DownloadSingleChunkAsync(downloadUrl, currentFileOffset, chunkSize, fileStream, Oset.OFile.Name);
                         currentFileOffset += chunkSize;
                         lOneDriveCapacityDownloaded += chunkSize;
+                        chunkRetries = 0;
                     }
                     catch (OperationCanceledException) when (_cts.IsCancellationRequested)
                     {
                         throw;
                     }
-                    catch (Exception)
+                    catch (Exception) when (chunkRetries++ < 2)
                     {
-                        // A failed chunk may have written part of its bytes. Cutting the file back
-                        // to the last good offset and moving the position there keeps the next
-                        // attempt from appending after partial data.
+                        // A chunk is tried at most three times; a third failure goes on to the
+                        // file's error handling. A failed chunk may have written part of its bytes.
+                        // Cutting the file back to the last good offset and moving the position
+                        // there keeps the next attempt from appending after partial data.
                         fileStream.SetLength(currentFileOffset);
                         fileStream.Position = currentFileOffset;
                         // Stepping i back makes the loop run the same chunk again with the same
@@ -356,10 +438,12 @@ namespace Win_Elite_App.Pages.Cloud
 
         private void HandleDownloadError(Exception ex, OneDriveWindow.OneDriveDownlodItemSet Oset)
         {
-            string destFile = Path.Combine(s_DestPath, Oset.OFile.Name);
+            string destFile = BuildAndValidateDestinationPath(Oset, out bool _);
+            // The failed file and its destination are kept for the retry offered at the finish.
+            oneDriveFailList.Add(Oset.OFile);
+            oneDriveFailDestination.Add(destFile);
             // Only failures whose text contains one of these two markers remove the local file.
-            // Other failures leave whatever was written. The path built here does not include the
-            // file's subfolder.
+            // Other failures leave whatever was written.
             if (ex.ToString().Contains("傳送要求") || ex.ToString().Contains("File sizes"))
             {
                 if (System.IO.File.Exists(destFile)) System.IO.File.Delete(destFile);
@@ -378,8 +462,13 @@ namespace Win_Elite_App.Pages.Cloud
             GA4tracker.trackEventAsync(EventName.CloudBackupResult, ref parameters);
         }
 
+        private List<DriveItem> oneDriveFailList;
+        private List<string> oneDriveFailDestination;
+
         private void InitializeDownloadState()
         {
+            oneDriveFailList = new List<DriveItem>();
+            oneDriveFailDestination = new List<string>();
             OneDriveDE = new DownloadEstimator(onedriveWindow.OneDriveCapacity);
 
             // Starts the timer on the UI thread. BeginInvoke returns without waiting for it.
@@ -417,9 +506,7 @@ namespace Win_Elite_App.Pages.Cloud
             Gtracker.trackEventAsync(Category.CommonAction, WhatEvent.Func_OneDrive_Complete, clientVersion);
             AppLog.LogCrash(WhatEvent.Func_OneDrive_Complete);
 
-            // It is always called with empty lists, so the retry prompt is never shown after the
-            // first pass.
-            OneDrivePlanFinish(new List<DriveItem>(), new List<string>());
+            OneDrivePlanFinish(oneDriveFailList, oneDriveFailDestination);
             OneDriveDE.Reset();
         }
 
@@ -604,7 +691,7 @@ namespace Win_Elite_App.Pages.Cloud
             // show 0% instead of 100%.
             _cts.Cancel();
             bOneDriveDownloadCancelled = true;
-            ShowPageState((int)ViewState.OneDriveDone);
+            ShowPageState((int)PageState.OneDrivePage);
             this.Dispatcher.Invoke(new Action(() => { OneDriveBackupButton.IsEnabled = false; odSpinner.Visibility = Visibility.Visible; }));
 
             Gtracker.trackEventAsync(Category.CommonAction, WhatEvent.Func_OneDrive_Cancel, Version_Current.ToString());
@@ -674,7 +761,7 @@ namespace Win_Elite_App.Pages.Cloud
 
         private void OneDriveExitBtn_Click(object sender, RoutedEventArgs e)
         {
-            ShowPageState((int)ViewState.CloudRoot);
+            ShowPageState((int)PageState.FirstPage);
             OneDriveCopyProgress.SetPercent(0, true);
             OneDriveProgressTB.Text = "0%";
             OneDriveDLCancelBtn.Visibility = System.Windows.Visibility.Visible;

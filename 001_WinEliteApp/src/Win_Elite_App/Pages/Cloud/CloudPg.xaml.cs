@@ -8,11 +8,6 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
-using Webdisk;
-using DropNet.Models;
-using Amazon;
-using Win_Elite_App.Libraries;
-using NTLogicToolboxXP;
 using ModernUI = FirstFloor.ModernUI.Windows.Controls;
 using Google.Apis.Auth.OAuth2;
 using Google.Apis.Util.Store;
@@ -21,14 +16,11 @@ using Google.Apis.Drive.v2.Data;
 using Microsoft.Graph;
 using Microsoft.Win32;
 using System.Windows.Forms;
-using GlobalVariables;
 using Win_Elite_App.Pages.Device;
 using System.Windows.Threading;
 using FileEXT = System.IO.File;
 using File = Google.Apis.Drive.v2.Data.File;
-using Excel = Microsoft.Office.Interop.Excel;
 using System.ComponentModel;
-using DropNet;
 
 
 namespace Win_Elite_App.Pages.Cloud
@@ -215,7 +207,7 @@ namespace Win_Elite_App.Pages.Cloud
             }
         }
         #region DropboxPage
-        private Webdisk.DropboxWindow dropWindow;
+        private DropboxWindow dropWindow;
         #endregion
 
         #region GoogleDrive

@@ -155,7 +155,7 @@ namespace Win_Elite_App.Pages.Cloud
             {
                 // The implicit flow (response_type=token) returns the token in the redirect URL,
                 // which the NavigationStarting handler reads.
-                string authorizationUrl = $"https://www.dropbox.com/oauth2/authorize?client_id={appKey}&force_reauthentication=true&disable_signup=true&response_type=token&state={state}&redirect_uri={redirectUrl}";
+                string authorizationUrl = $"{ConfigurationManager.AppSettings["DropboxAuthorizeUrl"]}?client_id={appKey}&force_reauthentication=true&disable_signup=true&response_type=token&state={state}&redirect_uri={redirectUrl}";
                 browser.Source = new Uri(authorizationUrl);
                 ((UIElement)browser).Visibility = Visibility.Visible;
 

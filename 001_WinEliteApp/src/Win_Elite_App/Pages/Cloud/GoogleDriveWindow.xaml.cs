@@ -491,9 +491,9 @@ namespace Win_Elite_App.Pages.Cloud
                     Close();
                 }));
 
-                MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, 
-                                                  "/Images/ic_log_fail.png", 
-                                                  Win_Elite_App.Resources.Resources.LCloudError);
+                this.Dispatcher.Invoke(() => MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation,
+                                                  "/Images/ic_log_fail.png",
+                                                  Win_Elite_App.Resources.Resources.LCloudError));
                 AppLog.LogEX("Google Drive Get Files Sizes", ex.ToString());
             }
         }
@@ -823,7 +823,7 @@ namespace Win_Elite_App.Pages.Cloud
             catch (Exception ex)
             {
                 // Any listing failure logs the user out and closes the dialog. The message box is
-                // shown from the worker thread.
+                // shown on the UI thread.
                 this.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     CloudPg.TriggerGoogleDriveLogout();
@@ -831,9 +831,9 @@ namespace Win_Elite_App.Pages.Cloud
                     Close();
                 }));
 
-                MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation,
+                this.Dispatcher.Invoke(() => MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation,
                                                   "/Images/ic_log_fail.png",
-                                                  Win_Elite_App.Resources.Resources.LCloudError);
+                                                  Win_Elite_App.Resources.Resources.LCloudError));
                 AppLog.LogEX("Google Drive Get Files", ex.ToString());
             }
         }

@@ -12,4 +12,13 @@ namespace Win_Elite_App.Pages.Cloud
         public string sLastModified { get; set; }
         public File GFile { get; set; }
     }
+
+    /// <summary>
+    /// One file queued for a Google Drive download, with its folder under the destination.
+    /// </summary>
+    public class GoogleDownlodItemSet
+    {
+        public File GFile;
+        public string GFilePath;
+    }
 }

@@ -3,11 +3,11 @@ using Microsoft.Graph;
 using Microsoft.Identity.Client;
 using Microsoft.Identity.Client.Extensions.Msal;
 using System;
+using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using static Win_Elite_App.AppItems;
 
 namespace Win_Elite_App.Pages.Cloud
 {
@@ -19,6 +19,11 @@ namespace Win_Elite_App.Pages.Cloud
 
         public static IPublicClientApplication IdentityClientApp = PublicClientApplicationBuilder.Create(clientId)
                                                .Build();
+
+        /// <summary>
+        /// The token cache's folder, beside the program, where sign-out removes it.
+        /// </summary>
+        static string cacheDirectory = AppDomain.CurrentDomain.BaseDirectory + "MSAL_CACHE";
 
         public static string TokenForUser = null;
         public static DateTimeOffset Expiration;
@@ -36,7 +41,7 @@ namespace Win_Elite_App.Pages.Cloud
                 // Create Microsoft Graph client.
                 try
                 {
-                    graphClient = new GraphServiceClient("https://graph.microsoft.com/v1.0",
+                    graphClient = new GraphServiceClient(ConfigurationManager.AppSettings["GraphBaseUrl"],
                           new DelegateAuthenticationProvider(
                         async (requestMessage) =>
                         {
@@ -67,7 +72,7 @@ namespace Win_Elite_App.Pages.Cloud
             {
                 // Cache file and folder names must match the ones CheckLogIn uses and the folder
                 // SignOut deletes, or accounts will not be found or removed.
-                var storageProperties = new StorageCreationPropertiesBuilder("msal_cache.dat", "MSAL_CACHE").Build();
+                var storageProperties = new StorageCreationPropertiesBuilder("msal_cache.dat", cacheDirectory).Build();
 
                 // This hooks up the cross-platform cache into MSAL
                 var cacheHelper = MsalCacheHelper.CreateAsync(storageProperties).Result;
@@ -114,14 +119,14 @@ namespace Win_Elite_App.Pages.Cloud
         public static async Task SignOut()
         {
             var accounts = await IdentityClientApp.GetAccountsAsync();
-            // The cache folder is removed before the accounts are removed, so the loop below works
-            // on the accounts read beforehand.
-            Directory.Delete(AppDomain.CurrentDomain.BaseDirectory + @"\MSAL_CACHE", true);
             while (accounts.Any())
             {
                 await IdentityClientApp.RemoveAsync(accounts.FirstOrDefault());
                 accounts = await IdentityClientApp.GetAccountsAsync();
             }
+            // The cache folder goes after the accounts, and only when it is there.
+            if (Directory.Exists(cacheDirectory))
+                Directory.Delete(cacheDirectory, true);
 
             // Clearing the client forces GetAuthenticatedClient to build a new one for the next
             // account.
@@ -133,7 +138,7 @@ namespace Win_Elite_App.Pages.Cloud
         public static bool CheckLogIn(ref string userAccount)
         {
             // This hooks up the cross-platform cache into MSAL
-            var storageProperties = new StorageCreationPropertiesBuilder("msal_cache.dat", "MSAL_CACHE").Build();
+            var storageProperties = new StorageCreationPropertiesBuilder("msal_cache.dat", cacheDirectory).Build();
             var cacheHelper = MsalCacheHelper.CreateAsync(storageProperties).Result;
             cacheHelper.RegisterCache(IdentityClientApp.UserTokenCache);
 
@@ -153,21 +158,16 @@ namespace Win_Elite_App.Pages.Cloud
             }
         }
     }
-    public static class ExtensionMethods
-    {
-        /// <summary>
-        /// Invoking an empty delegate at a given priority blocks until the dispatcher has processed
-        /// all work above that priority, such as pending rendering or input.
-        /// </summary>
-        private static Action EmptyDelegate = delegate () { };
 
-        public static void Refresh(this UIElement uiElement)
-        {
-            uiElement.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Render, EmptyDelegate);
-        }
-        public static void RefreshInput(this UIElement uiElement)
-        {
-            uiElement.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Input, EmptyDelegate);
-        }
+    /// <summary>
+    /// One row of the OneDrive picker's list.
+    /// </summary>
+    public class OneDriveFileItem
+    {
+        public Uri uri_ImgUri { get; set; }
+        public string sFileName { get; set; }
+        public string sSize { get; set; }
+        public string sLastModified { get; set; }
+        public DriveItem OFile { get; set; }
     }
 }

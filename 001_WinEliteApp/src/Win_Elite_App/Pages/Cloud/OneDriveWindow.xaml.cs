@@ -183,7 +183,7 @@ namespace Win_Elite_App.Pages.Cloud
                         LoadingIndicator.IsBusy = false;
                         this.Close();
                     }));
-                MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_fail.png", Win_Elite_App.Resources.Resources.LCloudError);
+                this.Dispatcher.Invoke(() => MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_fail.png", Win_Elite_App.Resources.Resources.LCloudError));
                 
             }               
         }
@@ -384,12 +384,16 @@ namespace Win_Elite_App.Pages.Cloud
         private void HandleFolderInfoError()
         {
             AuthenticationHelper.SignOut();
-            if (LoadingIndicator != null)
+            // This runs on the size worker's thread: the window and the dialog are the UI thread's.
+            this.Dispatcher.Invoke(() =>
             {
-                LoadingIndicator.IsBusy = false;
-            }
-            this.Close();
-            MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_fail.png", Win_Elite_App.Resources.Resources.LCloudError);
+                if (LoadingIndicator != null)
+                {
+                    LoadingIndicator.IsBusy = false;
+                }
+                this.Close();
+                MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_fail.png", Win_Elite_App.Resources.Resources.LCloudError);
+            });
         }
 
 

@@ -82,9 +82,6 @@ namespace Win_Elite_App.Pages.Cloud
         public string docURL = "";
         public string parameterURL = "";
 
-        // 用 iCloudDriveWebService 進行上傳到目標位置
-        public static CustomDriveService iCloudService = new CustomDriveService();
-
         // 找出 iCloud 剩餘容量
         public string iCloudCapacityString = "";
 
@@ -892,21 +889,6 @@ namespace Win_Elite_App.Pages.Cloud
                 }
             }
             return totalSize;
-        }
-
-        public class CustomDriveService
-        {
-            private DriveService iCloudService;
-
-            public DriveService DriveService
-            {
-                get
-                {
-                    ((HttpClient)this.iCloudService.HttpClient).Timeout = TimeSpan.FromHours(1.0);
-                    return this.iCloudService;
-                }
-                set => this.iCloudService = value;
-            }
         }
     }
 }
