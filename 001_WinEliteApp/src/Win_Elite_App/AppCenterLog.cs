@@ -90,6 +90,17 @@ namespace Win_Elite_App
     }
 
     /// <summary>
+    /// Labels for the backup's schedule setting.
+    /// </summary>
+    public static class Schedule
+    {
+        public static string None = "None";
+        public static string Daily = "Daily";
+        public static string Weekly = "Weekly";
+        public static string Monthly = "Monthly";
+    }
+
+    /// <summary>
     /// Outcome strings, one per service or action and outcome.
     /// </summary>
     public static class Result

@@ -2,8 +2,14 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Windows;
+using System.Windows.Threading;
+using FirstFloor.ModernUI.Windows.Controls;
+using FirstFloor.ModernUI.Windows.Navigation;
 using Microsoft.Win32;
+using Win_Elite_App.Content;
 using Win_Elite_App.Pages;
+using Win_Elite_App.Pages.Backup;
+using Win_Elite_App.Utilities;
 
 namespace Win_Elite_App
 {
@@ -86,7 +92,7 @@ namespace Win_Elite_App
                             // including when the ini entry is empty and no plan has an empty name.
                             if (OTBtriggeredPlanGUID != null && OTBtriggeredPlanGUID != String.Empty)
                             {
-                                backupPg.ShortCutTriggerBackup(OTBtriggeredPlanGUID);
+                                Dispatcher.BeginInvoke(new Action(() => TriggerShortCutPlan(OTBtriggeredPlanGUID)));
                             }
                         }
                         System.Threading.Thread.Sleep(3000);
@@ -106,10 +112,8 @@ namespace Win_Elite_App
         #region "Schedule Event"
         public void ScheduleTimerHandler(object sender, EventArgs e)
         {
-            // The time is formatted to the minute in en-US 12-hour form, e.g. "02:30 PM". It must
-            // match the ScheduleTime strings stored in the registry exactly, so the culture must
-            // not follow the user's locale.
-            string time_now = DateTime.Now.ToString("hh:mm tt", CultureInfo.CreateSpecificCulture("en-US"));
+            DateTime now = DateTime.Now;
+            string time_now = BackupSchedule.MinuteText(now);
 
             // System.Timers callbacks run on thread-pool threads and can overlap, so the
             // compare-and-update of lastCheckScheduleTime is done under a lock.
@@ -137,6 +141,80 @@ namespace Win_Elite_App
             }
 
 
+            BackupSchedule.LaunchDuePlans(now, LaunchScheduledWork);
+        }
+        #endregion
+
+        public void LaunchScheduledWork(String ID)
+        {
+            Dispatcher.BeginInvoke(
+           new Action(() =>
+           {
+               ScheduleTaskWindow _schTask = new ScheduleTaskWindow(ID, false);
+               _schTask._mainWnd = this;
+               _schTask.Visibility = Visibility.Visible;
+               _schTask.Show();
+           }));
+        }
+
+        public void TriggerBackupPgUpdatePlans()
+        {
+            BackupPg backupPg = ShownBackupPg();
+            if (backupPg != null)
+                backupPg.LoadPlans();
+        }
+
+        partial void TriggerShortCutPlan(string planGuid)
+        {
+            // The plan runs on the Backup page, which the menu opens only with the product present.
+            if (!CheckProduct.bTranscendUSB)
+            {
+                System.Windows.MessageBox.Show(Win_Elite_App.Resources.Resources.MSG_InsertServiceLock, "Harbor Backup", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
+            if (ShownBackupPg() == null)
+                LoremIpsumList.Current.gobackup();
+            // The frame shows the page once it has loaded it.
+            Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
+            {
+                BackupPg backupPg = ShownBackupPg();
+                if (backupPg != null)
+                    backupPg.ShortCutTriggerBackup(planGuid);
+            }));
+        }
+
+        /// <summary>
+        /// The Backup page that the menu shows now, or null.
+        /// </summary>
+        private BackupPg ShownBackupPg()
+        {
+            ModernFrame frame = NavigationHelper.FindFrame("_top", LoremIpsumList.Current);
+            return frame == null ? null : frame.Content as BackupPg;
+        }
+    }
+
+    /// <summary>
+    /// The schedule rule: which plans are due at a given minute.
+    /// </summary>
+    public static class BackupSchedule
+    {
+        /// <summary>
+        /// The time is formatted to the minute in en-US 12-hour form, e.g. "02:30 PM". It must
+        /// match the ScheduleTime strings stored in the registry exactly, so the culture must
+        /// not follow the user's locale.
+        /// </summary>
+        public static string MinuteText(DateTime now)
+        {
+            return now.ToString("hh:mm tt", CultureInfo.CreateSpecificCulture("en-US"));
+        }
+
+        /// <summary>
+        /// Calls launch with the ID of each plan whose schedule falls on this minute.
+        /// </summary>
+        public static void LaunchDuePlans(DateTime now, Action<string> launch)
+        {
+            string time_now = MinuteText(now);
+
             RegistryKey k1 = null;
             k1 = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Garnovia v3\BackupPlan");
 
@@ -161,26 +239,26 @@ namespace Win_Elite_App
                     switch (ScheduleType)
                     {
                         case 1:
-                            LaunchScheduledWork(guid);
+                            launch(guid);
                             break;
                         case 2:
                             String dayOfWeek = k2.GetValue("ScheduleDayOfWeek") as string;
                             // ScheduleDayOfWeek is a string of '0'/'1' flags indexed by DayOfWeek,
                             // where Sunday = 0. For example, "0100000" runs on Mondays only. A
                             // string shorter than 7 characters throws on later days.
-                            if (dayOfWeek[(int)DateTime.Now.DayOfWeek].Equals('1'))
+                            if (dayOfWeek[(int)now.DayOfWeek].Equals('1'))
                             {
-                                LaunchScheduledWork(guid);
+                                launch(guid);
                             }
                             break;
                         case 3:
                             String dayOfMonth = k2.GetValue("ScheduleDayOfMonth") as string;
-                            // The index is DateTime.Now.Day, which runs 1..31, so flag 0 is never
+                            // The index is now.Day, which runs 1..31, so flag 0 is never
                             // read. The string needs at least 32 characters; for example, the 15th
                             // checks character 15.
-                            if (dayOfMonth[DateTime.Now.Day].Equals('1'))
+                            if (dayOfMonth[now.Day].Equals('1'))
                             {
-                                LaunchScheduledWork(guid);
+                                launch(guid);
                             }
                             break;
                     }
@@ -189,25 +267,6 @@ namespace Win_Elite_App
 
 
             }
-
         }
-        #endregion
-
-        public void LaunchScheduledWork(String ID)
-        {
-            Dispatcher.BeginInvoke(
-           new Action(() =>
-           {
-               ScheduleTaskWindow _schTask = new ScheduleTaskWindow(ID, false);
-               _schTask.Visibility = Visibility.Visible;
-               _schTask.Show();
-           }));
-        }
-
-        public void TriggerBackupPgUpdatePlans()
-        {
-            backupPg.LoadPlans();
-        }
-
     }
 }

@@ -21,6 +21,8 @@ namespace Win_Elite_App
         {
             InitializeComponent();
             Title = dialogTitle;
+            // Closed by its title bar, the dialog leaves nothing chosen either.
+            global_var.FileSystemObjectInfos = null;
             foreach (DriveInfo drive in DriveInfo.GetDrives().Where(d => d.IsReady))
             {
                 roots.Add(new FileSystemObjectInfo(drive.RootDirectory));

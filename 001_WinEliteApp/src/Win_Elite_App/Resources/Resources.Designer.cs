@@ -241,6 +241,42 @@ namespace Win_Elite_App.Resources {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Add.
+        /// </summary>
+        public static string LAdd {
+            get {
+                return ResourceManager.GetString("LAdd", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Add backup.
+        /// </summary>
+        public static string LAddBackup {
+            get {
+                return ResourceManager.GetString("LAddBackup", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Add backup message.
+        /// </summary>
+        public static string LAddbackupMSG {
+            get {
+                return ResourceManager.GetString("LAddbackupMSG", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Add backup title.
+        /// </summary>
+        public static string LAddbackupTitle {
+            get {
+                return ResourceManager.GetString("LAddbackupTitle", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Add file.
         /// </summary>
         public static string LAddFile {
@@ -351,6 +387,15 @@ namespace Win_Elite_App.Resources {
         public static string LBackupCopyList {
             get {
                 return ResourceManager.GetString("LBackupCopyList", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Backup destination.
+        /// </summary>
+        public static string LBackupDestination {
+            get {
+                return ResourceManager.GetString("LBackupDestination", resourceCulture);
             }
         }
         
@@ -1204,6 +1249,15 @@ namespace Win_Elite_App.Resources {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Last status.
+        /// </summary>
+        public static string LLastStatus {
+            get {
+                return ResourceManager.GetString("LLastStatus", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Lock.
         /// </summary>
         public static string LLock {
@@ -1402,6 +1456,15 @@ namespace Win_Elite_App.Resources {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Not yet.
+        /// </summary>
+        public static string LNotYet {
+            get {
+                return ResourceManager.GetString("LNotYet", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Elite only can recovery deteled bookmarks backed up. Non-backuped or overwritten bookmarks won&apos;t be recovered.
         /// </summary>
         public static string LockHintText {
@@ -1542,6 +1605,15 @@ namespace Win_Elite_App.Resources {
         public static string LPhone {
             get {
                 return ResourceManager.GetString("LPhone", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Plan name.
+        /// </summary>
+        public static string LPlanName {
+            get {
+                return ResourceManager.GetString("LPlanName", resourceCulture);
             }
         }
         

@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using SevenZip;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -83,9 +82,9 @@ namespace Win_Elite_App.Pages.Backup
                 int ScheduleTypeSelectIndex = (int)rk.GetValue("ScheduleType");
                 ScheduleTypeSelectCB.SelectedIndex = ScheduleTypeSelectIndex;
 
-                // Only Weekly and Monthly restore a stored time. Manual and Daily keep the current
-                // time set in the constructor.
-                if (ScheduleTypeSelectIndex > 1)
+                // Every scheduled type restores its stored time; Manual keeps the current time set
+                // in the constructor.
+                if (ScheduleTypeSelectIndex > 0)
                 {
                     var dt = DateTime.ParseExact(rk.GetValue("ScheduleTime") as string, "hh:mm tt",
                             System.Globalization.CultureInfo.InvariantCulture);

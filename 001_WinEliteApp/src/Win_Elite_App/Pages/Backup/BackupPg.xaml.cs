@@ -697,6 +697,7 @@ namespace Win_Elite_App.Pages.Backup
                 AppLog.LogEX("Delete Backup task Registry Fail", e.ToString());
             }
 
+            ReGetRealTimeBackupPlans();
             LoadPlans();
 
             this.Dispatcher.BeginInvoke(new Action(() =>
@@ -914,6 +915,8 @@ namespace Win_Elite_App.Pages.Backup
 
                 (Application.Current as App).Copying = false;
 
+                LoadPlans();
+
                 Version ver = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
 
                 if (bbkNowDialogResult)
@@ -961,7 +964,7 @@ namespace Win_Elite_App.Pages.Backup
 
             try
             {
-                GetRealTimeBackupPlans();
+                ReGetRealTimeBackupPlans();
                 LoadPlans();
 
                 this.Dispatcher.BeginInvoke(new Action(() =>
@@ -996,8 +999,8 @@ namespace Win_Elite_App.Pages.Backup
             if (status)
             {
                 AddPlanBtn.Visibility = Visibility.Visible;
-                ModifyPlanBtn.Visibility = Visibility.Hidden;
-                DeletePlanBtn.Visibility = Visibility.Hidden;
+                ModifyPlanBtn.Visibility = Visibility.Visible;
+                DeletePlanBtn.Visibility = Visibility.Visible;
                 ReturnBtnPanel.Visibility = Visibility.Hidden;
                 ReturnBtn.Visibility = Visibility.Hidden;
             }

@@ -91,6 +91,17 @@ namespace Win_Elite_App.Pages.Backup
             Path.GetPathRoot(Environment.SystemDirectory) + "Recovery"
         };
 
+        /// <summary>
+        /// The schedule types in the order of AdvancedWindow's combo (and of the stored ScheduleType).
+        /// </summary>
+        public enum ScheduleTypeSelectItem
+        {
+            Manual,
+            Daily,
+            Weekly,
+            Monthly
+        }
+
         public static List<string> ExcludedExtensions = new List<string> { ".tmp", ".ds_store", ".temp" };
 
         public static List<string> ExcludedEnds = new List<string> { "desktop.ini", "hiberfil.sys", "pagefile.sys", "thumbs.db", "swapfile.sys", "NTUSER.DAT", "ntuser.dat.LOG1", "ntuser.dat.LOG2" };
@@ -207,6 +218,8 @@ namespace Win_Elite_App.Pages.Backup
             l_filesize = (long)registryKey.GetValue("FileSize");
             i_fileCount = (int)registryKey.GetValue("FileCount");
             SourceFilestring = (string)registryKey.GetValue("Source");
+            // WriteBackupPlanToReg writes the advanced settings back, so they start as the plan's.
+            advanceWindow.LoadBackupPlan(ID);
         }
 
         private void GetPlanNames()
@@ -343,7 +356,8 @@ namespace Win_Elite_App.Pages.Backup
                 Gtracker.trackEventAsync(Category.TaskSecurity, WhatEvent.CompressEncrypt);
                 parameters.Add(EventParameter.Security, BackupSecurity.CompressEncrypt);
                 registryKey2.SetValue("Encrypt", value: true, Microsoft.Win32.RegistryValueKind.DWord);
-                string value = TextEncrypt.MD5Hasher(advanceWindow.PWBox.Password, 1);
+                // No new password typed (Advanced not opened on an edit): the plan keeps its key.
+                string value = advanceWindow.PWBox.Password == "" ? registryKey2.GetValue("EncryptKey") as string : TextEncrypt.MD5Hasher(advanceWindow.PWBox.Password, 1);
                 registryKey2.SetValue("EncryptKey", value, Microsoft.Win32.RegistryValueKind.String);
             }
             else
@@ -402,6 +416,10 @@ namespace Win_Elite_App.Pages.Backup
             if (!current_planName.Equals(string.Empty) && advanceWindow.RealtimeCB.IsChecked.GetValueOrDefault())
             {
                 registryKey2.SetValue("LastSyncTime", "", Microsoft.Win32.RegistryValueKind.String);
+            }
+            if (advanceWindow.CreateShortCutCB.IsChecked == true)
+            {
+                CreatePlanShorcut(PlanNameTB.Text, PlanID.ToString());
             }
             GA4tracker.trackEventAsync(EventName.BackupSettings, ref parameters);
         }
@@ -864,8 +882,19 @@ namespace Win_Elite_App.Pages.Backup
             }
         }
 
+        /// <summary>
+        /// A desktop shortcut named after the plan that starts the program with the plan's ID, which
+        /// App and MainWindow hand to the Backup page to run.
+        /// </summary>
         private void CreatePlanShorcut(string PlanName, string ID)
         {
+            dynamic wshShell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
+            dynamic shortcut = wshShell.CreateShortcut(Environment.GetFolderPath(Environment.SpecialFolder.Desktop) + "\\" + PlanName + ".lnk");
+            shortcut.Arguments = ID;
+            shortcut.TargetPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GarnoVia.exe");
+            shortcut.WindowStyle = 1;
+            shortcut.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            shortcut.Save();
         }
 
         private void Immediate_Checked(object sender, RoutedEventArgs e)

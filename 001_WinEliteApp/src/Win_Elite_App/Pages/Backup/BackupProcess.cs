@@ -3,7 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using Microsoft.Win32;
-using SevenZip;
+using SharpSevenZip;
+using SharpSevenZip.EventArguments;
 using System.Linq;
 using System.Windows;
 using System.Timers;
@@ -130,6 +131,8 @@ namespace Win_Elite_App.Pages.Backup
             }
         }
         /// <summary>
+        /// Realtime copies go into the plan's mirror and set LastSyncTime only: LastBackupTime keeps
+        /// naming the last full backup, whose record (.EliteMeta\Data\ID\time.ini) Restore reads.
         /// Each source folder gets a recursive watcher, and each single file gets a watcher on its
         /// parent folder filtered to its name. Sources that do not exist are skipped silently.
         /// </summary>
@@ -257,7 +260,6 @@ namespace Win_Elite_App.Pages.Backup
                     Plankey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\Garnovia v3\\BackupPlan\\" + s_ID);
                     Plankey.SetValue("Result", 1);
                     string Time = System.DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
-                    Plankey.SetValue("LastBackupTime", Time);
                     Plankey.SetValue("LastSyncTime", Time);
                     global_var.bNewRealtimeBackupPass = true;
                     global_var.bNewRealtimeBackupPassBackupPage = true;
@@ -277,7 +279,6 @@ namespace Win_Elite_App.Pages.Backup
                     Plankey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\Garnovia v3\\BackupPlan\\" + s_ID);
                     Plankey.SetValue("Result", 1);
                     string Time = System.DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
-                    Plankey.SetValue("LastBackupTime", Time);
                     Plankey.SetValue("LastSyncTime", Time);
                     global_var.bNewRealtimeBackupPass = true;
                     global_var.bNewRealtimeBackupPassBackupPage = true;
@@ -312,7 +313,6 @@ namespace Win_Elite_App.Pages.Backup
                     Plankey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\Garnovia v3\\BackupPlan\\" + s_ID);
                     Plankey.SetValue("Result", 1);
                     string Time = System.DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
-                    Plankey.SetValue("LastBackupTime", Time);
                     Plankey.SetValue("LastSyncTime", Time);
                     global_var.bNewRealtimeBackupPass = true;
                     global_var.bNewRealtimeBackupPassBackupPage = true;
@@ -331,7 +331,6 @@ namespace Win_Elite_App.Pages.Backup
                 Plankey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\Garnovia v3\\BackupPlan\\" + s_ID);
                 Plankey.SetValue("Result", 1);
                 string Time = System.DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
-                Plankey.SetValue("LastBackupTime", Time);
                 Plankey.SetValue("LastSyncTime", Time);
                 global_var.bNewRealtimeBackupPass = true;
                 global_var.bNewRealtimeBackupPassBackupPage = true;
@@ -373,11 +372,11 @@ namespace Win_Elite_App.Pages.Backup
                     TempCpy_Path = TempCpy_Path.Remove(TempCpy_Path.Length - 5) + s_LastSyncTime +
                                    TempCpy_Path.Substring(TempCpy_Path.Length - 5);
 
+                    System.IO.Directory.CreateDirectory(Path.GetDirectoryName(TempCpy_Path));
                     System.IO.File.Copy(e.FullPath, TempCpy_Path, true);
 
                     Plankey.SetValue("Result", 1);
                     string Time = System.DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
-                    Plankey.SetValue("LastBackupTime", Time);
                     Plankey.SetValue("LastSyncTime", Time);
                     global_var.bNewRealtimeBackupPass = true;
                     global_var.bNewRealtimeBackupPassBackupPage = true;
@@ -861,7 +860,9 @@ namespace Win_Elite_App.Pages.Backup
             {
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    BackupPg.bkNowDialog.Visibility = Visibility.Hidden;
+                    // Only a Back-up-now run has the dialog; a task run has its own window.
+                    if (bkUI != null)
+                        BackupPg.bkNowDialog.Visibility = Visibility.Hidden;
                     if (MessageDialog.MessageDialogwithYesNo(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_info.png", Win_Elite_App.Resources.Resources.MSG_TaskInfoChange))
                     {
                         Plankey.SetValue("FileCount", (int)d_CurrentFileCount, RegistryValueKind.DWord);
@@ -873,7 +874,8 @@ namespace Win_Elite_App.Pages.Backup
                         Plankey.SetValue("FolderCount", folderCount, RegistryValueKind.DWord);
                         RWIni.WriteValue(INI_SECTION, "FolderCount", folderCount.ToString());
                     }
-                    BackupPg.bkNowDialog.Close();
+                    if (bkUI != null)
+                        BackupPg.bkNowDialog.Close();
                 });
             }
             string backupFolder = s_PlanDest.Substring(0, 2) + "\\.EliteMeta";
@@ -1028,8 +1030,9 @@ namespace Win_Elite_App.Pages.Backup
             try
             {
                 //##壓縮
-                SevenZip.SevenZipBase.SetLibraryPath(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "7z.dll"));
-                SevenZipCompressor compressor;
+                // The package puts 7z.dll in an x86 and an x64 folder beside the program.
+                SharpSevenZipBase.SetLibraryPath(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, Environment.Is64BitProcess ? "x64" : "x86", "7z.dll"));
+                SharpSevenZipCompressor compressor;
                 Dictionary<string, string> filesDictionary = new Dictionary<string, string>();
 
                 foreach (string sourcePath in s_fileList)
@@ -1050,9 +1053,9 @@ namespace Win_Elite_App.Pages.Backup
                 // FileMode.Create overwrites an earlier archive at the same path. The stream is
                 // disposed only on success; on failure it is left for the finalizer.
                 FileStream recieverStream = new FileStream(recieverFile, FileMode.Create);
-                compressor = new SevenZipCompressor
+                compressor = new SharpSevenZipCompressor
                 {
-                    CompressionMethod = SevenZip.CompressionMethod.Ppmd,
+                    CompressionMethod = SharpSevenZip.CompressionMethod.Ppmd,
                     CompressionLevel = CompressionLevel.Normal,
                     CompressionMode = CompressionMode.Create,
                     DirectoryStructure = true,
