@@ -389,6 +389,7 @@ namespace Win_Elite_App.Pages.Backup
                         try
                         {
                             _timer.Interval = 5000;// 試試一開始就檢查
+                            _timer.Elapsed -= _timerHandler;
                             _timer.Elapsed += _timerHandler;
                             _timer.Start(); // Start Timer
 
