@@ -8,10 +8,20 @@ using Xunit;
 namespace WinElite.Tests
 {
     /// <summary>
+    /// Mono's emulated registry can lose a value written while another test creates keys beside
+    /// it, so these tests run on their own, after the others.
+    /// </summary>
+    [CollectionDefinition("Backup plans in the registry", DisableParallelization = true)]
+    public class BackupRegistryCollection
+    {
+    }
+
+    /// <summary>
     /// The schedule rule of the backup plans, over plan keys written the way BackupPlanWindow
     /// writes them. (BackupProcess, BackupPlanWindow and BackupPg load WPF types, and
     /// BackupProcess's exclusion list needs Windows folders, so they do not run under Mono.)
     /// </summary>
+    [Collection("Backup plans in the registry")]
     public class BackupScheduleTests : IDisposable
     {
         private const string PlanRoot = @"SOFTWARE\Garnovia v3\BackupPlan";
