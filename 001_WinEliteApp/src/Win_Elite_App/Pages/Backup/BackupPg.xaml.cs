@@ -389,6 +389,7 @@ namespace Win_Elite_App.Pages.Backup
                         try
                         {
                             _timer.Interval = 5000;// 試試一開始就檢查
+                            _timer.Elapsed -= _timerHandler;
                             _timer.Elapsed += _timerHandler;
                             _timer.Start(); // Start Timer
 
@@ -697,6 +698,7 @@ namespace Win_Elite_App.Pages.Backup
                 AppLog.LogEX("Delete Backup task Registry Fail", e.ToString());
             }
 
+            ReGetRealTimeBackupPlans();
             LoadPlans();
 
             this.Dispatcher.BeginInvoke(new Action(() =>
@@ -914,6 +916,8 @@ namespace Win_Elite_App.Pages.Backup
 
                 (Application.Current as App).Copying = false;
 
+                LoadPlans();
+
                 Version ver = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
 
                 if (bbkNowDialogResult)
@@ -961,7 +965,7 @@ namespace Win_Elite_App.Pages.Backup
 
             try
             {
-                GetRealTimeBackupPlans();
+                ReGetRealTimeBackupPlans();
                 LoadPlans();
 
                 this.Dispatcher.BeginInvoke(new Action(() =>
@@ -996,8 +1000,8 @@ namespace Win_Elite_App.Pages.Backup
             if (status)
             {
                 AddPlanBtn.Visibility = Visibility.Visible;
-                ModifyPlanBtn.Visibility = Visibility.Hidden;
-                DeletePlanBtn.Visibility = Visibility.Hidden;
+                ModifyPlanBtn.Visibility = Visibility.Visible;
+                DeletePlanBtn.Visibility = Visibility.Visible;
                 ReturnBtnPanel.Visibility = Visibility.Hidden;
                 ReturnBtn.Visibility = Visibility.Hidden;
             }
