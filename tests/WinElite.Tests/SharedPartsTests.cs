@@ -5,6 +5,10 @@ using System.Text;
 using Win_Elite_App;
 using Xunit;
 
+// Mono's emulated registry and the static settings of the program (OAuth endpoints, update server)
+// are shared by the test classes: they run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace WinElite.Tests
 {
     public class RWIniTests : IDisposable
