@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using Win_Elite_App.Pages.Restore;
 using Xunit;
@@ -102,6 +103,9 @@ namespace WinElite.Tests
 
             process.RestoreCanceled();
 
+            // The run itself ends; a paused one would still wait.
+            Thread run = (Thread)typeof(RestoreProcess).GetField("current_thread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(process);
+            Assert.True(run.Join(5000));
             Assert.False(ended.WaitOne(1000));
             Assert.False(Directory.Exists(Dest));
         }

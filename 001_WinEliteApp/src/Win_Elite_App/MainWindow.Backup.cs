@@ -41,6 +41,11 @@ namespace Win_Elite_App
             OTB_Timer.Interval = 100;
             OTB_Timer.Elapsed += new System.Timers.ElapsedEventHandler(this.OTBTimerHandler);
             OTB_Timer.Start();
+
+            // Realtime plans are watched from the start, with the product present; the Backup
+            // page replaces these watchers when it loads.
+            if (CheckProduct.bTranscendUSB)
+                new BackupPg().GetRealTimeBackupPlans();
         }
 
         #region "OTB Event"
@@ -141,7 +146,9 @@ namespace Win_Elite_App
             }
 
 
-            BackupSchedule.LaunchDuePlans(now, LaunchScheduledWork);
+            // Scheduled plans run only with the product present, as the menu and shortcuts.
+            if (CheckProduct.bTranscendUSB)
+                BackupSchedule.LaunchDuePlans(now, LaunchScheduledWork);
         }
         #endregion
 

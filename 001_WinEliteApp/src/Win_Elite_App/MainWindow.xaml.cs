@@ -89,8 +89,9 @@ namespace Win_Elite_App
             // The schedule timer and the one-touch poll start the backup plans.
             StartBackupStarters();
 
-            // A sync that was running when the program closed goes on at start.
-            if (Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Garnovia v3\Sync") != null)
+            // A sync that was running when the program closed goes on at start, with the product
+            // present.
+            if (CheckProduct.bTranscendUSB && Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Garnovia v3\Sync") != null)
                 Pages.Sync.SyncPg.resumedAtStart = new Pages.Sync.SyncPg();
 
             CheckAppVersion.CheckEliteVersion(true);

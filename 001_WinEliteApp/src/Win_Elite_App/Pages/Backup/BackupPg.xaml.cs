@@ -39,7 +39,11 @@ namespace Win_Elite_App.Pages.Backup
         }
 
         public List<BackupPlan> _BackupPlanData = new List<BackupPlan>();
-        public List<BackupProcess> BackupProcessList = new List<BackupProcess>();
+        /// <summary>
+        /// The realtime watchers, one list for the program: those started with it and those the
+        /// page replaces.
+        /// </summary>
+        public static List<BackupProcess> BackupProcessList = new List<BackupProcess>();
         public RWIni RwIni = new RWIni(AppDomain.CurrentDomain.BaseDirectory + @"\Setting.ini");
 
         public CheckBox CheckBoxTest;
