@@ -61,10 +61,11 @@ namespace Win_Elite_App.Pages.Sync
             // Setting this raises OneWayRBtn_Checked before ReSyncByLaunch runs. If a two-way run
             // is saved, that handler switches the choice to RBTwoWay.
             RBOneWay.IsChecked = true;
-            CheckSyncButtonEnable();
             // Must run after DataContext is set, because it writes the bound folder and action
             // text.
             ReSyncByLaunch();
+            // After the resumed sync has filled the folders, so that its Stop button is enabled.
+            CheckSyncButtonEnable();
         }
 
         /// <summary>
@@ -191,29 +192,26 @@ namespace Win_Elite_App.Pages.Sync
                         }
 
                         string destFile = s_DestPath + relativePath;
-                        // Only files missing at the target are copied. A file that exists on both
-                        // sides is left as it is, even if the source copy is newer.
-                        if (!System.IO.File.Exists(destFile))
+                        // A file missing at the target is copied, and one that exists on both
+                        // sides is overwritten when the source copy is newer.
+                        System.IO.FileInfo destInfo = new System.IO.FileInfo(destFile);
+                        if (!System.IO.Directory.Exists(destInfo.DirectoryName))
                         {
-                            System.IO.FileInfo destInfo = new System.IO.FileInfo(destFile);
-                            if (!System.IO.Directory.Exists(destInfo.DirectoryName))
-                            {
-                                System.IO.Directory.CreateDirectory(destInfo.DirectoryName);
-                            }
+                            System.IO.Directory.CreateDirectory(destInfo.DirectoryName);
+                        }
 
-                            if (System.IO.File.Exists(destFile))
+                        if (System.IO.File.Exists(destFile))
+                        {
+                            DateTime srcTime = System.IO.File.GetLastWriteTimeUtc(srcFile);
+                            DateTime destTime = System.IO.File.GetLastWriteTimeUtc(destFile);
+                            if (DateTime.Compare(srcTime, destTime) > 0)
                             {
-                                DateTime srcTime = System.IO.File.GetLastWriteTimeUtc(srcFile);
-                                DateTime destTime = System.IO.File.GetLastWriteTimeUtc(destFile);
-                                if (DateTime.Compare(srcTime, destTime) > 0)
-                                {
-                                    System.IO.File.Copy(srcFile, destFile, overwrite: true);
-                                }
+                                System.IO.File.Copy(srcFile, destFile, overwrite: true);
                             }
-                            else
-                            {
-                                System.IO.File.Copy(srcFile, destFile);
-                            }
+                        }
+                        else
+                        {
+                            System.IO.File.Copy(srcFile, destFile);
                         }
 
                         // One failed copy jumps to the catch and ends the whole file loop. The
@@ -287,8 +285,8 @@ namespace Win_Elite_App.Pages.Sync
         }
 
         /// <summary>
-        /// Startup catch-up for a saved two-way run. It fills missing files in each direction, then
-        /// starts watchers on both roots.
+        /// Startup catch-up for a saved two-way run. It copies missing and newer files in each
+        /// direction, then starts watchers on both roots.
         /// </summary>
         public void ReSyncTwoWay()
         {
@@ -391,27 +389,24 @@ namespace Win_Elite_App.Pages.Sync
                         }
 
                         string destFile = s_DestPath + relativePath;
-                        if (!System.IO.File.Exists(destFile))
+                        System.IO.FileInfo destInfo = new System.IO.FileInfo(destFile);
+                        if (!System.IO.Directory.Exists(destInfo.DirectoryName))
                         {
-                            System.IO.FileInfo destInfo = new System.IO.FileInfo(destFile);
-                            if (!System.IO.Directory.Exists(destInfo.DirectoryName))
-                            {
-                                System.IO.Directory.CreateDirectory(destInfo.DirectoryName);
-                            }
+                            System.IO.Directory.CreateDirectory(destInfo.DirectoryName);
+                        }
 
-                            if (System.IO.File.Exists(destFile))
+                        if (System.IO.File.Exists(destFile))
+                        {
+                            DateTime srcTime = System.IO.File.GetLastWriteTimeUtc(srcFile);
+                            DateTime destTime = System.IO.File.GetLastWriteTimeUtc(destFile);
+                            if (DateTime.Compare(srcTime, destTime) > 0)
                             {
-                                DateTime srcTime = System.IO.File.GetLastWriteTimeUtc(srcFile);
-                                DateTime destTime = System.IO.File.GetLastWriteTimeUtc(destFile);
-                                if (DateTime.Compare(srcTime, destTime) > 0)
-                                {
-                                    System.IO.File.Copy(srcFile, destFile, overwrite: true);
-                                }
+                                System.IO.File.Copy(srcFile, destFile, overwrite: true);
                             }
-                            else
-                            {
-                                System.IO.File.Copy(srcFile, destFile);
-                            }
+                        }
+                        else
+                        {
+                            System.IO.File.Copy(srcFile, destFile);
                         }
 
                         d_sourceCount += 1.0;
@@ -422,7 +417,7 @@ namespace Win_Elite_App.Pages.Sync
                 }
 
                 // Files already copied from source into destination are listed again after the
-                // destination was read. They already exist on both sides, so this pass skips them.
+                // destination was read. They have the same time on both sides, so this pass skips them.
                 try
                 {
                     foreach (System.IO.FileInfo destFileInfo in destFiles)
@@ -435,27 +430,24 @@ namespace Win_Elite_App.Pages.Sync
                         }
 
                         string toFile = s_SourcePath + relativePath;
-                        if (!System.IO.File.Exists(toFile))
+                        System.IO.FileInfo toInfo = new System.IO.FileInfo(toFile);
+                        if (!System.IO.Directory.Exists(toInfo.DirectoryName))
                         {
-                            System.IO.FileInfo toInfo = new System.IO.FileInfo(toFile);
-                            if (!System.IO.Directory.Exists(toInfo.DirectoryName))
-                            {
-                                System.IO.Directory.CreateDirectory(toInfo.DirectoryName);
-                            }
+                            System.IO.Directory.CreateDirectory(toInfo.DirectoryName);
+                        }
 
-                            if (System.IO.File.Exists(toFile))
+                        if (System.IO.File.Exists(toFile))
+                        {
+                            DateTime fromTime = System.IO.File.GetLastWriteTimeUtc(fromFile);
+                            DateTime toTime = System.IO.File.GetLastWriteTimeUtc(toFile);
+                            if (DateTime.Compare(fromTime, toTime) > 0)
                             {
-                                DateTime fromTime = System.IO.File.GetLastWriteTimeUtc(fromFile);
-                                DateTime toTime = System.IO.File.GetLastWriteTimeUtc(toFile);
-                                if (DateTime.Compare(fromTime, toTime) > 0)
-                                {
-                                    System.IO.File.Copy(fromFile, toFile, overwrite: true);
-                                }
+                                System.IO.File.Copy(fromFile, toFile, overwrite: true);
                             }
-                            else
-                            {
-                                System.IO.File.Copy(fromFile, toFile);
-                            }
+                        }
+                        else
+                        {
+                            System.IO.File.Copy(fromFile, toFile);
                         }
 
                         // Both directions add to d_sourceCount. Progress is only a combined count.
@@ -608,7 +600,6 @@ namespace Win_Elite_App.Pages.Sync
             bSyncStarted = syncplan.sSyncAction != Win_Elite_App.Resources.Resources.LSync;
             if (!bSyncStarted)
             {
-                syncplan.sSyncAction = Win_Elite_App.Resources.Resources.LStopSync;
                 Gtracker.trackEventAsync(Category.CommonAction, WhatEvent.Func_Sync, null, null);
                 // Equals is called on the source path. With no source chosen it is null and
                 // throws, but the sync button stays disabled until both folders are set.
@@ -622,6 +613,7 @@ namespace Win_Elite_App.Pages.Sync
                 }
                 else
                 {
+                    syncplan.sSyncAction = Win_Elite_App.Resources.Resources.LStopSync;
                     s_SourcePath = syncplan.sSyncSourceFolder;
                     s_DestPath = syncplan.sSyncDestinationFolder;
                     d_sourceCount = 0.0;
@@ -784,7 +776,7 @@ namespace Win_Elite_App.Pages.Sync
                             string destFile = s_DestPath + relativePath;
                             // Anything under a recycle bin folder is not copied, but it still
                             // counts as a progress step below.
-                            if (!srcFile.Contains("$RECYCLE.BIN") && !System.IO.File.Exists(destFile))
+                            if (!srcFile.Contains("$RECYCLE.BIN"))
                             {
                                 System.IO.FileInfo destInfo = new System.IO.FileInfo(destFile);
                                 if (!System.IO.Directory.Exists(destInfo.DirectoryName))
@@ -977,6 +969,7 @@ namespace Win_Elite_App.Pages.Sync
                 {
                     d_total = sourceFiles.Length + destFiles.Length;
                     SyncWindowTimer.Start();
+                    bool passFailed = false;
                     try
                     {
                         foreach (System.IO.FileInfo sourceFile in sourceFiles)
@@ -989,7 +982,7 @@ namespace Win_Elite_App.Pages.Sync
                             }
 
                             string destFile = s_DestPath + relativePath;
-                            if (!srcFile.Contains("$RECYCLE.BIN") && !System.IO.File.Exists(destFile))
+                            if (!srcFile.Contains("$RECYCLE.BIN"))
                             {
                                 System.IO.FileInfo destInfo = new System.IO.FileInfo(destFile);
                                 if (!System.IO.Directory.Exists(destInfo.DirectoryName))
@@ -1017,8 +1010,8 @@ namespace Win_Elite_App.Pages.Sync
                     }
                     catch (Exception)
                     {
-                        // A failure here is reported, but the reverse pass still runs, and
-                        // PlanFinish is called afterwards anyway.
+                        // A failure here is reported, and the reverse pass still runs.
+                        passFailed = true;
                         currentUI.FailedUIHandle();
                     }
 
@@ -1036,7 +1029,7 @@ namespace Win_Elite_App.Pages.Sync
                             string toFile = s_SourcePath + relativePath;
                             // Recycle bin files on the destination side are not copied back to the
                             // source.
-                            if (!fromFile.Contains("$RECYCLE.BIN") && !System.IO.File.Exists(toFile))
+                            if (!fromFile.Contains("$RECYCLE.BIN"))
                             {
                                 System.IO.FileInfo toInfo = new System.IO.FileInfo(toFile);
                                 if (!System.IO.Directory.Exists(toInfo.DirectoryName))
@@ -1064,12 +1057,13 @@ namespace Win_Elite_App.Pages.Sync
                     }
                     catch (Exception)
                     {
+                        passFailed = true;
                         currentUI.FailedUIHandle();
                     }
 
-                    // Called whether or not a pass failed, so the window may receive both
-                    // FailedUIHandle and PlanFinish.
-                    currentUI.PlanFinish();
+                    // A failed pass keeps the failure shown.
+                    if (!passFailed)
+                        currentUI.PlanFinish();
                     SyncWindowTimer.Stop();
                     try
                     {
