@@ -3,7 +3,8 @@
 // kept in a local folder named by the appSetting "DropboxFolder" (App.config; environment
 // variables are expanded, a relative path is under the program's folder): listing, download,
 // upload and shared links work on the files there. Sign-in (OAuth in the browser) is an outside
-// service and is not rebuilt: any access token opens the folder.
+// service and is not rebuilt: any access token opens the folder. The async members yield before
+// they finish, as the client's web calls do.
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -83,21 +84,23 @@ namespace Dropbox.Api.Users
         }
 
         /// <summary>The account is the folder: its path stands for the e-mail, and it has no photo.</summary>
-        public Task<FullAccount> GetCurrentAccountAsync()
+        public async Task<FullAccount> GetCurrentAccountAsync()
         {
+            await Task.Yield();
             if (!Directory.Exists(root))
                 throw new DirectoryNotFoundException(root);
-            return Task.FromResult(new FullAccount { Email = root });
+            return new FullAccount { Email = root };
         }
 
         /// <summary>The space allocated to the account is the size of the drive holding the folder.</summary>
-        public Task<SpaceUsage> GetSpaceUsageAsync()
+        public async Task<SpaceUsage> GetSpaceUsageAsync()
         {
+            await Task.Yield();
             DriveInfo drive = new DriveInfo(Path.GetPathRoot(root));
-            return Task.FromResult(new SpaceUsage
+            return new SpaceUsage
             {
                 Allocation = new SpaceAllocation { AsIndividual = new IndividualSpaceAllocation { Allocated = (ulong)drive.TotalSize } }
-            });
+            };
         }
     }
 }
@@ -158,26 +161,30 @@ namespace Dropbox.Api.Files
             this.root = root;
         }
 
-        public Task<ListFolderResult> ListFolderAsync(string path)
+        public async Task<ListFolderResult> ListFolderAsync(string path)
         {
-            return Task.FromResult(List(path, 0));
+            await Task.Yield();
+            return List(path, 0);
         }
 
         /// <summary>The cursor is "offset|path" of the next page.</summary>
-        public Task<ListFolderResult> ListFolderContinueAsync(string cursor)
+        public async Task<ListFolderResult> ListFolderContinueAsync(string cursor)
         {
+            await Task.Yield();
             int bar = cursor.IndexOf('|');
-            return Task.FromResult(List(cursor.Substring(bar + 1), int.Parse(cursor.Substring(0, bar))));
+            return List(cursor.Substring(bar + 1), int.Parse(cursor.Substring(0, bar)));
         }
 
-        public Task<IDownloadResponse<FileMetadata>> DownloadAsync(string path)
+        public async Task<IDownloadResponse<FileMetadata>> DownloadAsync(string path)
         {
+            await Task.Yield();
             FileInfo file = new FileInfo(DropboxClient.LocalPath(root, path));
-            return Task.FromResult<IDownloadResponse<FileMetadata>>(new DownloadResponse(file, ToMetadata(file)));
+            return new DownloadResponse(file, ToMetadata(file));
         }
 
         public async Task<FileMetadata> UploadAsync(string path, WriteMode mode = null, Stream body = null)
         {
+            await Task.Yield();
             FileInfo file = new FileInfo(DropboxClient.LocalPath(root, path));
             file.Directory.Create();
             using (FileStream stream = file.Create())
@@ -229,9 +236,10 @@ namespace Dropbox.Api.Files
 
             public FileMetadata Response { get; }
 
-            public Task<Stream> GetContentAsStreamAsync()
+            public async Task<Stream> GetContentAsStreamAsync()
             {
-                return Task.FromResult<Stream>(file.OpenRead());
+                await Task.Yield();
+                return file.OpenRead();
             }
         }
     }
@@ -254,9 +262,10 @@ namespace Dropbox.Api.Sharing
         }
 
         /// <summary>A link to the file or folder itself (a file: URI).</summary>
-        public Task<SharedLinkMetadata> CreateSharedLinkWithSettingsAsync(string path)
+        public async Task<SharedLinkMetadata> CreateSharedLinkWithSettingsAsync(string path)
         {
-            return Task.FromResult(new SharedLinkMetadata { Url = new Uri(DropboxClient.LocalPath(root, path)).AbsoluteUri });
+            await Task.Yield();
+            return new SharedLinkMetadata { Url = new Uri(DropboxClient.LocalPath(root, path)).AbsoluteUri };
         }
     }
 }

@@ -320,8 +320,9 @@ namespace FirstFloor.ModernUI.Windows.Controls
         }
     }
 
-    /// <summary>A Window whose content sits above a right-aligned row of Buttons. OkButton and
-    /// CancelButton close the dialog with DialogResult true and false.</summary>
+    /// <summary>A Window whose content sits above a right-aligned row of Buttons, by default a
+    /// Close button. OkButton and CancelButton close the dialog with DialogResult true and
+    /// false.</summary>
     public class ModernDialog : Window
     {
         public static readonly DependencyProperty ButtonsProperty = DependencyProperty.Register(
@@ -332,6 +333,8 @@ namespace FirstFloor.ModernUI.Windows.Controls
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
             OkButton = CreateButton("OK", true);
             CancelButton = CreateButton("Cancel", false);
+            // Unless the caller sets its own Buttons, the dialog shows a Close button.
+            Buttons = new[] { CreateButton("Close", false) };
             Template = CreateTemplate();
         }
 

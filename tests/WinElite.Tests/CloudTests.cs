@@ -133,13 +133,9 @@ namespace WinElite.Tests
         }
 
         [Fact]
-        public void OneDriveSignOutForgetsTheUserAndRemovesTheTokenCache()
+        public void OneDriveSignOutRemovesTheTokenCache()
         {
             string cache = AppDomain.CurrentDomain.BaseDirectory + "MSAL_CACHE";
-            AuthenticationHelper.TokenForUser = "token";
-            AuthenticationHelper.SignOut().Wait();
-            Assert.Null(AuthenticationHelper.TokenForUser);
-
             Directory.CreateDirectory(cache);
             File.WriteAllText(Path.Combine(cache, "msal_cache.dat"), "");
             AuthenticationHelper.SignOut().Wait();

@@ -426,10 +426,10 @@ namespace Win_Elite_App.Pages.Cloud
 
                         // Update UI with current estimated progress
                         string remainingTime = OneDriveDE.getRemainsTimeString(lOneDriveCapacityDownloaded);
-                        // lOneDriveCapacityDownloaded counts only finished chunks of all files.
-                        // fileStream.Length adds what has been written to the current file so far,
-                        // so the bar moves inside a chunk.
-                        double currentPercentage = (100.0 * (lOneDriveCapacityDownloaded + fileStream.Length) / onedriveWindow.OneDriveCapacity);
+                        // lOneDriveCapacityDownloaded counts only finished chunks of all files,
+                        // this file's included. What this chunk has written so far (the file's
+                        // length past its offset) is added, so the bar moves inside a chunk.
+                        double currentPercentage = (100.0 * (lOneDriveCapacityDownloaded + fileStream.Length - offset) / onedriveWindow.OneDriveCapacity);
                         OneDriveUpdateUI(fileName, currentPercentage, remainingTime);
                     }
                 }

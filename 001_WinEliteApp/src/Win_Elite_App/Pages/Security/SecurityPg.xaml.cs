@@ -760,31 +760,28 @@ namespace Win_Elite_App.Pages.Security
                     s_HoleFolderPath = fi.DirectoryName;
                     using (SharpSevenZipExtractor extractor = new SharpSevenZipExtractor(s_SourcePath, s_PW))
                     {
-                        int i = 0;
-                        // Check() tests the archive against the password, but its result only
-                        // changes the local i and does not stop extraction.
-                        if (extractor.Check())
+                        // Check() tests the archive against the password: a wrong one fails it, and
+                        // the run is reported failed below before anything is extracted.
+                        if (!extractor.Check())
                         {
-                            i = i + 1;
+                            b_EX_FailFlag = true;
                         }
                         else
                         {
-                            i = i - 1;
+                            // Handlers attach before ExtractArchive so the first FileExtractionStarted
+                            // is seen. The failed-file check depends on every start and finish
+                            // event being seen.
+                            extractor.Extracting += UpdateDecryptProgress;
+                            extractor.FileExtractionFinished += CheckFileFinish;
+                            extractor.FileExtractionStarted += CheckFileStart;
+                            extractor.ExtractionFinished += CheckHoleFinish;
+
+                            extractor.ExtractArchive(s_HoleFolderPath);
                         }
-
-                        // Handlers attach before ExtractArchive so the first FileExtractionStarted
-                        // is seen. The wrong-password check depends on every start and finish
-                        // event being seen.
-                        extractor.Extracting += UpdateDecryptProgress;
-                        extractor.FileExtractionFinished += CheckFileFinish;
-                        extractor.FileExtractionStarted += CheckFileStart;
-                        extractor.ExtractionFinished += CheckHoleFinish;
-
-                        extractor.ExtractArchive(s_HoleFolderPath);
                     }
                 }
-                // b_EX_FailFlag is set only by the extractor event handlers above, so it reflects
-                // this run only because every exit path resets it to false.
+                // b_EX_FailFlag is set only by the check and the extractor event handlers above, so
+                // it reflects this run only because every exit path resets it to false.
                 if (b_EX_FailFlag == true)
                 {
                     // tell user the extract fail cause the wrong password
@@ -841,19 +838,12 @@ namespace Win_Elite_App.Pages.Security
         private void CheckFileStart(object sender, FileInfoEventArgs e)
         {
             // A file that started extracting but never raised FileExtractionFinished leaves the
-            // two names unequal when the next file starts. That is taken as a wrong-password
-            // failure. Both names start empty, so the first file always passes this check.
+            // two names unequal when the next file starts. That is taken as a failure, which
+            // DecryptThreadFunction reports when the extraction ends. Both names start empty, so
+            // the first file always passes this check.
             if (!s_LastExtractedFile.Equals(s_LastExtractingFile))
             {
                 b_EX_FailFlag = true;
-                if (t_current_Decrypt != null)
-                {
-                    // The abort raises ThreadAbortException inside DecryptThreadFunction, and its
-                    // dedicated catch swallows it. DecryptFailed below reports to the user on that
-                    // thread's behalf.
-                    if (t_current_Decrypt.IsAlive) t_current_Decrypt.Abort(); //for password error
-                }
-                DecryptFailed();
             }
             s_LastExtractingFile = e.FileInfo.FileName;
 
@@ -875,8 +865,8 @@ namespace Win_Elite_App.Pages.Security
                 Application.Current.MainWindow.Topmost = false;
             });
 
-            // Reset here as well, because this path can run from CheckFileStart after the thread
-            // has been aborted, so the reset at the end of DecryptThreadFunction is never reached.
+            // Reset here as well, because an exception in DecryptThreadFunction skips the reset at
+            // its end.
             s_LastExtractedFile = string.Empty;
             s_LastExtractingFile = string.Empty;
             b_EX_FailFlag = false;
