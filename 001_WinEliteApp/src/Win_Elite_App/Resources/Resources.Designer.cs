@@ -1078,6 +1078,15 @@ namespace Win_Elite_App.Resources {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Forgot password.
+        /// </summary>
+        public static string LForgotPW {
+            get {
+                return ResourceManager.GetString("LForgotPW", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Friday.
         /// </summary>
         public static string LFriday {
@@ -1137,6 +1146,15 @@ namespace Win_Elite_App.Resources {
         public static string LHDDStandbySetting {
             get {
                 return ResourceManager.GetString("LHDDStandbySetting", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Hide hint.
+        /// </summary>
+        public static string LHideHint {
+            get {
+                return ResourceManager.GetString("LHideHint", resourceCulture);
             }
         }
         
@@ -1636,6 +1654,15 @@ namespace Win_Elite_App.Resources {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Previous.
+        /// </summary>
+        public static string LPrevious {
+            get {
+                return ResourceManager.GetString("LPrevious", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Processed.
         /// </summary>
         public static string LProcessed {
@@ -2064,6 +2091,15 @@ namespace Win_Elite_App.Resources {
         public static string LShowEventLog {
             get {
                 return ResourceManager.GetString("LShowEventLog", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Show hint.
+        /// </summary>
+        public static string LShowHint {
+            get {
+                return ResourceManager.GetString("LShowHint", resourceCulture);
             }
         }
         

@@ -69,10 +69,18 @@ namespace Win_Elite_App.Pages.Disklock
 
         /// <summary>
         /// Returns the child so that creation, attachment and field assignment fit one expression.
-        /// Adding an element that already has a parent throws.
+        /// Adding an element that already has a parent throws. A child of a page grid (a grid in
+        /// mainGrid) gets an Auto row of its own below the earlier ones, so none covers another;
+        /// mainGrid and nested grids keep their children in their one cell.
         /// </summary>
-        private static T Add<T>(Panel parent, T child) where T : UIElement
+        private T Add<T>(Panel parent, T child) where T : UIElement
         {
+            Grid page = parent as Grid;
+            if (page != null && page.Parent == mainGrid)
+            {
+                page.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                Grid.SetRow(child, page.RowDefinitions.Count - 1);
+            }
             parent.Children.Add(child);
             return child;
         }
@@ -105,6 +113,7 @@ namespace Win_Elite_App.Pages.Disklock
             FirstGrid = Add(mainGrid, new Grid());
             DeviceTextTitle = Add(FirstGrid, new TextBlock());
             ReScanDrive = Add(FirstGrid, new Button());
+            ReScanDrive.Content = Win_Elite_App.Resources.Resources.LRescanDrive;
             ReScanDrive.Click += ReScanDrive_Click;
             DeviceText = Add(FirstGrid, new TextBlock());
             DriveListBox = Add(FirstGrid, new ListView());
@@ -114,6 +123,7 @@ namespace Win_Elite_App.Pages.Disklock
             FirmwareUpdateTitle.MouseLeftButtonUp += UpdateTitle_MouseLeftButtonUp;
             FirmwareUpdateNotSupportTitle = Add(FirmwareUpdateGrid, new TextBlock());
             LeftButton = Add(FirstGrid, new Button());
+            LeftButton.Content = Win_Elite_App.Resources.Resources.LPrevious;
             LeftButton.Click += LeftButton_Click;
             BorderImgDisk = Add(FirstGrid, new Border());
             Grid diskImageGrid = new Grid();
@@ -130,6 +140,7 @@ namespace Win_Elite_App.Pages.Disklock
             DeviceLock.MouseLeave += Image_MouseLeave;
             DeviceLock.MouseLeftButtonUp += Image_Device_click;
             RightButton = Add(FirstGrid, new Button());
+            RightButton.Content = Win_Elite_App.Resources.Resources.LNext;
             RightButton.Click += RightButton_Click;
             TBDiskLetter = Add(FirstGrid, new TextBlock());
             TBDiskLetter.MouseEnter += Image_MouseEnter;
@@ -141,6 +152,7 @@ namespace Win_Elite_App.Pages.Disklock
             // no device inserted
             DeviceInsertGrid = Add(mainGrid, new Grid());
             ReScanDrive1 = Add(DeviceInsertGrid, new Button());
+            ReScanDrive1.Content = Win_Elite_App.Resources.Resources.LRescanDrive;
             ReScanDrive1.Click += ReScanDrive_Click;
 
             disklockGrid = Add(mainGrid, new Grid());
@@ -152,6 +164,7 @@ namespace Win_Elite_App.Pages.Disklock
             // set password
             SetPWGrid = Add(mainGrid, new Grid());
             ReturnBtn = Add(SetPWGrid, new Button());
+            ReturnBtn.Content = Win_Elite_App.Resources.Resources.LBack;
             ReturnBtn.Click += ReturnBtn_Click;
             SecurityPanel = Add(SetPWGrid, new StackPanel());
             DiskStatusImg = Add(SecurityPanel, new Image());
@@ -180,11 +193,14 @@ namespace Win_Elite_App.Pages.Disklock
             HintText = Add(OptionStkPanel, new TextBlock());
             SetBtnStkPanel = Add(SetPWGrid, new StackPanel());
             SetPWBtn = Add(SetBtnStkPanel, new Button());
+            SetPWBtn.Content = Win_Elite_App.Resources.Resources.LSetPW;
             SetPWBtn.Click += SetPWBtn_Click_1;
             ChangeBtnStkPanel = Add(SetPWGrid, new StackPanel());
             ResetPWBtn = Add(ChangeBtnStkPanel, new Button());
+            ResetPWBtn.Content = Win_Elite_App.Resources.Resources.LChangePW;
             ResetPWBtn.Click += ResetPWBtn_Click_1;
             RemovePWBtn = Add(ChangeBtnStkPanel, new Button());
+            RemovePWBtn.Content = Win_Elite_App.Resources.Resources.LRemovePW;
             RemovePWBtn.Click += RemovePWBtn_Click_1;
             TBDiskLetter_LockPg = Add(SetPWGrid, new TextBlock());
             TBDiskLabel_LockPg = Add(SetPWGrid, new TextBlock());
@@ -194,20 +210,23 @@ namespace Win_Elite_App.Pages.Disklock
 
             // locked drive
             LockedGrid = Add(mainGrid, new Grid());
-            Add(LockedGrid, new Button()).Click += ReturnBtn_Click;
+            Add(LockedGrid, new Button { Content = Win_Elite_App.Resources.Resources.LBack }).Click += ReturnBtn_Click;
             DiskUnlockImg = Add(LockedGrid, new Image());
             DiskUnlockImgESD = Add(LockedGrid, new Image());
             DiskUnlockImgLock = Add(LockedGrid, new Image());
             ButtonGoUnlockPW = Add(LockedGrid, new Button());
+            ButtonGoUnlockPW.Content = Win_Elite_App.Resources.Resources.LUnLock_Disk;
             ButtonGoUnlockPW.Click += ButtonGoUnlockPW_Click;
             ButtonGoModifyPW = Add(LockedGrid, new Button());
+            ButtonGoModifyPW.Content = Win_Elite_App.Resources.Resources.LChangePW;
             ButtonGoModifyPW.Click += ButtonGoModifyPW_Click;
             ButtonGoRemovePW = Add(LockedGrid, new Button());
+            ButtonGoRemovePW.Content = Win_Elite_App.Resources.Resources.LRemovePW;
             ButtonGoRemovePW.Click += ButtonGoRemovePW_Click;
 
             // unlock
             UnLockPWGrid = Add(mainGrid, new Grid());
-            Add(UnLockPWGrid, new Button()).Click += ReturnBtn_Click;
+            Add(UnLockPWGrid, new Button { Content = Win_Elite_App.Resources.Resources.LBack }).Click += ReturnBtn_Click;
             DiskUnlockPWImg = Add(UnLockPWGrid, new Image());
             DiskUnlockPWImgESD = Add(UnLockPWGrid, new Image());
             DiskUnlockPWImgUnlock = Add(UnLockPWGrid, new Image());
@@ -224,8 +243,10 @@ namespace Win_Elite_App.Pages.Disklock
             UnlockHintTitle = Add(UnLockPWGrid, new Label());
             UnlockHintTitle.MouseDown += HintTitle_Clicked;
             UnlockHintCloseButton = Add(UnLockPWGrid, new Button());
+            UnlockHintCloseButton.Content = Win_Elite_App.Resources.Resources.LShowHint;
             UnlockHintCloseButton.Click += UnlockHintClose_Click;
             UnlockHintOpenButton = Add(UnLockPWGrid, new Button());
+            UnlockHintOpenButton.Content = Win_Elite_App.Resources.Resources.LHideHint;
             UnlockHintOpenButton.Click += UnlockHintOpen_Click;
             UnlockHintText = Add(UnLockPWGrid, new TextBlock());
             MsgTxForgetPW = Add(UnLockPWGrid, new TextBlock());
@@ -235,15 +256,18 @@ namespace Win_Elite_App.Pages.Disklock
             TBDiskLetter_UnLockPg = Add(UnLockPWGrid, new TextBlock());
             TBDiskLabel_UnLockPg = Add(UnLockPWGrid, new TextBlock());
             ButtonGoogleUnlockPW = Add(UnLockPWGrid, new Button());
+            ButtonGoogleUnlockPW.Content = Win_Elite_App.Resources.Resources.LGoogleUnlock_Disk;
             ButtonGoogleUnlockPW.Click += ButtonGoogleUnlockPW_Click;
             ButtonUnlockPW = Add(UnLockPWGrid, new Button());
+            ButtonUnlockPW.Content = Win_Elite_App.Resources.Resources.UnlockPW;
             ButtonUnlockPW.Click += ButtonUnlockPW_Click;
             ButtonForgetPW = Add(UnLockPWGrid, new Button());
+            ButtonForgetPW.Content = Win_Elite_App.Resources.Resources.LForgotPW;
             ButtonForgetPW.Click += ButtonForgetPW_Click;
 
             // change password
             ModifyPWGrid = Add(mainGrid, new Grid());
-            Add(ModifyPWGrid, new Button()).Click += ReturnBtn_Click;
+            Add(ModifyPWGrid, new Button { Content = Win_Elite_App.Resources.Resources.LBack }).Click += ReturnBtn_Click;
             ModifyImage = Add(ModifyPWGrid, new Image());
             ModifyImageESD = Add(ModifyPWGrid, new Image());
             ModifyImageLock = Add(ModifyPWGrid, new Image());
@@ -271,11 +295,12 @@ namespace Win_Elite_App.Pages.Disklock
             PasswordsMatchModifyPW = Add(ModifyPWGrid, new TextBlock());
             CharLimiteMsgTxBlkModifyPW = Add(ModifyPWGrid, new TextBlock());
             ButtonModifyPW = Add(ModifyPWGrid, new Button());
+            ButtonModifyPW.Content = Win_Elite_App.Resources.Resources.LChangePW;
             ButtonModifyPW.Click += ButtonModifyPW_Click;
 
             // remove password
             DisablePWGrid = Add(mainGrid, new Grid());
-            Add(DisablePWGrid, new Button()).Click += ReturnBtn_Click;
+            Add(DisablePWGrid, new Button { Content = Win_Elite_App.Resources.Resources.LBack }).Click += ReturnBtn_Click;
             DisableImage = Add(DisablePWGrid, new Image());
             DisableImageESD = Add(DisablePWGrid, new Image());
             GoogleUnbindMessage = Add(DisablePWGrid, new TextBlock());
@@ -290,22 +315,26 @@ namespace Win_Elite_App.Pages.Disklock
             UnlockHintTitleDisable = Add(DisablePWGrid, new Label());
             UnlockHintTitleDisable.MouseDown += DisalbeHintTitle_Clicked;
             UnlockHintCloseButtonDisable = Add(DisablePWGrid, new Button());
+            UnlockHintCloseButtonDisable.Content = Win_Elite_App.Resources.Resources.LShowHint;
             UnlockHintCloseButtonDisable.Click += UnlockHintClose_ClickDisable;
             UnlockHintOpenButtonDisable = Add(DisablePWGrid, new Button());
+            UnlockHintOpenButtonDisable.Content = Win_Elite_App.Resources.Resources.LHideHint;
             UnlockHintOpenButtonDisable.Click += UnlockHintOpen_ClickDisable;
             UnlockHintTextDisable = Add(DisablePWGrid, new TextBlock());
             tbDLetter = Add(DisablePWGrid, new TextBlock());
             tbDLabel = Add(DisablePWGrid, new TextBlock());
             GoogleUnbindText = Add(DisablePWGrid, new TextBlock());
             ButtonGoogleUnbind = Add(DisablePWGrid, new Button());
+            ButtonGoogleUnbind.Content = Win_Elite_App.Resources.Resources.LGoogleUnbind;
             ButtonGoogleUnbind.Click += ButtonGoogleUnbind_Click;
             GoogleUnbindLine = Add(DisablePWGrid, new Grid());
             ButtonDisablePW = Add(DisablePWGrid, new Button());
+            ButtonDisablePW.Content = Win_Elite_App.Resources.Resources.LRemovePW;
             ButtonDisablePW.Click += ButtonDisablePW_Click;
 
             // model selection
             ASMHintGrid = Add(mainGrid, new Grid());
-            Add(ASMHintGrid, new Button()).Click += ReturnBtn_Click;
+            Add(ASMHintGrid, new Button { Content = Win_Elite_App.Resources.Resources.LBack }).Click += ReturnBtn_Click;
             ShowModel = Add(ASMHintGrid, new Image());
             HintPanel = Add(ASMHintGrid, new StackPanel());
             Model1Text = Add(HintPanel, new TextBlock());
@@ -319,8 +348,10 @@ namespace Win_Elite_App.Pages.Disklock
             Model5Text = Add(HintPanel, new TextBlock());
             Model5Text.MouseEnter += text_select5;
             ASMLeftButton = Add(ASMHintGrid, new Button());
+            ASMLeftButton.Content = Win_Elite_App.Resources.Resources.LPrevious;
             ASMLeftButton.Click += ASMLeftButton_Click;
             ASMRightButton = Add(ASMHintGrid, new Button());
+            ASMRightButton.Content = Win_Elite_App.Resources.Resources.LNext;
             ASMRightButton.Click += ASMRightButton_Click;
             SelectModel1 = Add(ASMHintGrid, new Image());
             SelectModel1.MouseLeftButtonDown += btn_select1;
@@ -335,18 +366,20 @@ namespace Win_Elite_App.Pages.Disklock
 
             // e-mail binding
             EmailAuthGrid = Add(mainGrid, new Grid());
-            Add(EmailAuthGrid, new Button()).Click += ReturnBtn_Click;
+            Add(EmailAuthGrid, new Button { Content = Win_Elite_App.Resources.Resources.LBack }).Click += ReturnBtn_Click;
             ButtonSkip = Add(EmailAuthGrid, new Button());
+            ButtonSkip.Content = Win_Elite_App.Resources.Resources.LSkip;
             ButtonSkip.Click += ButtonSkip_Click;
             EmailImg1 = Add(EmailAuthGrid, new Image());
             emailAdr = Add(EmailAuthGrid, new TextBox());
             emailAdr.TextChanged += emailAdr_TextChanged;
             sendBtn = Add(EmailAuthGrid, new Button());
+            sendBtn.Content = Win_Elite_App.Resources.Resources.LSendMail;
             sendBtn.Click += sendBtn_Click;
 
             // forgotten password
             ForgetPWGrid = Add(mainGrid, new Grid());
-            Add(ForgetPWGrid, new Button()).Click += ReturnBtn_Click;
+            Add(ForgetPWGrid, new Button { Content = Win_Elite_App.Resources.Resources.LBack }).Click += ReturnBtn_Click;
             EmailImg_ForgetPW = Add(ForgetPWGrid, new Image());
             ValidationTitle_ForgetPW = Add(ForgetPWGrid, new TextBlock());
             Validationcode1_ForgetPW = CodeBox(ForgetPWGrid, "Validationcode1_ForgetPW");
@@ -368,12 +401,13 @@ namespace Win_Elite_App.Pages.Disklock
             Validationcode6_ForgetPW.TextChanged += ValidationcodeForgetPW_TextChanged;
             Validationcode6_ForgetPW.PreviewKeyDown += Validationcode_PreviewKeyDown;
             ResendBtn_ForgetPW = Add(ForgetPWGrid, new Button());
+            ResendBtn_ForgetPW.Content = Win_Elite_App.Resources.Resources.LResend;
             ResendBtn_ForgetPW.Click += ResendBtn_ForgetPW_Click;
             CountDownLabel_ForgetPW = Add(ForgetPWGrid, new Label());
 
             // verification code
             ValidationGrid = Add(mainGrid, new Grid());
-            Add(ValidationGrid, new Button()).Click += ReturnBtn_Click;
+            Add(ValidationGrid, new Button { Content = Win_Elite_App.Resources.Resources.LBack }).Click += ReturnBtn_Click;
             ValidationTitle1 = Add(ValidationGrid, new TextBlock());
             Validationcode1 = CodeBox(ValidationGrid, "Validationcode1");
             Validationcode1.PreviewKeyDown += Validationcode_PreviewKeyDown;
@@ -395,17 +429,20 @@ namespace Win_Elite_App.Pages.Disklock
             Validationcode6.TextChanged += Validationcode_TextChanged;
             CountDownLabel = Add(ValidationGrid, new Label());
             ResendBtn = Add(ValidationGrid, new Button());
+            ResendBtn.Content = Win_Elite_App.Resources.Resources.LResend;
             ResendBtn.Click += ResendBtn_Click;
             ButtonSkipValidationGrid = Add(ValidationGrid, new Button());
+            ButtonSkipValidationGrid.Content = Win_Elite_App.Resources.Resources.L_SkipValidation;
             ButtonSkipValidationGrid.Click += ButtonSkip_Click;
 
             // e-mail check
             EmailCheckGrid = Add(mainGrid, new Grid());
-            Add(EmailCheckGrid, new Button()).Click += ReturnBtn_Click;
+            Add(EmailCheckGrid, new Button { Content = Win_Elite_App.Resources.Resources.LBack }).Click += ReturnBtn_Click;
             EmailImgCheck = Add(EmailCheckGrid, new Image());
             emailAdrCheck = Add(EmailCheckGrid, new TextBox());
             emailAdrCheck.TextChanged += emailAdrCheck_TextChanged;
             ButtonEmailCheck = Add(EmailCheckGrid, new Button());
+            ButtonEmailCheck.Content = Win_Elite_App.Resources.Resources.LSendMail;
             ButtonEmailCheck.Click += ButtonEmailCheck_Click;
 
             deviceRing = Add(mainGrid, new ModernProgressRing());
