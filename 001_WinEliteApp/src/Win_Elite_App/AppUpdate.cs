@@ -223,7 +223,8 @@ namespace Win_Elite_App
 
             if (!string.IsNullOrEmpty(AskURL) && !string.IsNullOrEmpty(res.url))
             {
-                Download(AskURL, Path + "\\", "Update.exe");
+                if (!Download(AskURL, Path + "\\", "Update.exe"))
+                    return;
                 Process proc = new Process()
                 {
                     StartInfo =
