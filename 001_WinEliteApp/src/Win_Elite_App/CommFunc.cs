@@ -178,9 +178,9 @@ namespace Win_Elite_App
             };
 
             Dialog.Buttons = new[] { btnCancel, btnOK };
+            global_var.bOKdeleteTask = false;
             Dialog.ShowDialog();
-            // Closing the window by other means leaves bOKdeleteTask unchanged from any earlier
-            // call.
+            // Closing the window by other means leaves bOKdeleteTask false.
             return global_var.bOKdeleteTask;
         }
 
@@ -215,6 +215,7 @@ namespace Win_Elite_App
 
 
             Dialog.Buttons = new[] { btnNo, btnYes };
+            global_var.bYesNo = false;
             Dialog.ShowDialog();
             return global_var.bYesNo;
         }
@@ -253,6 +254,7 @@ namespace Win_Elite_App
             };
 
             Dialog.Buttons = new[] { btnCancel, btnOK };
+            global_var.sPWmodifyTask = "";
             Dialog.ShowDialog();
             return global_var.sPWmodifyTask;
         }
@@ -306,14 +308,16 @@ namespace Win_Elite_App
             btnCancel.Click += (ss, ee) =>
             {
                 DialogStart.Close();
-                // Cancel clears only the first password. sPWConfirmencryptTask keeps whatever it
-                // held before.
+                // Cancel clears only the first password; both were emptied before the dialog
+                // opened.
                 global_var.sPWencryptTask = "";
                 bsave = false;
             };
 
 
             DialogStart.Buttons = new[] { btnCancel, btn_Start };
+            global_var.sPWencryptTask = "";
+            global_var.sPWConfirmencryptTask = "";
             DialogStart.ShowDialog();
             return bsave;
         }
@@ -356,6 +360,7 @@ namespace Win_Elite_App
 
 
             Dialog.Buttons = new[] { btnCancel, btn_Start };
+            global_var.sPWdecryptTask = "";
             Dialog.ShowDialog();
             return bsave;
         }
@@ -461,12 +466,12 @@ namespace Win_Elite_App
         /// <returns></returns>
         IntPtr GetDiskHandler(string DeviceID)
         {
-            // An attempt that returns -1 is retried, at most 5 attempts in that case, with a 200
-            // ms pause after each attempt. A non-zero, non -1 handle ends the loop at once.
+            // An attempt that returns -1 or zero is retried, at most 5 attempts, with a 200 ms
+            // pause after each attempt. A non-zero, non -1 handle ends the loop at once.
             int retryTimes = 0;
             IntPtr DiskHandler = IntPtr.Zero;
 
-            while (DiskHandler.ToString() == "-1" && retryTimes < 5 || DiskHandler == IntPtr.Zero)
+            while ((DiskHandler.ToString() == "-1" || DiskHandler == IntPtr.Zero) && retryTimes < 5)
             {
                 DiskHandler = Common_function.Create_Handle(DeviceID);
                 System.Threading.Thread.Sleep(200);
