@@ -507,7 +507,7 @@ namespace Win_Elite_App.Pages.Backup
                             flag = true;
                             break;
                         }
-                        if (fileName.Contains(item.str_FileName))
+                        if (fileName.StartsWith(item.str_FileName.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
                         {
                             flag2 = true;
                             break;
@@ -538,11 +538,20 @@ namespace Win_Elite_App.Pages.Backup
                     BackupItemListView.Items.Remove(item);
                 });
             }
+            Dispatcher.CurrentDispatcher.BeginInvoke((Action)delegate
+            {
+                SourceFilestring = string.Empty;
+                BackupBusyIndicator.IsBusy = true;
+                CalculateCountAndSize();
+            });
         }
 
         private void CleanAllBtn_Click(object sender, RoutedEventArgs e)
         {
             BackupItemListView.Items.Clear();
+            SourceFilestring = string.Empty;
+            BackupBusyIndicator.IsBusy = true;
+            CalculateCountAndSize();
         }
 
         private void CalculateCountAndSize()
@@ -654,7 +663,8 @@ namespace Win_Elite_App.Pages.Backup
             l_filesize = 0L;
             i_folderCount = 0;
             List<BackupItem> list = new List<BackupItem>();
-            foreach (BackupItem item in BackupItemListView.Items)
+            List<BackupItem> items = Dispatcher.Invoke(() => BackupItemListView.Items.Cast<BackupItem>().ToList());
+            foreach (BackupItem item in items)
             {
                 if (File.Exists(item.str_FileName))
                 {
