@@ -236,10 +236,13 @@ namespace Win_Elite_App.Pages.Backup
             // 如果是檔案
             else if (System.IO.File.Exists(e.FullPath))
             {
-                // A change to the file the last Created event just copied is ignored, since
-                // Created already copied it.
+                // The first change to the file the last Created event just copied is ignored,
+                // since Created already copied it; later changes are copied.
                 if (e.FullPath.Equals(current_created))
+                {
+                    current_created = string.Empty;
                     return;
+                }
 
                 RealTimeFileCopy(e.FullPath);
             }
@@ -1027,6 +1030,7 @@ namespace Win_Elite_App.Pages.Backup
         public void CompressThreadFunction(bool IsEncrypt = false)
         {
             string now = string.Empty;
+            FileStream recieverStream = null;
             try
             {
                 //##壓縮
@@ -1051,8 +1055,8 @@ namespace Win_Elite_App.Pages.Backup
                 }
 
                 // FileMode.Create overwrites an earlier archive at the same path. The stream is
-                // disposed only on success; on failure it is left for the finalizer.
-                FileStream recieverStream = new FileStream(recieverFile, FileMode.Create);
+                // disposed on success and, on failure, before the failure handling runs.
+                recieverStream = new FileStream(recieverFile, FileMode.Create);
                 compressor = new SharpSevenZipCompressor
                 {
                     CompressionMethod = SharpSevenZip.CompressionMethod.Ppmd,
@@ -1086,6 +1090,8 @@ namespace Win_Elite_App.Pages.Backup
             }
             catch (Exception e)
             {
+                if (recieverStream != null)
+                    recieverStream.Dispose();
                 BackupFailed(false);
                 if (bkUI != null)
                 {
