@@ -375,10 +375,9 @@ namespace Win_Elite_App.Pages.Cloud
                     FileInfo fileInfo = new FileInfo(dlg.FileName);
                     DropboxDestTB.Text = fileInfo.FullName;
 
-                    // Free space is read from the drive letter, which is the first character of
-                    // the chosen path. For a UNC path that character is a backslash, which does
-                    // not name a drive.
-                    Alphaleonis.Win32.Filesystem.DriveInfo tryX = new Alphaleonis.Win32.Filesystem.DriveInfo(DropboxDestTB.Text.Substring(0, 1));
+                    // Free space is read from the root of the chosen path, which is either a
+                    // drive root or a network share.
+                    Alphaleonis.Win32.Filesystem.DriveInfo tryX = new Alphaleonis.Win32.Filesystem.DriveInfo(System.IO.Path.GetPathRoot(DropboxDestTB.Text));
                     // When the drive is not ready, lDiskCapacity keeps its previous value and no
                     // size is shown.
                     if (tryX.IsReady == true)
@@ -419,9 +418,9 @@ namespace Win_Elite_App.Pages.Cloud
                     str = PathToLong.FirstOrDefault();
                     // The dialog is a window, so it is opened on the UI thread.
                     Dispatcher.Invoke(() => MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_info.png", str + " File / Folder name is more than 255 characters"));
-                    // Returning here ends DoWork early, but RunWorkerCompleted still fires. The
-                    // completion handler then starts a download with whatever TempDownloadList
-                    // holds at that point.
+                    // Returning here ends DoWork early and marks the job as cancelled, so the
+                    // completion handler does not start a download.
+                    e.Cancel = true;
                     return;
                 }
                 else
@@ -440,6 +439,15 @@ namespace Win_Elite_App.Pages.Cloud
             {
                 DropboxBackupButton.IsEnabled = true;
                 LoadingIndicatorDropbox.IsBusy = false;
+                if (e.Error != null)
+                {
+                    AppLog.LogDebugInfo(e.Error.ToString());
+                    return;
+                }
+                if (e.Cancelled)
+                {
+                    return;
+                }
 
                 lDropboxCapacityDownloaded = 0;
                 ShowPageState((int)PageState.DropBoxDownloadPage);
