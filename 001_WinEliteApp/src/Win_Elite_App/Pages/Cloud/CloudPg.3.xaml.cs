@@ -493,6 +493,8 @@ namespace Win_Elite_App.Pages.Cloud
                     if (bRetry)
                     {
                         resetAllUI();
+                        GoogleDriveDLCancelBtn.Visibility = Visibility.Visible;
+                        GoogleDriveExitBtn.Visibility = Visibility.Collapsed;
                         // The retry runs on its own thread and is given only the failed files and
                         // their saved destinations, in matching order.
                         Thread DownloadGoogleDriveFailThread = new Thread(() => DownloadGoogleDriveFail(backupFailList, backupDestination));
@@ -613,8 +615,9 @@ namespace Win_Elite_App.Pages.Cloud
                 {
                     sname = longfnames.FirstOrDefault();
                     Dispatcher.Invoke(() => MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_info.png", sname + " File / Folder name is more than 255 characters"));
-                    // Only this method stops. RunWorkerCompleted still runs, so the download
-                    // starts even after this message.
+                    // Marks the job as cancelled, so the completion handler does not start a
+                    // download.
+                    e.Cancel = true;
                     return;
                 }
             }           
@@ -630,6 +633,15 @@ namespace Win_Elite_App.Pages.Cloud
             {
                 GoogleDriveBackupButton.IsEnabled = true;
                 LoadingIndicatorGoogleDrive.IsBusy = false;
+                if (e.Error != null)
+                {
+                    AppLog.LogEX("googleDriveBackupDoWork Exception", e.Error.ToString());
+                    return;
+                }
+                if (e.Cancelled)
+                {
+                    return;
+                }
                 lGoogleDriveCapacityDownloaded = 0;
                 ShowPageState(4);
                 GoogleDriveDownloadProcessGrid.Visibility = Visibility.Visible;
