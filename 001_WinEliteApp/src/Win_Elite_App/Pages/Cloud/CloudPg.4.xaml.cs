@@ -446,9 +446,9 @@ namespace Win_Elite_App.Pages.Cloud
                 GoogleDriveDestTB.Text = fi.FullName;
 
                 // The free-space check takes the first character as the drive letter. A UNC path
-                // starting with "\\" would not give a valid drive name.
-                DriveInfo DstDrive = new DriveInfo(GoogleDriveDestTB.Text.Substring(0, 1));
-                if (DstDrive.IsReady)
+                // starting with "\\" gives no drive name, so no free space is shown for it.
+                DriveInfo DstDrive = char.IsLetter(GoogleDriveDestTB.Text, 0) ? new DriveInfo(GoogleDriveDestTB.Text.Substring(0, 1)) : null;
+                if (DstDrive != null && DstDrive.IsReady)
                 {
                     lDiskCapacity = DstDrive.AvailableFreeSpace;
                     string readableText = SizeConverter.GetBytesReadable(lDiskCapacity);
@@ -609,8 +609,8 @@ namespace Win_Elite_App.Pages.Cloud
                 FileInfo fi = new FileInfo(folderDialog.FileName);
                 iCloudDestTB.Text = fi.FullName;
 
-                DriveInfo DstDrive = new DriveInfo(iCloudDestTB.Text.Substring(0, 1));
-                if (DstDrive.IsReady)
+                DriveInfo DstDrive = char.IsLetter(iCloudDestTB.Text, 0) ? new DriveInfo(iCloudDestTB.Text.Substring(0, 1)) : null;
+                if (DstDrive != null && DstDrive.IsReady)
                 {
                     lDiskCapacity = DstDrive.AvailableFreeSpace;
                     string readableText = SizeConverter.GetBytesReadable(lDiskCapacity);
@@ -668,7 +668,7 @@ namespace Win_Elite_App.Pages.Cloud
 
         /// <summary>
         /// Depth-first walk over the selected iCloud items. A file or folder whose lookup fails is
-        /// written to the console and left out, so it is not counted as a failed download.
+        /// written to the console and queued without a URL, so its download fails and is counted.
         /// </summary>
         private void ProcessItemsRecursively(List<iCloudFileItem> items, string currentPath)
         {
@@ -693,6 +693,7 @@ namespace Win_Elite_App.Pages.Cloud
                     catch (Exception ex)
                     {
                         Console.WriteLine("Get File Fail (" + item.name + "): " + ex.Message);
+                        downloadFileList.Add(new iCloudDownload() { name = item.name, id = item.docwsid, path = currentPath, size = item.lsize });
                     }
                 }
                 else if (item.type == "FOLDER")
@@ -707,6 +708,7 @@ namespace Win_Elite_App.Pages.Cloud
                     catch (Exception ex)
                     {
                         Console.WriteLine("Get Folder Fail (" + item.name + "): " + ex.Message);
+                        downloadFileList.Add(new iCloudDownload() { name = item.name, id = item.docwsid, path = currentPath });
                     }
                 }
             }
@@ -895,6 +897,8 @@ namespace Win_Elite_App.Pages.Cloud
                 {
                     // The retry runs on its own thread over the failed files only.
                     downloadFileList = downloadFailList;
+                    iCloudDriveDLCancelBtn.Visibility = Visibility.Visible;
+                    iCloudDriveExitBtn.Visibility = Visibility.Collapsed;
                     iCloudDriveFileProgressTB.Text = "";
                     iCloudDriveCopyProgress.Value = 0;
                     t_CurrentDLThread = new Thread(() => DownloadiCloudDrive());
