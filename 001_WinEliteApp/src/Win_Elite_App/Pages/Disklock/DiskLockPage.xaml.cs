@@ -804,7 +804,7 @@ namespace Win_Elite_App.Pages.Disklock
 
                             await System.Threading.Tasks.Task.Run(() =>
                             {
-                                return OTPFunctions.registerData(sn, otpData.email, otpData.otpCode, typedPassword);
+                                return OTPFunctions.registerData(sn, otpData.email, otpData.otpCode, password);
                             });
                         }
                     }
