@@ -194,19 +194,21 @@ namespace Win_Elite_App.Pages.Disklock
                     // looked up by device name to get its new index.
                     if (global_var.fDevicePage != -1)
                     {
+                        var bPageFound = false;
                         for (var i = 0; i < DiskList.Count; i++)
                         {
                             if (DiskList[i][0] == global_var.DeviceDiskList[global_var.fDevicePage][0])
                             {
                                 global_var.fDevicePage = i;
+                                bPageFound = true;
                                 break;
                             }
                         }
 
-                        // Removes the count of dropped 1153E disks, then presses Right that many
-                        // times from index 0 to reach the page. For example, index 3 with one drop
-                        // gives two presses.
-                        global_var.fDevicePage -= iCTL1153ECount;
+                        // When the name was not found, removes the count of dropped 1153E disks.
+                        // Then presses Right that many times from index 0 to reach the page. For
+                        // example, an unmatched index 3 with one drop gives two presses.
+                        if (!bPageFound) global_var.fDevicePage -= iCTL1153ECount;
                         for (var j = 0; j < global_var.fDevicePage; j++) RightBtnFunc();
                         global_var.fDevicePage = -1;
                         // Wait for Drive change's UI Setting Completed.
