@@ -131,9 +131,9 @@ namespace Win_Elite_App.Pages.Disklock
                                     else
                                         isLockSet = false;
                                 }
-                                // Only the both-true and both-false combinations change the
-                                // picture, buttons and NowStatus. Any mixed result leaves them as
-                                // they were for the last disk.
+                                // A locked drive with a password set, or any unlocked drive,
+                                // changes the picture, buttons and NowStatus. A locked drive with
+                                // no password set leaves them as they were for the last disk.
                                 if (isLock == true && isLockSet == true)
                                 {
                                     DiskImage.Source = new BitmapImage(new Uri(@"/Images/disklock_png/ic_security_lockeddisk_selected.png", UriKind.Relative));
@@ -149,7 +149,7 @@ namespace Win_Elite_App.Pages.Disklock
 
                                     }
                                 }
-                                else if (isLock == false && isLockSet == false)
+                                else if (isLock == false)
                                 {
                                     DiskImage.Source = new BitmapImage(new Uri(@"/Images/disklock_png/ic_disklock_disk_selected.png", UriKind.Relative));
                                     DeviceLock.Visibility = Visibility.Hidden;
@@ -426,10 +426,14 @@ namespace Win_Elite_App.Pages.Disklock
             {
                 return; // Prevent re-entrance from rapid mouse events
             }
+            if (selectedDiskIndex < 0 || selectedDiskIndex >= DiskList.Count)
+            {
+                return;
+            }
             isSwitchingState = true;
 
-            // This reads DiskList with selectedDiskIndex before any bounds check, so an index out
-            // of range throws here, outside the try block.
+            // This reads DiskList with selectedDiskIndex, which the check above keeps within
+            // range.
             AppLog.LogCrash("\r\nDevice: " + DiskList[selectedDiskIndex][1] + "----------");
 
             // 1. Hide Pages + Show Loading
@@ -645,8 +649,8 @@ namespace Win_Elite_App.Pages.Disklock
         /// <summary>
         /// fw is split on "_". Its third field supplies two characters, compared with cfw[8] and
         /// cfw[9], and its fourth field is a number compared with the two digits at cfw[10..11].
-        /// For "140227_A1_4A_05", that means cfw[10..11] ≥ 5, cfw[9] ≥ 'a' and cfw[8] ≥ '4'. Each
-        /// position is compared on its own by character code. fw is lowercased but cfw is not, and
+        /// For "140227_A1_4A_05", cfw[8..9] is compared with "4a" first, by character code and in
+        /// order, and only when equal must cfw[10..11] be ≥ 5. fw is lowercased but cfw is not, and
         /// cfw must hold at least 12 characters.
         /// </summary>
         private bool CompareASMFW(string fw, string cfw)
@@ -654,7 +658,8 @@ namespace Win_Elite_App.Pages.Disklock
             string[] aryFW = fw.ToLower().Split('_');
             int ff = Convert.ToInt32(aryFW[3]);
             int cf = Convert.ToInt32(cfw[10].ToString() + cfw[11].ToString());
-            if (cf >= ff && cfw[9] >= aryFW[2][1] && cfw[8] >= aryFW[2][0])
+            int mid = string.CompareOrdinal(cfw, 8, aryFW[2], 0, 2);
+            if (mid > 0 || (mid == 0 && cf >= ff))
             {
                 return true;
             }
