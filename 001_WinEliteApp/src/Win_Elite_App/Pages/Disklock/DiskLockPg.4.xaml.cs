@@ -80,6 +80,8 @@ namespace Win_Elite_App.Pages.Disklock
             bool isSelect = GetDeviceSN();
             if (!isSelect)
             {
+                UseGoogleUnbind = false;
+                ButtonGoogleUnbind.IsEnabled = true;
                 return;
             }
             if (MainWindow.CheckWebConnection())
