@@ -445,6 +445,8 @@ namespace Win_Elite_App.Pages.Disklock
                         {
                             // it's a google folder/document
                             GetFolderInfo(file.Id);
+                            if (sizeScanFailed)
+                                return;
                         }
                     }
 
@@ -468,6 +470,7 @@ namespace Win_Elite_App.Pages.Disklock
                     LoadingIndicator.IsBusy = false;
                     Close();
                 }));
+                sizeScanFailed = true;
                 MessageDialog.MessageDialogwithOK(MyStrings.LInformation, "/Images/ic_log_fail.png", MyStrings.LCloudError);
                 AppLog.LogEX("Google Drive Get Files Sizes", ex.ToString());
             }
@@ -599,6 +602,7 @@ namespace Win_Elite_App.Pages.Disklock
             // Level 0 keeps only the root button. "Root" is passed as the parent ID in the Drive
             // query.
             RemoveSubButton(0);
+            i_currentLevel = 0;
             SelectAllCheckbox.IsChecked = false;
             GetFiles("Root");
         }
@@ -636,9 +640,12 @@ namespace Win_Elite_App.Pages.Disklock
             // The capacity is reset here, so GetFolderInfo adds onto a fresh total each time OK is
             // pressed.
             GoogleDriveCapacity = 0;
+            sizeScanFailed = false;
 
             foreach (dynamic item in selectedItems)
             {
+                if (sizeScanFailed)
+                    break;
                 GoogleFileItem fileItem = item as GoogleFileItem;
 
                 if (fileItem.GFile.MimeType != "application/vnd.google-apps.folder")
@@ -685,6 +692,9 @@ namespace Win_Elite_App.Pages.Disklock
             {
                 LoadingIndicator.IsBusy = false;
             }));
+
+            if (sizeScanFailed)
+                return;
 
             UIElementCollection buttons = PathWrapPN.Children;
 
@@ -819,6 +829,7 @@ namespace Win_Elite_App.Pages.Disklock
 
         private BackgroundWorker backgroundWorkerFileSize;
         private BackgroundWorker backgroundWorkerDrive;
+        private bool sizeScanFailed;
 
         private void Window_Closed(object sender, EventArgs e)
         {
