@@ -150,6 +150,7 @@ namespace Win_Elite_App.Pages.OTB
             {
                 RwIni.WriteValue(global_var.IniOTBSection, global_var.IniOTBHelpDone, "FALSE");
                 global_var.bOTBDone = false;
+                _timer.Stop();
                 this.Content = new OTBPg();
             };
             this.Content = i;
@@ -490,10 +491,10 @@ namespace Win_Elite_App.Pages.OTB
             // This assumes a row is selected. Callers reach here only after LoadPlans tried to
             // select the one-touch plan.
             var SelectedItem = BackupPlanListView.SelectedItem as BackupPlan;
-            // This compares against the empty string, but LoadPlans never stores an empty
-            // sLastDoTime; it uses localized text for "not yet". Only the last space-separated
-            // token is shown. For example, "Last backup on 2020/01/02 10:00" shows " 10:00".
-            if(SelectedItem.sLastDoTime == "")
+            // This compares against the localized "not yet" text that LoadPlans stores. Only the
+            // last space-separated token is shown. For example, "Last backup on 2020/01/02 10:00"
+            // shows " 10:00".
+            if(SelectedItem.sLastDoTime == Win_Elite_App.Resources.Resources.LDidNotBackupYet)
             {
                 DisNotYet.Visibility = Visibility.Visible;
                 DisLastOn.Visibility = Visibility.Collapsed;
@@ -519,7 +520,7 @@ namespace Win_Elite_App.Pages.OTB
         }
 
         /// <summary>
-        /// Cancel is placed before OK. Each button sets DialogResult after closing the dialog.
+        /// Cancel is placed before OK. Each button sets DialogResult before closing the dialog.
         /// </summary>
         private bool showWarnDeleteDialog()
         {
@@ -531,8 +532,8 @@ namespace Win_Elite_App.Pages.OTB
             };
             Button okbtn = new Button() { Content = Win_Elite_App.Resources.Resources.LOk, Style = new Style(typeof(Button), Application.Current.FindResource("PawButton") as Style) };
             Button cancelbtn = new Button() { Content = Win_Elite_App.Resources.Resources.LCancel, Style = new Style(typeof(Button), Application.Current.FindResource("PawButton") as Style) };
-            okbtn.Click += (ss, ee) => { WarnDeleteDialog.Close(); WarnDeleteDialog.DialogResult = true; };
-            cancelbtn.Click += (ss, ee) => { WarnDeleteDialog.Close(); WarnDeleteDialog.DialogResult = false; };
+            okbtn.Click += (ss, ee) => { WarnDeleteDialog.DialogResult = true; WarnDeleteDialog.Close(); };
+            cancelbtn.Click += (ss, ee) => { WarnDeleteDialog.DialogResult = false; WarnDeleteDialog.Close(); };
             WarnDeleteDialog.Buttons = new[] { cancelbtn, okbtn };
             WarnDeleteDialog.ShowDialog();
             return WarnDeleteDialog.DialogResult.Value;
@@ -712,6 +713,7 @@ namespace Win_Elite_App.Pages.OTB
                 DeviceControlSP.Visibility = Visibility.Visible;
                 DeviceControlGR.Visibility = Visibility.Collapsed;
                 AddPlanPanel.Visibility = Visibility.Visible;
+                _timer.Stop();
                 this.Content = new OTBPg();
         }
 
