@@ -98,18 +98,7 @@ namespace Win_Elite_App.Pages.Titlelink
             }
             else if (curToolVer != webToolBoxVersion) // current UI version is not same
             {
-                int cur = int.Parse(curToolVer.Replace(".", string.Empty));
-                if (cur < 1000)
-                {
-                    cur *= 10;
-                }
-
-                int web = int.Parse(webToolBoxVersion.Replace(".", string.Empty));
-                if (web < 1000)
-                {
-                    web *= 10;
-                }
-                if (web > cur) //web version is higher, update UI
+                if (compareVersionParts(webToolBoxVersion, curToolVer) > 0) //web version is higher, update UI
                 {
                     isShow = true;
                 }
@@ -132,6 +121,22 @@ namespace Win_Elite_App.Pages.Titlelink
             {
                 global_var.SWUpgradeReminderIsShow = false;
             }
+        }
+
+        private static int compareVersionParts(string a, string b)
+        {
+            string[] pa = a.Split('.');
+            string[] pb = b.Split('.');
+            for (int i = 0; i < Math.Max(pa.Length, pb.Length); i++)
+            {
+                int x = i < pa.Length ? int.Parse(pa[i]) : 0;
+                int y = i < pb.Length ? int.Parse(pb[i]) : 0;
+                if (x != y)
+                {
+                    return x.CompareTo(y);
+                }
+            }
+            return 0;
         }
 
         private void StatementLabe_MouseLeftButtonUp(object sender, RoutedEventArgs e)
