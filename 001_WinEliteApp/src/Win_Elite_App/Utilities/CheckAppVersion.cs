@@ -55,6 +55,8 @@ namespace Win_Elite_App.Utilities
             }
             catch
             {
+                if (!IsBackgroundCall)
+                    MessageDialog.MessageDialogwithOK(Resources.Resources.LInformation, "/Images/ic_log_info.png", Resources.Resources.MSG_PleaseCheckInternetConnection);
                 return "0000";
             }
         }
@@ -81,7 +83,7 @@ namespace Win_Elite_App.Utilities
                 }
                 else
                 {
-                    if (!IsBackgroundCall)
+                    if (!IsBackgroundCall && VersionOnWeb != new Version(0, 0, 0, 0))
                         MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_info.png", Resources.Resources.MSG_HaveLatestVersion);
                 }
             }
