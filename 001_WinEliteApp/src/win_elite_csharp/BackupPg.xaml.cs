@@ -459,6 +459,7 @@ namespace win_elite_csharp
                     AppLog.LogEX("Delete Backup task Registry Fail", Ex.ToString());
                 }
                 LoadPlans();
+                _mainWindow.ReGetRealTimeBackupPlans();
             }
             else
             {
