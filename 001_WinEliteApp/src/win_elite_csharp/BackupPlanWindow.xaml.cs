@@ -654,7 +654,7 @@ namespace win_elite_csharp
                             isExist = true;
                             break;
                         }
-                        else if (listItem.str_FileName.Contains(item))
+                        else if (IsUnderPath(listItem.str_FileName, item))
                         {
                             DeleteItem.Add(listItem);
                         }
@@ -703,7 +703,7 @@ namespace win_elite_csharp
                             isExist = true;
                             break;
                         }
-                        else if (item.Contains(listItem.str_FileName))
+                        else if (IsUnderPath(item, listItem.str_FileName))
                         {
                             isExistPath = true;
                             break;
@@ -739,6 +739,12 @@ namespace win_elite_csharp
             BackupItemListView.Items.Clear();
         }
 
+        private static bool IsUnderPath(String path, String parent)
+        {
+            String prefix = parent.EndsWith("\\") ? parent : parent + "\\";
+            return path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
+        }
+
         void CalculateCountAndSize()
         {
             if (previous_thread != null && previous_thread.IsAlive)
@@ -768,7 +774,7 @@ namespace win_elite_csharp
             l_filesize = 0;
             Boolean NoAccessibility = false;
             List<BackupItem> backupItem_NoAccess = new List<BackupItem>();
-            foreach (BackupItem item in BackupItemListView.Items)
+            foreach (BackupItem item in (List<BackupItem>)this.Dispatcher.Invoke(new Func<List<BackupItem>>(() => BackupItemListView.Items.Cast<BackupItem>().ToList())))
             {
                     if (!File.Exists(item.str_FileName))
                     {
