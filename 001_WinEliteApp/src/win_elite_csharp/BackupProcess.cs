@@ -198,6 +198,7 @@ namespace win_elite_csharp
                 // recorded by FolderOnCreated is skipped so it is not copied twice.
                 if (e.FullPath.Equals(current_created))
                 {
+                    current_created = string.Empty;
                     return;
                 }
                 RealTimeFileCopy(e.FullPath);
@@ -293,6 +294,11 @@ namespace win_elite_csharp
                     // extension such as ".docx", this keeps the versioned copy next to the
                     // original with its extension intact.
                     _dest = _dest.Remove(_dest.Length - 5) + s_LastSyncTime + _dest.Substring(_dest.Length - 5);
+                    destDir = System.IO.Path.GetDirectoryName(_dest);
+                    if (!Directory.Exists(destDir))
+                    {
+                        Directory.CreateDirectory(destDir);
+                    }
 
                     File.Copy(e.FullPath, _dest, true);
                     // LastSyncTime is written only after the copy succeeds.
@@ -873,6 +879,10 @@ namespace win_elite_csharp
             {
                 try
                 {
+                    if ((current_thread.ThreadState & (System.Threading.ThreadState.Suspended | System.Threading.ThreadState.SuspendRequested)) != 0)
+                    {
+                        current_thread.Resume();
+                    }
                     current_thread.Abort();
                 }
                 catch
