@@ -140,6 +140,8 @@ namespace win_elite_csharp
                     }
 
                 }
+                else
+                    throw new FileNotFoundException("Source file not found: " + s_SourcePath);
 
                 if (b_EX_FailFlag)
                 {
@@ -192,11 +194,11 @@ namespace win_elite_csharp
             {
                 
                 b_EX_FailFlag = true;
-                if (!(t_current_Decrypt == null) & t_current_Decrypt.IsAlive)
+                DecryptFailed();
+                if (t_current_Decrypt != null && t_current_Decrypt.IsAlive)
                 {
                     t_current_Decrypt.Abort();
                 }
-                DecryptFailed();
             }
             s_LastExtractingFile = e.FileInfo.FileName;
         }
@@ -255,6 +257,10 @@ namespace win_elite_csharp
             {
                 try // 이미 죽어있을 수 있으니...
                 {
+#pragma warning disable 612, 618
+                    if ((t_current_Decrypt.ThreadState & System.Threading.ThreadState.Suspended) != 0)
+                        t_current_Decrypt.Resume();
+#pragma warning restore 612, 618
                     t_current_Decrypt.Abort();
                     if (current_fs != null)
                         current_fs.Dispose();
