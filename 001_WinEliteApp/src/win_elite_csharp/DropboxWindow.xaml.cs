@@ -229,9 +229,9 @@ namespace win_elite_csharp
                 // The stored token is Base64 DES text from GetAccessToken; decrypting it here
                 // means callers must always pass the encrypted form.
                 userToken = TextEncrypt.desDecryptBase64(userToken);
-                // The client is disposed when this using block ends, yet Globaldbx keeps the
-                // reference and is passed to the listing started below and to later downloads.
-                using (var dbx = new DropboxClient(userToken, config))
+                // The client stays open in Globaldbx and is passed to the listing started below
+                // and to later downloads.
+                var dbx = new DropboxClient(userToken, config);
                 {
                     Globaldbx = dbx;
                     var full = await dbx.Users.GetCurrentAccountAsync();
@@ -363,7 +363,13 @@ namespace win_elite_csharp
             }
 
             var list = await dbx.Files.ListFolderAsync(item);
-            foreach (var FolderItem in list.Entries)
+            var entries = new List<Metadata>(list.Entries);
+            while (list.HasMore)
+            {
+                list = await dbx.Files.ListFolderContinueAsync(list.Cursor);
+                entries.AddRange(list.Entries);
+            }
+            foreach (var FolderItem in entries)
             {
                 if (FolderItem.IsFolder)
                 {
@@ -438,6 +444,7 @@ namespace win_elite_csharp
                             {
                                 AppLog.LogDebugInfo(item.path);
                                 string txt = target; // Path where the file will be written
+                                Directory.CreateDirectory(Path.GetDirectoryName(txt));
                                 File.WriteAllBytes(txt, await response.GetContentAsByteArrayAsync());
                             }
                         }
