@@ -287,7 +287,8 @@ namespace win_elite_csharp
             {
                 if (fs != null)
                     fs.Dispose();
-                File.Delete(DestinationPath);
+                if (!string.IsNullOrEmpty(DestinationPath))
+                    File.Delete(DestinationPath);
                 EncryptFailed(ex.ToString());
                 AppLog.LogEX("EncrptyFunction Failed", ex.ToString());
             }
@@ -296,7 +297,8 @@ namespace win_elite_csharp
             {
                 if (fs != null)
                     fs.Dispose();
-                File.Delete(DestinationPath);
+                if (!string.IsNullOrEmpty(DestinationPath))
+                    File.Delete(DestinationPath);
                 EncryptFailed(ex.ToString());
                 AppLog.LogEX("EncrptyFunction Failed", ex.ToString());
             }
@@ -410,6 +412,10 @@ namespace win_elite_csharp
                 {
                     try
                     {
+                        if ((t_current_encrypt.ThreadState & (System.Threading.ThreadState.Suspended | System.Threading.ThreadState.SuspendRequested)) != 0)
+                        {
+                            t_current_encrypt.Resume();
+                        }
                         t_current_encrypt.Abort();
                         if (current_fs != null)
                         {
