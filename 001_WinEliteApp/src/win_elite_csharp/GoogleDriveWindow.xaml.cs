@@ -155,9 +155,10 @@ namespace win_elite_csharp
                 // "Root" is the Drive alias for the top-level folder.
                 GetFiles("Root");
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                
+                AppLog.LogEX("Google Drive Auth Error", ex.ToString());
+                MessageBox.Show((string)Application.Current.FindResource("LCloudError"), "GarnoVia", MessageBoxButton.OK, MessageBoxImage.Hand);
             }
         }
 
@@ -186,6 +187,9 @@ namespace win_elite_csharp
                     if (result == MessageBoxResult.Yes)
                     {
                         resetAllUI();
+                        PauseBtn.Visibility = Visibility.Visible;
+                        DLCancelBtn.Visibility = Visibility.Visible;
+                        ExitBtn.Visibility = Visibility.Collapsed;
                         // The retry runs on a new thread stored in t_CurrentDLThread, so Pause,
                         // Resume and Cancel act on the retry rather than on the finished thread.
                         Thread thr = new Thread(() =>
@@ -375,6 +379,10 @@ namespace win_elite_csharp
             // the window closes.
             RwIni.WriteValue(DBSection, wordToken, "NULL");
             RwIni.WriteValue(DBSection, wordKey, "NULL");
+            if (System.IO.File.Exists(GoogleLogonPath))
+            {
+                System.IO.File.Delete(GoogleLogonPath);
+            }
             this.Close();
         }
 
@@ -727,6 +735,7 @@ namespace win_elite_csharp
         {
             // Level 0 keeps only the root button.
             RemoveSubButton(0);
+            i_currentLevel = 0;
             SelectAllCheckbox.IsChecked = false;
             GetFiles("Root");
         }
@@ -760,6 +769,10 @@ namespace win_elite_csharp
                     // Abort raises ThreadAbortException inside the worker. The empty catch in the
                     // loop cannot stop it, because the runtime re-raises it at the end of that
                     // catch block.
+                    if ((t_CurrentDLThread.ThreadState & System.Threading.ThreadState.Suspended) != 0)
+                    {
+                        t_CurrentDLThread.Resume();
+                    }
                     t_CurrentDLThread.Abort();
                 }
                 catch { }
