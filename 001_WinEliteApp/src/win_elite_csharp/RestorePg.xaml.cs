@@ -527,8 +527,8 @@ namespace win_elite_csharp
 
         /// <summary>
         /// Restore is refused while the Sync registry key exists at all, whatever its contents. The
-        /// Copying flag is set before the existence check. It is only reset after the dialog
-        /// closes, so when no backup files are found it stays true.
+        /// Copying flag is set before the existence check. It is reset after the dialog closes,
+        /// or when no backup files are found.
         /// </summary>
         private void RestoreNowBtn_Click(object sender, RoutedEventArgs e)
         {
@@ -558,6 +558,7 @@ namespace win_elite_csharp
                 }
                 else
                 {
+                    ((App)Application.Current).Copying = false;
                     MessageBox.Show(Application.Current.FindResource("MSG_CannotFindBackupFiles") as string, "Backup Utility",
                         MessageBoxButton.OK, MessageBoxImage.Error);
                 }
