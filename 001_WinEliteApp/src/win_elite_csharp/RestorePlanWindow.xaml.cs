@@ -216,6 +216,10 @@ namespace win_elite_csharp
                     return;
                 }
             }
+            if (rs_process != null && !IsRestoreFinished)
+                rs_process.RestoreCanceled();
+            if (timer != null)
+                timer.Stop();
             FirstGrid.Visibility = Visibility.Collapsed;
             SecondGrid.Visibility = Visibility.Visible;
             SetAndStartRestoreProcess();
