@@ -88,6 +88,8 @@ namespace win_elite_csharp
         /// </summary>
         private void CloseBtn_Click(object sender, RoutedEventArgs e)
         {
+            delayTimer.Elapsed -= DelayedStart;
+            delayTimer.Stop();
             if (!CopyCompleted) {
                 backupProcess.BackupFailed(true);
             }
