@@ -379,6 +379,10 @@ namespace win_elite_csharp
 
             process.Start();
             process.WaitForExit();
+            if (process.ExitCode != 0)
+            {
+                throw new InvalidOperationException("SCHTASKS /Create exited with code " + process.ExitCode);
+            }
         }
 
         public void DeleteTask()
