@@ -88,7 +88,7 @@ namespace Win_Elite_App.Pages.Cloud
                 Alphaleonis.Win32.Filesystem.FileInfo fi = new Alphaleonis.Win32.Filesystem.FileInfo(folderDialog.FileName);
                 OneDriveDestTB.Text = fi.FullName;
 
-                Alphaleonis.Win32.Filesystem.DriveInfo DstDrive = new Alphaleonis.Win32.Filesystem.DriveInfo(OneDriveDestTB.Text.Substring(0, 1));
+                Alphaleonis.Win32.Filesystem.DriveInfo DstDrive = new Alphaleonis.Win32.Filesystem.DriveInfo(System.IO.Path.GetPathRoot(OneDriveDestTB.Text));
                 if (DstDrive.IsReady)
                 {
                     lDiskCapacity = DstDrive.AvailableFreeSpace;
@@ -173,6 +173,9 @@ namespace Win_Elite_App.Pages.Cloud
                 {
                     errorFile = parts.FirstOrDefault();
                     Dispatcher.Invoke(() => MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_info.png", errorFile + " File / Folder name is more than 255 characters"));
+                    // Marks the job as cancelled, so the completion handler does not start a
+                    // download.
+                    e.Cancel = true;
                     return;
                 }
             }
@@ -229,6 +232,15 @@ namespace Win_Elite_App.Pages.Cloud
             {
                 OneDriveBackupButton.IsEnabled = true;
                 LoadingIndicatorOneDrive.IsBusy = false;
+                if (e.Error != null)
+                {
+                    AppLog.LogEX("OneDriveBackupDoWork Exception", e.Error.ToString());
+                    return;
+                }
+                if (e.Cancelled)
+                {
+                    return;
+                }
                 lOneDriveCapacityDownloaded = 0;
                 ShowPageState((int)PageState.OneDriveDownloadPage);
                 OneDriveDownloadProcessGrid.Visibility = System.Windows.Visibility.Visible;
@@ -576,6 +588,8 @@ namespace Win_Elite_App.Pages.Cloud
                     if (retry)
                     {
                         resetODAllUI();
+                        OneDriveDLCancelBtn.Visibility = System.Windows.Visibility.Visible;
+                        OneDriveExitBtn.Visibility = System.Windows.Visibility.Collapsed;
                         // The retry runs on its own thread so the dialog's Dispatcher.Invoke call
                         // returns.
                         Thread workThread = new Thread(() => DownloadOneDriveFail(backupFailList, backupDestination));
