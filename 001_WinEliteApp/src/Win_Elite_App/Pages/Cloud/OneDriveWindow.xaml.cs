@@ -261,6 +261,7 @@ namespace Win_Elite_App.Pages.Cloud
         private void RootDriveBtn_Click(object sender, RoutedEventArgs e)
         {
             RemoveSubButton(0);
+            i_currentLevel = 0;
             SelectAllCheckbox.IsChecked = false;
             LoadFolderFromPath("Root");
         }
