@@ -797,9 +797,12 @@ namespace Win_Elite_App.Pages.Disklock
             
             this.ButtonGoogleUnlockPW.IsEnabled = false;
             this.UseGoogleUnlock = true;
-            // The button stays disabled if the serial cannot be read, because this early return
-            // skips the re-enable at the end.
-            if (!GetDeviceSN()) return;
+            if (!GetDeviceSN())
+            {
+                this.UseGoogleUnlock = false;
+                this.ButtonGoogleUnlockPW.IsEnabled = true;
+                return;
+            }
             if (MainWindow.CheckWebConnection() == true)
             {
                 try
