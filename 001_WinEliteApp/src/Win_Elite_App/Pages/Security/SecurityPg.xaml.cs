@@ -404,6 +404,8 @@ namespace Win_Elite_App.Pages.Security
                     //------------------
 
                 }
+                else
+                    throw new FileNotFoundException("Source file not found: " + s_SourcePath);
                 EncryptFinish(s_SourcePath);
 
                 AppLog.LogIN("MSG_EncryptionCompleted(" + s_SourcePath + ")");
@@ -780,6 +782,8 @@ namespace Win_Elite_App.Pages.Security
                         }
                     }
                 }
+                else
+                    throw new FileNotFoundException("Source file not found: " + s_SourcePath);
                 // b_EX_FailFlag is set only by the check and the extractor event handlers above, so
                 // it reflects this run only because every exit path resets it to false.
                 if (b_EX_FailFlag == true)
