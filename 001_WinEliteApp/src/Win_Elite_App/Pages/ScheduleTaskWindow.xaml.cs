@@ -93,6 +93,8 @@ namespace Win_Elite_App.Pages
 
         private void CloseBtn_Click(object sender, RoutedEventArgs e)
         {
+            this.delayTimer.Elapsed -= DelayedStart;
+            this.delayTimer.Stop();
             if (!CopyCompleted)
             {
                 this.backupProcess.BackupFailed(true);
