@@ -251,10 +251,8 @@ namespace Win_Elite_App.Pages.Cloud
                     ProgressTB.Text = "100%";
                 }
                 CopyStatusTB.Text = Win_Elite_App.Resources.Resources.LCompleted;
-                string aaa = string.Format("{0}/{1}", d_CurrentDLCount, d_AllDLCount);
-                FileProgressTB.Text = aaa;
-                string bbb = string.Format("{0}", i_ErrorCount);
-                FileProgressFailTB.Text = bbb;
+                FileProgressTB.Text = string.Format("{0}/{1}", d_CurrentDLCount, d_AllDLCount);
+                FileProgressFailTB.Text = string.Format("{0}", i_ErrorCount);
 
                 DropboxDownloadProcessGrid.Visibility = Visibility.Hidden;
                 DropboxDownloadFinishGrid.Visibility = Visibility.Visible;
@@ -278,8 +276,7 @@ namespace Win_Elite_App.Pages.Cloud
                     CopyProgress.SetPercent(percent);
                     ProgressTB.Text = ((int)percent).ToString() + "%";
                     CopyProgress.Refresh();
-                    string aaa = string.Format("{0}/{1}" + Win_Elite_App.Resources.Resources.LFilecounter + ", {2}" + Win_Elite_App.Resources.Resources.LFailed, d_CurrentDLCount, d_AllDLCount, i_ErrorCount);
-                    FileProgressTB.Text = aaa;
+                    FileProgressTB.Text = string.Format("{0}/{1}" + Win_Elite_App.Resources.Resources.LFilecounter + ", {2}" + Win_Elite_App.Resources.Resources.LFailed, d_CurrentDLCount, d_AllDLCount, i_ErrorCount);
 
                 }
             });
@@ -464,10 +461,8 @@ namespace Win_Elite_App.Pages.Cloud
                     GA4tracker.trackEventAsync(EventName.CloudBackupResult, ref parameters);
                 }
                 GoogleDriveCopyStatusTB.Text = Win_Elite_App.Resources.Resources.LCompleted;
-                string aaa = string.Format("{0}/{1}", d_CurrentDLCount, d_AllDLCount);
-                GoogleDriveFileProgressTB.Text = aaa;
-                string bbb = string.Format("{0}", i_ErrorCount);
-                GoogleDriveFileProgressFailTB.Text = bbb;
+                GoogleDriveFileProgressTB.Text = string.Format("{0}/{1}", d_CurrentDLCount, d_AllDLCount);
+                GoogleDriveFileProgressFailTB.Text = string.Format("{0}", i_ErrorCount);
 
                 GoogleDriveDownloadProcessGrid.Visibility = Visibility.Hidden;
                 GoogleDriveDownloadFinishGrid.Visibility = Visibility.Visible;
@@ -543,10 +538,8 @@ namespace Win_Elite_App.Pages.Cloud
                 GoogleDriveCopyProgress.SetPercent(100, setImmediately: true);
                 GoogleDriveProgressTB.Text = "100%";
                 GoogleDriveCopyStatusTB.Text = Win_Elite_App.Resources.Resources.LCompleted;
-                string aaa = string.Format("{0}/{1}" + Win_Elite_App.Resources.Resources.LFilecounter, d_CurrentDLCount, d_AllDLCount);
-                GoogleDriveFileProgressTB.Text = aaa;
-                string bbb = string.Format("{0}" + Win_Elite_App.Resources.Resources.LFailed, i_ErrorCount);
-                GoogleDriveFileProgressFailTB.Text = bbb;
+                GoogleDriveFileProgressTB.Text = string.Format("{0}/{1}" + Win_Elite_App.Resources.Resources.LFilecounter, d_CurrentDLCount, d_AllDLCount);
+                GoogleDriveFileProgressFailTB.Text = string.Format("{0}" + Win_Elite_App.Resources.Resources.LFailed, i_ErrorCount);
 
                 GoogleDriveDownloadProcessGrid.Visibility = Visibility.Hidden;
                 GoogleDriveDownloadFinishGrid.Visibility = Visibility.Visible;
@@ -570,8 +563,7 @@ namespace Win_Elite_App.Pages.Cloud
                     GoogleDriveCopyProgress.SetPercent(percent);
                     GoogleDriveProgressTB.Text = ((int)percent).ToString() + "%";
                     GoogleDriveCopyProgress.Refresh();
-                    string aaa = string.Format("{0}/{1}" + Win_Elite_App.Resources.Resources.LFilecounter + ", {2}" + Win_Elite_App.Resources.Resources.LFailed, d_CurrentDLCount, d_AllDLCount, i_ErrorCount);
-                    GoogleDriveFileProgressTB.Text = aaa;
+                    GoogleDriveFileProgressTB.Text = string.Format("{0}/{1}" + Win_Elite_App.Resources.Resources.LFilecounter + ", {2}" + Win_Elite_App.Resources.Resources.LFailed, d_CurrentDLCount, d_AllDLCount, i_ErrorCount);
 
                 }
             });
