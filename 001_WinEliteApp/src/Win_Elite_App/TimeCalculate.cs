@@ -11,9 +11,9 @@ namespace Win_Elite_App
         /// </summary>
         public static string ConvertToTimeSpan(double time)
         {
-            double hour = Math.Floor(time / (double)(60 * 60));
-            double min = Math.Floor((time % (double)(60 * 60)) / (double)(60));
-            double sec = Math.Floor(time % (double)(60));
+            double hour = Math.Floor(time / (60 * 60));
+            double min = Math.Floor((time % (60 * 60)) / 60);
+            double sec = Math.Floor(time % 60);
             return string.Format(System.Globalization.CultureInfo.CurrentCulture, "{0:00}:{1:00}:{2:00}", hour, min, sec);
         }
     }

@@ -606,7 +606,7 @@ namespace Win_Elite_App.Pages.Backup
                 if (readKey != null)
                 {
                     object eValue = readKey.GetValue("Encrypt");
-                    int Encrypt = eValue != null ? (int)eValue : (int)0;
+                    int Encrypt = eValue != null ? (int)eValue : 0;
                     if (Encrypt == 1)
                     {
                         if (TextEncrypt.MD5Hasher(MessageDialog.MessageDialogwith1PWOKCancel(

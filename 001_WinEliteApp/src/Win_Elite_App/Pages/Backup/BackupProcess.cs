@@ -869,7 +869,7 @@ namespace Win_Elite_App.Pages.Backup
                     if (MessageDialog.MessageDialogwithYesNo(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_info.png", Win_Elite_App.Resources.Resources.MSG_TaskInfoChange))
                     {
                         Plankey.SetValue("FileCount", (int)d_CurrentFileCount, RegistryValueKind.DWord);
-                        Plankey.SetValue("FileSize", (long)l_currentSize, RegistryValueKind.QWord);
+                        Plankey.SetValue("FileSize", l_currentSize, RegistryValueKind.QWord);
                         RWIni.WriteValue(INI_SECTION, "FileCount", d_CurrentFileCount.ToString());
                         RWIni.WriteValue(INI_SECTION, "FileSize", l_currentSize.ToString());
                         folderCount = 0;

@@ -187,9 +187,9 @@ namespace Win_Elite_App.Pages.Cloud
             {
                 if (DF.Folder != null)
                 {
-                    // The value 0 for clientType asks for thumbnails nested under each child as
-                    // well. Any other value expands only the children's own thumbnails.
-                    string expand = (int)onedriveWindow.clientType == 0 ? "thumbnails,children($expand=thumbnails)" : "thumbnails,children";
+                    // A Consumer account asks for thumbnails nested under each child as well. Any
+                    // other account expands only the children's own thumbnails.
+                    string expand = onedriveWindow.clientType == OneDriveWindow.ClientType.Consumer ? "thumbnails,children($expand=thumbnails)" : "thumbnails,children";
                     DriveItem folderInfo = await onedriveWindow.graphClient.Drive.Items[DF.Id].Request().Expand(expand).GetAsync();
 
                     List<DriveItem> subItems = new List<DriveItem>();

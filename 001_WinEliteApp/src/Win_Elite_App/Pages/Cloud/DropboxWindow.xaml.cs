@@ -157,7 +157,7 @@ namespace Win_Elite_App.Pages.Cloud
                 // which the NavigationStarting handler reads.
                 string authorizationUrl = $"{ConfigurationManager.AppSettings["DropboxAuthorizeUrl"]}?client_id={appKey}&force_reauthentication=true&disable_signup=true&response_type=token&state={state}&redirect_uri={redirectUrl}";
                 browser.Source = new Uri(authorizationUrl);
-                ((UIElement)browser).Visibility = Visibility.Visible;
+                browser.Visibility = Visibility.Visible;
 
                 // Turning off the busy cover exposes the sign-in page for the user.
                 if (BusyIndicator != null) BusyIndicator.IsBusy = false;
@@ -184,7 +184,7 @@ namespace Win_Elite_App.Pages.Cloud
                 // 取消導航，不允許顯示 token URL
                 e.Cancel = true;
                 
-                ((UIElement)browser).Visibility = Visibility.Hidden;
+                browser.Visibility = Visibility.Hidden;
                 if (BusyIndicator != null) BusyIndicator.IsBusy = true;
 
                 string accessToken = ExtractAccessToken(url);
