@@ -295,7 +295,7 @@ namespace Win_Elite_App.Pages.Cloud
                 source.Cancel();
             }
             bDropboxDownloadCancelled = true;
-            ShowPageState(1);
+            ShowPageState((int)PageState.DropBoxPage);
             this.Dispatcher.Invoke(() =>
             {
                 DropboxBackupButton.IsEnabled = false;
@@ -317,7 +317,7 @@ namespace Win_Elite_App.Pages.Cloud
 
         private void ExitBtn_Click(object sender, RoutedEventArgs e)
         {
-            ShowPageState(0);
+            ShowPageState((int)PageState.FirstPage);
             CopyProgress.SetPercent(0, setImmediately: true);
             ProgressTB.Text = "0%";
             DLCancelBtn.Visibility = Visibility.Visible;
@@ -635,7 +635,7 @@ namespace Win_Elite_App.Pages.Cloud
                     return;
                 }
                 lGoogleDriveCapacityDownloaded = 0;
-                ShowPageState(4);
+                ShowPageState((int)PageState.GoogleDriveDownloadPage);
                 GoogleDriveDownloadProcessGrid.Visibility = Visibility.Visible;
                 GoogleDriveDownloadFinishGrid.Visibility = Visibility.Hidden;
                 GoogleDriveCopyStatusTB.Text = Win_Elite_App.Resources.Resources.MSG_PleaseWaitForFileCalculationFinish;

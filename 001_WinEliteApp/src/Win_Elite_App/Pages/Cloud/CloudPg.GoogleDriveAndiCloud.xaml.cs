@@ -466,7 +466,7 @@ namespace Win_Elite_App.Pages.Cloud
             // calls GoogleDrivePlanFinish itself.
             _cts.Cancel();
             bGoogleDriveDownloadCancelled = true;
-            this.ShowPageState(2);
+            this.ShowPageState((int)PageState.GoogleDrivePage);
             this.Dispatcher.Invoke(new System.Action(() =>
             {
                 // The button stays off and the spinner on until the download loop catches the
@@ -483,7 +483,7 @@ namespace Win_Elite_App.Pages.Cloud
 
         private void GoogleDriveExitBtn_Click(object sender, RoutedEventArgs e)
         {
-            this.ShowPageState(0);
+            this.ShowPageState((int)PageState.FirstPage);
             ProgressBarExtensions.SetPercent(this.GoogleDriveCopyProgress, 0.00, true);
             this.GoogleDriveProgressTB.Text = "0%";
             GoogleDriveDLCancelBtn.Visibility = Visibility.Visible;
@@ -723,7 +723,7 @@ namespace Win_Elite_App.Pages.Cloud
                 // The download page is shown only when there is something to report. The download
                 // thread still starts even when the list is empty.
                 if (downloadFileList.Count > 0 || downloadFailList.Count > 0)
-                    this.ShowPageState(6);
+                    this.ShowPageState((int)PageState.iCloudDriveDownloadPage);
 
                 this.iCloudDriveDownloadProcessGrid.Visibility = Visibility.Visible;
                 this.iCloudDriveDownloadFinishGrid.Visibility = Visibility.Hidden;

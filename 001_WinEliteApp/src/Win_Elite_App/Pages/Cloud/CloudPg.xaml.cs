@@ -115,7 +115,7 @@ namespace Win_Elite_App.Pages.Cloud
             InitializeComponent();
             Gtracker = new GoogleTracker("UA-00000000-0");
             GA4tracker = new GoogleTracker_GA4();
-            ShowPageState(0);
+            ShowPageState((int)PageState.FirstPage);
             Instance = this;
             // The window hookup and disk scan wait for Loaded, because Window.GetWindow needs the
             // control to be in a window's visual tree.

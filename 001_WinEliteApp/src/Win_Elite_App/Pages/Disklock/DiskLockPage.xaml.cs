@@ -30,7 +30,7 @@ namespace Win_Elite_App.Pages.Disklock
                     var passHasGoogleData = UseGoogleLock;
 
                     //Disk Lock
-                    nowPageState = 3;
+                    nowPageState = (int)PageState.SetPWState;
 
                     parameters.Add(EventParameter.Value, Value.DiskLock);
                     if (passHasGoogleData == true)
@@ -142,7 +142,7 @@ namespace Win_Elite_App.Pages.Disklock
                             int esdAt = modelName.ToUpper().IndexOf("ESD");
                             ESD_ModelNameShort = esdAt >= 0 ? modelName.Substring(esdAt).ToUpper() : modelName;
                             MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, imagePath: "/Images/ic_log_success.png", contentText: Win_Elite_App.Resources.Resources.LockSuccess);
-                            ShowPageState(8);
+                            ShowPageState((int)PageState.EmailValidationState);
 
                             await System.Threading.Tasks.Task.Run(() => { return OTPFunctions.removeData(sn, null); });
                             return;
@@ -279,7 +279,7 @@ namespace Win_Elite_App.Pages.Disklock
             {
                 if (LockButton.Content.ToString() == Win_Elite_App.Resources.Resources.LNext)
                 {
-                    ShowPageState(8);
+                    ShowPageState((int)PageState.EmailValidationState);
                 }
                 else if (LockButton.Content.ToString() == Win_Elite_App.Resources.Resources.LLock_Disk)
                 {
@@ -536,7 +536,7 @@ namespace Win_Elite_App.Pages.Disklock
             unlockPageLoading = false;
             deviceRing.IsActive = false;
 
-            if (nowPageState != 4)
+            if (nowPageState != (int)PageState.UnLockPWState)
             {
                 return;
             }

@@ -527,7 +527,7 @@ namespace Win_Elite_App.Pages.Disklock
         {
             if (DiskList.Count > 0)
             {
-                ShowPageState(0);
+                ShowPageState((int)PageState.FirstState);
                 selectedDiskIndex = 0;
 
                 DriveListBox.SelectedIndex = selectedDiskIndex;
@@ -697,7 +697,7 @@ namespace Win_Elite_App.Pages.Disklock
             else
             {
                 // State 1 is the empty page shown when no drive passed the filters.
-                ShowPageState(1);
+                ShowPageState((int)PageState.NoDeivceState);
                 BorderImgDisk.Visibility = Visibility.Hidden;
                 TBDiskLetter.Visibility = Visibility.Hidden;
                 TBDiskLabel.Visibility = Visibility.Hidden;

@@ -519,7 +519,7 @@ namespace Win_Elite_App.Pages.Disklock
                     if (!((trimmedDeviceModel.StartsWith("TS") && (deviceModel.Contains("SSD230S") || deviceModel.Contains("SSD250N") || deviceModel.Contains("SSD370S") || deviceModel.Contains("SSD220S") || deviceModel.Contains("SSD220Q") || deviceModel.Contains("SSD225S"))) || trimmedDeviceModel.StartsWith("WD") || trimmedDeviceModel.StartsWith("ST")))
                     {
                         AppLog.LogCrash("Model = " + deviceModel + " isLock = " + isLock + " isPWExpired = " + isPWExpired);
-                        ShowPageState(7);
+                        ShowPageState((int)PageState.ASMHintState);
                         return;
                     }
                     isEnclosureDevice = true;
@@ -578,7 +578,7 @@ namespace Win_Elite_App.Pages.Disklock
                 {
                     return;
                 }
-                ShowPageState(4); // 切換到解鎖頁面
+                ShowPageState((int)PageState.UnLockPWState); // 切換到解鎖頁面
             }
             else
             {
@@ -609,11 +609,11 @@ namespace Win_Elite_App.Pages.Disklock
                     // password) for a drive that unlocks with a password, 3 otherwise.
                     if (diskType.Contains("unlock with password"))
                     {
-                        ShowPageState(2);
+                        ShowPageState((int)PageState.LockedState);
                     }
                     else
                     {
-                        ShowPageState(3);
+                        ShowPageState((int)PageState.SetPWState);
                     }
                 }
 

@@ -60,7 +60,7 @@ namespace Win_Elite_App.Pages.Disklock
 			string modelName    = this.DiskList[this.selectedDiskIndex][1];
 			string diskLabel    = this.TBDiskLabel.Text;
 			JsonData usedData   = this.selectedJsonData;
-			this.nowPageState = 4;
+			this.nowPageState = (int)PageState.UnLockPWState;
 			this.BeforeStatus = this.NowStatus;
 			this.ClickBtn     = "UnlockBtn";
 			((App)Application.Current).Copying = true;
@@ -140,7 +140,7 @@ namespace Win_Elite_App.Pages.Disklock
 					}
 					string message = string.Format(Win_Elite_App.Resources.Resources.MSG_ForgetPW_Fail, usedData?.createAt.ToString() ?? "");
 					MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_fail.png", message);
-					this.ShowPageState(4);
+					this.ShowPageState((int)PageState.UnLockPWState);
 				}
 			}
 			else

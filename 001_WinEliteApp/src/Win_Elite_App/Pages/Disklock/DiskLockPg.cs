@@ -518,37 +518,37 @@ namespace Win_Elite_App.Pages.Disklock
             this.StopLinkPolling();
             // State 9 returns to state 4 and clears all six verification code boxes; state 10
             // returns to state 8; every other state returns to 0.
-            if (this.nowPageState == 9)
+            if (this.nowPageState == (int)PageState.ForgetPWState)
             {
                 this.Validationcode1_ForgetPW.Text = (this.Validationcode2_ForgetPW.Text = (this.Validationcode3_ForgetPW.Text = (this.Validationcode4_ForgetPW.Text = (this.Validationcode5_ForgetPW.Text = (this.Validationcode6_ForgetPW.Text = "")))));
                 this.validationCodeForgetPW = "";
                 this.CountDownLabel_ForgetPW.Visibility = Visibility.Hidden;
-                this.ShowPageState(4);
+                this.ShowPageState((int)PageState.UnLockPWState);
                 return;
             }
-            if (this.nowPageState == 10)
+            if (this.nowPageState == (int)PageState.ValidationState)
             {
                 this.CountDownLabel.Visibility = Visibility.Hidden;
-                this.ShowPageState(8);
+                this.ShowPageState((int)PageState.EmailValidationState);
                 return;
             }
-            this.ShowPageState(0);
+            this.ShowPageState((int)PageState.FirstState);
         }
         
 
         private void ButtonGoUnlockPW_Click(object sender, RoutedEventArgs e)
         {
-            this.ShowPageState(4);
+            this.ShowPageState((int)PageState.UnLockPWState);
         }
 
         private void ButtonGoModifyPW_Click(object sender, RoutedEventArgs e)
         {
-            this.ShowPageState(5);
+            this.ShowPageState((int)PageState.ModifyPWState);
         }
 
         private void ButtonGoRemovePW_Click(object sender, RoutedEventArgs e)
         {
-            this.ShowPageState(6);
+            this.ShowPageState((int)PageState.DisablePWState);
         }
 
         private void ShowUnlockPasswordCharsCheckBox_Checked(object sender, RoutedEventArgs e)
