@@ -986,7 +986,7 @@ namespace Win_Elite_App.Pages.Backup
                     }
                 }));
 
-                //SSD5 - 一開始進來此頁面 OTB + "+"則產生一個task然後執行Backup now.
+                //一開始進來此頁面 OTB + "+"則產生一個task然後執行Backup now.
                 if (global_var.bOTBHelp && global_var.bOTBFrom)
                 {
                     AddPlanBtn.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -1086,7 +1086,7 @@ namespace Win_Elite_App.Pages.Backup
 
         private void UserControl_GotFocus(object sender, RoutedEventArgs e)
         {
-            //SSD4 - OTB with Help page recall OTB.
+            //OTB with Help page recall OTB.
             if (global_var.bOTBFrom)
             {
                 global_var.bOTBFrom = false;
