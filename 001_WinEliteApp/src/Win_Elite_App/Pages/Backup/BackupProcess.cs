@@ -556,22 +556,22 @@ namespace Win_Elite_App.Pages.Backup
                     System.IO.Directory.CreateDirectory(TempCpy_Path);
                 }
                 s_LastSyncTime = System.DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss");
-                string UPD = string.Empty;
+                string copyFileName = string.Empty;
                 if (IsChangedFile)
-                    UPD = fi.Name.Remove(fi.Name.Length - 4) + s_LastSyncTime + fi.Name.Substring(fi.Name.Length - 4);
+                    copyFileName = fi.Name.Remove(fi.Name.Length - 4) + s_LastSyncTime + fi.Name.Substring(fi.Name.Length - 4);
                 else
-                    UPD = fi.Name;
+                    copyFileName = fi.Name;
 
-                System.IO.File.Copy(sourcePath, System.IO.Path.Combine(TempCpy_Path, UPD), true);
+                System.IO.File.Copy(sourcePath, System.IO.Path.Combine(TempCpy_Path, copyFileName), true);
                 Plankey.SetValue("LastSyncTime", s_LastSyncTime, RegistryValueKind.String);
             }
-            catch (Exception eeee)
+            catch (Exception ex)
             {
                 AppLog.LogEX("RealTimeFileCopy Error", "s_PlanDest = " + s_PlanDest +
                                                        " s_PlanName = " + s_PlanName +
                                                        " s_LastBackupTime = " + s_LastBackupTime +
                                                        " sourcePath = " + sourcePath);
-                AppLog.LogEX("RealTimeFileCopy Error", eeee.ToString());
+                AppLog.LogEX("RealTimeFileCopy Error", ex.ToString());
             }
 
         }
@@ -1135,14 +1135,14 @@ namespace Win_Elite_App.Pages.Backup
         /// <summary>
         /// Unlike recursiveCopy, no exclusion list applies to archive contents.
         /// </summary>
-        public void recursiveAddToDic(string sourcePath, Dictionary<string, string> FDIC)
+        public void recursiveAddToDic(string sourcePath, Dictionary<string, string> fileDictionary)
         {
             // 如果是資料夾
             if (System.IO.Directory.Exists(sourcePath))
             {
                 foreach (string file in GetFiles(sourcePath, "*"))
                 {
-                    FileAddToDic(file, FDIC);
+                    FileAddToDic(file, fileDictionary);
                 }
 
             }
@@ -1150,7 +1150,7 @@ namespace Win_Elite_App.Pages.Backup
             // 如果是檔案
             if (System.IO.File.Exists(sourcePath))
             {
-                FileAddToDic(sourcePath, FDIC);
+                FileAddToDic(sourcePath, fileDictionary);
             }
         }
 
@@ -1197,7 +1197,7 @@ namespace Win_Elite_App.Pages.Backup
             }
         }
 
-        public void FileAddToDic(string sourcePath, Dictionary<string, string> FDIC)
+        public void FileAddToDic(string sourcePath, Dictionary<string, string> fileDictionary)
         {
             FileInfo fi = new FileInfo(sourcePath);
             // Path.Combine with a single argument returns it unchanged; only the colon removal
@@ -1212,7 +1212,7 @@ namespace Win_Elite_App.Pages.Backup
             // The key is the archive entry name: the source path without its drive colon, so
             // "C:\a\b.txt" is stored as "C\a\b.txt". Adding the same file twice, from overlapping
             // sources, throws ArgumentException and fails the whole compress job.
-            FDIC.Add(TempCpy_Path, sourcePath);
+            fileDictionary.Add(TempCpy_Path, sourcePath);
             d_CurrentFileCount += 1;
             l_currentSize += fi.Length;
         }

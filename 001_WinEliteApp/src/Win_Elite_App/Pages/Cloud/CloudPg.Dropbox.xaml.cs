@@ -377,12 +377,12 @@ namespace Win_Elite_App.Pages.Cloud
 
                     // Free space is read from the root of the chosen path, which is either a
                     // drive root or a network share.
-                    Alphaleonis.Win32.Filesystem.DriveInfo tryX = new Alphaleonis.Win32.Filesystem.DriveInfo(System.IO.Path.GetPathRoot(DropboxDestTB.Text));
+                    Alphaleonis.Win32.Filesystem.DriveInfo destDriveInfo = new Alphaleonis.Win32.Filesystem.DriveInfo(System.IO.Path.GetPathRoot(DropboxDestTB.Text));
                     // When the drive is not ready, lDiskCapacity keeps its previous value and no
                     // size is shown.
-                    if (tryX.IsReady == true)
+                    if (destDriveInfo.IsReady == true)
                     {
-                        lDiskCapacity = tryX.AvailableFreeSpace;
+                        lDiskCapacity = destDriveInfo.AvailableFreeSpace;
                         string diskCapacity = SizeConverter.GetBytesReadable(lDiskCapacity);
                         DropboxSelectDestBtnText.Text = " (" + diskCapacity + ")";
                     }

@@ -159,7 +159,7 @@ namespace Win_Elite_App.Pages.Cloud
             // DoWork runs on a worker thread, so waiting on .Result here does not freeze the UI.
             // The walk fills OneDriveFileStructList, which the path check below and
             // DownloadOneDrive both read.
-            bool _ = GetAllOneDriveDownloadGF(TempOFileList, cPath).Result;
+            bool _ = GetAllOneDriveDownloadItems(TempOFileList, cPath).Result;
 
             // Validate path lengths
             string errorFile = "";
@@ -181,7 +181,7 @@ namespace Win_Elite_App.Pages.Cloud
             }
         }
 
-        public async Task<bool> GetAllOneDriveDownloadGF(List<DriveItem> DFList, string PATH)
+        public async Task<bool> GetAllOneDriveDownloadItems(List<DriveItem> DFList, string PATH)
         {
             foreach (DriveItem DF in DFList)
             {
@@ -210,7 +210,7 @@ namespace Win_Elite_App.Pages.Cloud
                     if (!string.IsNullOrEmpty(PATH) && PATH.EndsWith(@"\")) PATH = PATH.TrimEnd(new char[] { '\\' });
                     // Recursion keeps the folder layout: each sub-item is recorded with its parent
                     // path plus this folder's name.
-                    _ = GetAllOneDriveDownloadGF(subItems, PATH + "\\" + DF.Name).Result;
+                    _ = GetAllOneDriveDownloadItems(subItems, PATH + "\\" + DF.Name).Result;
                 }
                 else
                 {
@@ -618,7 +618,7 @@ namespace Win_Elite_App.Pages.Cloud
             string cPath = onedriveWindow.Paths ?? tempPathOneDrive;
             // The failed items are walked again, which refills OneDriveFileStructList. That list
             // was cleared by resetODAllUI just before this thread started.
-            bool _ = GetAllOneDriveDownloadGF(GFileList, cPath).Result;
+            bool _ = GetAllOneDriveDownloadItems(GFileList, cPath).Result;
 
             d_AllDLCount = OneDriveFileStructList.Count();
             i_ErrorCount = 0;
@@ -638,8 +638,8 @@ namespace Win_Elite_App.Pages.Cloud
                 string o = OFileDestionaiton[count];
                 try
                 {
-                    Common_Function de = new Common_Function();
-                    if (!de.bOneDriveFolderPathLegal(o)) bCloudLegalPath = false;
+                    Common_Function commonFunc = new Common_Function();
+                    if (!commonFunc.bOneDriveFolderPathLegal(o)) bCloudLegalPath = false;
 
                     Alphaleonis.Win32.Filesystem.PathFormat pf = o.Length > 259 ? Alphaleonis.Win32.Filesystem.PathFormat.LongFullPath : Alphaleonis.Win32.Filesystem.PathFormat.FullPath;
                     var destInfo = new Alphaleonis.Win32.Filesystem.FileInfo(o, pf);

@@ -51,8 +51,8 @@ namespace Win_Elite_App.Pages.Disklock
                     BeforeStatus = NowStatus;
                     ClickBtn = "SetPWBtn";
 
-                    idd = DriveListBox.SelectedIndex;
-                    if (idd == -1 || idd >= DiskList.Count)
+                    driveListIndex = DriveListBox.SelectedIndex;
+                    if (driveListIndex == -1 || driveListIndex >= DiskList.Count)
                     {
                         deviceRing.IsActive = false;
                         MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, imagePath: "/Images/ic_log_info.png", contentText: Win_Elite_App.Resources.Resources.LnotSelected);
@@ -60,8 +60,8 @@ namespace Win_Elite_App.Pages.Disklock
                     }
 
                     string password = PWBox.Password;
-                    string devicePath = DiskList[idd][0];
-                    var isNVMe_C = (DiskList[idd][4] == "NVMe");
+                    string devicePath = DiskList[driveListIndex][0];
+                    var isNVMe_C = (DiskList[driveListIndex][4] == "NVMe");
                     string sn = DiskList[selectedDiskIndex][6];
                     string modelName = DiskList[selectedDiskIndex][1];
                     string lockHintC = LockHint.Text;
@@ -317,8 +317,8 @@ namespace Win_Elite_App.Pages.Disklock
         string sIsLockSet(bool doLock)
         {
             byte[] Data = new byte[512];
-            idd = DriveListBox.SelectedIndex;
-            if (idd == -1)
+            driveListIndex = DriveListBox.SelectedIndex;
+            if (driveListIndex == -1)
             {
                 MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, imagePath: "/Images/ic_log_info.png", contentText: Win_Elite_App.Resources.Resources.LnotSelected);
                 return "No Device";
@@ -326,7 +326,7 @@ namespace Win_Elite_App.Pages.Disklock
 
             for (int i = 0; i < DiskList.Count; i++)
             {
-                if (idd == i)
+                if (driveListIndex == i)
                 {
                     ATAapi.SCSI_GetDiskIDInfo(DiskList[i][0], ref Data);
                     string strModelName = "";
@@ -561,8 +561,8 @@ namespace Win_Elite_App.Pages.Disklock
             if (UseGoogleUnlock == true || PWBoxUnlockPW.Password.Length > 3)
             {
                 var fDisable = UnlockWithDisable.IsChecked.Value;
-                idd = DriveListBox.SelectedIndex;
-                if (idd == -1 || idd >= DiskList.Count)
+                driveListIndex = DriveListBox.SelectedIndex;
+                if (driveListIndex == -1 || driveListIndex >= DiskList.Count)
                 {
                     deviceRing.IsActive = false;
                     MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, imagePath: "/Images/ic_log_info.png", contentText: Win_Elite_App.Resources.Resources.LnotSelected);
@@ -572,11 +572,11 @@ namespace Win_Elite_App.Pages.Disklock
                 var bUseGoogleUnlock = UseGoogleUnlock;
                 var typedPassword = PWBoxUnlockPW.Password;
                 string password = bUseGoogleUnlock == true ? AWSPassword : typedPassword;
-                string devicePath = DiskList[idd][0];
-                var isNVMe_B = (DiskList[idd][4] == "NVMe");
+                string devicePath = DiskList[driveListIndex][0];
+                var isNVMe_B = (DiskList[driveListIndex][4] == "NVMe");
 
 
-                var awsSN = DiskList[idd][6];
+                var awsSN = DiskList[driveListIndex][6];
                 var sn = DiskList[selectedDiskIndex][6];
                 var modelName = DiskList[selectedDiskIndex][1];
                 var diskLabelText = TBDiskLabel.Text;

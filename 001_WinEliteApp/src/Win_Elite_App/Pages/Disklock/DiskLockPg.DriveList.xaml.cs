@@ -71,11 +71,11 @@ namespace Win_Elite_App.Pages.Disklock
                         // as "True"/"False".
                         var tmpArray = new string[8];
                     tmpArray[0] = wmi_HD["Name"].ToString();
-                        var thirdElem = "";
+                        var modelText = "";
 
                         tmpArray[1] = GetDiskInfo(tmpArray[0], ref isLock, wmi_HD["Caption"].ToString(), ref isPWExpired,
                             ref isNVMe,
-                            ref thirdElem, ref needUpdateFW);
+                            ref modelText, ref needUpdateFW);
 
                         // Ties this disk to a scanned USB bridge by finding the bridge's physical
                         // address text inside the WMI name.

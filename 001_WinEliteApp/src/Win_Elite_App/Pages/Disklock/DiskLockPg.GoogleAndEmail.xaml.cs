@@ -212,13 +212,13 @@ namespace Win_Elite_App.Pages.Disklock
 
         public bool GetDeviceSN()
         {
-            idd = DriveListBox.SelectedIndex;
-            if (idd == -1)
+            driveListIndex = DriveListBox.SelectedIndex;
+            if (driveListIndex == -1)
             {
                 MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_info.png", Win_Elite_App.Resources.Resources.LnotSelected);
                 return false;
             }
-            AWSSN = DiskList[idd][6];
+            AWSSN = DiskList[driveListIndex][6];
             return true;
         }
 
@@ -306,14 +306,14 @@ namespace Win_Elite_App.Pages.Disklock
                 MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_info.png", message);
                 return;
             }
-            idd = DriveListBox.SelectedIndex;
-            if (idd == -1 || idd >= DiskList.Count)
+            driveListIndex = DriveListBox.SelectedIndex;
+            if (driveListIndex == -1 || driveListIndex >= DiskList.Count)
             {
                 MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_info.png", Win_Elite_App.Resources.Resources.LnotSelected);
                 return;
             }
-            string devicePath = DiskList[idd][0];
-            bool isNVMe_M = DiskList[idd][4] == "NVMe";
+            string devicePath = DiskList[driveListIndex][0];
+            bool isNVMe_M = DiskList[driveListIndex][4] == "NVMe";
             string sn = DiskList[selectedDiskIndex][6];
 
             ((App)Application.Current).Copying = true;

@@ -48,14 +48,14 @@ namespace Win_Elite_App.Pages.Disklock
 				MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_info.png", Win_Elite_App.Resources.Resources.MSG_PWLimition);
 				return;
 			}
-			this.idd = this.DriveListBox.SelectedIndex;
-			if (this.idd == -1 || this.idd >= this.DiskList.Count)
+			this.driveListIndex = this.DriveListBox.SelectedIndex;
+			if (this.driveListIndex == -1 || this.driveListIndex >= this.DiskList.Count)
 			{
 				MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_info.png", Win_Elite_App.Resources.Resources.LnotSelected);
 				return;
 			}
-			string devicePath   = this.DiskList[this.idd][0];
-			bool isNVMe         = (this.DiskList[this.idd][4] == "NVMe");
+			string devicePath   = this.DiskList[this.driveListIndex][0];
+			bool isNVMe         = (this.DiskList[this.driveListIndex][4] == "NVMe");
 			string serialNumber = this.DiskList[this.selectedDiskIndex][6];
 			string modelName    = this.DiskList[this.selectedDiskIndex][1];
 			string diskLabel    = this.TBDiskLabel.Text;

@@ -37,8 +37,8 @@ namespace Win_Elite_App.Pages.Disklock
 
             deviceRing.IsActive = true;
 
-            this.idd = this.DriveListBox.SelectedIndex;
-            if (this.idd == -1 || this.idd >= this.DiskList.Count)
+            this.driveListIndex = this.DriveListBox.SelectedIndex;
+            if (this.driveListIndex == -1 || this.driveListIndex >= this.DiskList.Count)
             {
                 mainGrid.Opacity = 1;
                 mainGrid.IsEnabled = true;
@@ -54,9 +54,9 @@ namespace Win_Elite_App.Pages.Disklock
             // In unbind mode the password comes from AWSPassword rather than the text the user
             // typed into the disable box.
             string password = useGoogleUnbind ? this.AWSPassword : this.PWBoxDisablePW.Password;
-            string devicePath = this.DiskList[this.idd][0];
-            bool isNVMe = this.DiskList[this.idd][4] == "NVMe";
-            string awsSN = this.DiskList[this.idd][6];
+            string devicePath = this.DiskList[this.driveListIndex][0];
+            bool isNVMe = this.DiskList[this.driveListIndex][4] == "NVMe";
+            string awsSN = this.DiskList[this.driveListIndex][6];
 
             // This reads the serial from selectedDiskIndex, not from the list box index used for
             // devicePath and awsSN, so the two can refer to different drives if the selections
@@ -218,17 +218,17 @@ namespace Win_Elite_App.Pages.Disklock
         private bool SetDiskUnLock(int iMaster, string password)
         {
             this.ErrorMessage = string.Empty;
-            this.idd = this.DriveListBox.SelectedIndex;
-            if (this.idd == -1)
+            this.driveListIndex = this.DriveListBox.SelectedIndex;
+            if (this.driveListIndex == -1)
             {
                 MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_info.png", Win_Elite_App.Resources.Resources.LnotSelected);
                 return false;
             }
-            if (this.idd >= this.DiskList.Count)
+            if (this.driveListIndex >= this.DiskList.Count)
             {
                 return false;
             }
-            return this.SetDiskUnLockCore(iMaster, password, this.DiskList[this.idd][0], this.DiskList[this.idd][4] == "NVMe");
+            return this.SetDiskUnLockCore(iMaster, password, this.DiskList[this.driveListIndex][0], this.DiskList[this.driveListIndex][4] == "NVMe");
         }
 
         /// <summary>
@@ -260,17 +260,17 @@ namespace Win_Elite_App.Pages.Disklock
 
         private bool SetDiskDisablePW(int iMaster, string password)
         {
-            idd = this.DriveListBox.SelectedIndex;
-            if (idd == -1)
+            driveListIndex = this.DriveListBox.SelectedIndex;
+            if (driveListIndex == -1)
             {
                 MessageDialog.MessageDialogwithOK(Win_Elite_App.Resources.Resources.LInformation, "/Images/ic_log_info.png", Win_Elite_App.Resources.Resources.LnotSelected);
                 return false;
             }
-            if (this.idd >= this.DiskList.Count)
+            if (this.driveListIndex >= this.DiskList.Count)
             {
                 return false;
             }
-            return this.SetDiskDisablePWCore(iMaster, password, DiskList[this.idd][0], DiskList[this.idd][4] == "NVMe");
+            return this.SetDiskDisablePWCore(iMaster, password, DiskList[this.driveListIndex][0], DiskList[this.driveListIndex][4] == "NVMe");
         }
 
         /// <summary>

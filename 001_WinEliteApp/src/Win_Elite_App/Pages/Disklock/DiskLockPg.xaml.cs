@@ -88,7 +88,7 @@ namespace Win_Elite_App.Pages.Disklock
         private bool unlockInfoHasOTP;
         private int unlockPageQueryVersion;
         private bool unlockPageLoading;
-        private int idd;
+        private int driveListIndex;
 
         #region Threads
         private Thread t_setDiskPW;

@@ -809,7 +809,7 @@ namespace Win_Elite_App.Pages.Security
                 b_EX_FailFlag = false;
             
             }
-            catch (ThreadAbortException thex)
+            catch (ThreadAbortException)
             {
             //因為正常來說dispose未完成會有錯誤訊息
             }
