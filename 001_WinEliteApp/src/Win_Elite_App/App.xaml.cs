@@ -82,16 +82,16 @@ namespace Win_Elite_App
             else
             {
                 mutex.Close();
-                PipeClient P1 = new PipeClient();
+                PipeClient pipeClient = new PipeClient();
 
                 if (Args.Length < 2)
                 {
                     //BringToTop
-                    P1.SendMsg(PipeDef._ElitePipeName, "<BringToTop>", 10000);
+                    pipeClient.SendMsg(PipeDef._ElitePipeName, "<BringToTop>", 10000);
                 }
                 else
                 {
-                    P1.SendMsg(PipeDef._ElitePipeName, Args[1], 10000);
+                    pipeClient.SendMsg(PipeDef._ElitePipeName, Args[1], 10000);
                 }
 
                 Application.Current.Shutdown();

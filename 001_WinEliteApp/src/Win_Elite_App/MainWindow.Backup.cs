@@ -71,8 +71,8 @@ namespace Win_Elite_App
                         }
                         else
                         {
-                            RegistryKey k1 = null;
-                            k1 = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Garnovia v3\BackupPlan");
+                            RegistryKey plansKey = null;
+                            plansKey = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Garnovia v3\BackupPlan");
 
                             // The one-touch plan is stored in Setting.ini by display name. It is
                             // resolved to its registry GUID by matching the "Name" value of each
@@ -80,15 +80,15 @@ namespace Win_Elite_App
                             String OTBtriggeredPlanName = RwIni.ReadValue(global_var.IniOTBSection, global_var.IniOTBKey);
                             String OTBtriggeredPlanGUID = string.Empty;
 
-                            foreach (string item in k1.GetSubKeyNames())
+                            foreach (string item in plansKey.GetSubKeyNames())
                             {
-                                RegistryKey k2 = k1.OpenSubKey(item);
+                                RegistryKey planKey = plansKey.OpenSubKey(item);
 
-                                string s_name = k2.GetValue("Name") as string;
+                                string s_name = planKey.GetValue("Name") as string;
 
                                 if (s_name != null && s_name.Equals(OTBtriggeredPlanName))
                                 {
-                                    OTBtriggeredPlanGUID = Path.GetFileNameWithoutExtension(k2.Name);
+                                    OTBtriggeredPlanGUID = Path.GetFileNameWithoutExtension(planKey.Name);
                                     break;
                                 }
                             }
@@ -222,24 +222,24 @@ namespace Win_Elite_App
         {
             string time_now = MinuteText(now);
 
-            RegistryKey k1 = null;
-            k1 = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Garnovia v3\BackupPlan");
+            RegistryKey plansKey = null;
+            plansKey = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Garnovia v3\BackupPlan");
 
-            foreach (string item in k1.GetSubKeyNames())
+            foreach (string item in plansKey.GetSubKeyNames())
             {
-                RegistryKey k2 = k1.OpenSubKey(item);
+                RegistryKey planKey = plansKey.OpenSubKey(item);
 
                 // ScheduleType is unboxed straight to int, so a plan key without it, or with a
                 // non-DWORD value, throws. There is no catch here, so the rest of the plans for
                 // this tick are skipped.
-                int ScheduleType = (int)k2.GetValue("ScheduleType");
+                int ScheduleType = (int)planKey.GetValue("ScheduleType");
                 // 0 means no schedule; 1 runs daily, 2 on marked weekdays, 3 on marked days of the
                 // month.
                 if (ScheduleType == 0)
                     continue;
 
-                string ScheduleTime = k2.GetValue("ScheduleTime") as string;
-                string guid = Path.GetFileNameWithoutExtension(k2.Name);
+                string ScheduleTime = planKey.GetValue("ScheduleTime") as string;
+                string guid = Path.GetFileNameWithoutExtension(planKey.Name);
 
                 if (time_now.Equals(ScheduleTime))
                 {
@@ -249,7 +249,7 @@ namespace Win_Elite_App
                             launch(guid);
                             break;
                         case 2:
-                            String dayOfWeek = k2.GetValue("ScheduleDayOfWeek") as string;
+                            String dayOfWeek = planKey.GetValue("ScheduleDayOfWeek") as string;
                             // ScheduleDayOfWeek is a string of '0'/'1' flags indexed by DayOfWeek,
                             // where Sunday = 0. For example, "0100000" runs on Mondays only. A
                             // string shorter than 7 characters throws on later days.
@@ -259,7 +259,7 @@ namespace Win_Elite_App
                             }
                             break;
                         case 3:
-                            String dayOfMonth = k2.GetValue("ScheduleDayOfMonth") as string;
+                            String dayOfMonth = planKey.GetValue("ScheduleDayOfMonth") as string;
                             // The index is now.Day, which runs 1..31, so flag 0 is never
                             // read. The string needs at least 32 characters; for example, the 15th
                             // checks character 15.

@@ -62,8 +62,8 @@ namespace Win_Elite_App
             for(int i=0;i < count;i++)
             {
                 MD5 hasher = MD5.Create();
-                byte[] mdstr = Encoding.Default.GetBytes(result);
-                byte[] hash = hasher.ComputeHash(mdstr);
+                byte[] inputBytes = Encoding.Default.GetBytes(result);
+                byte[] hash = hasher.ComputeHash(inputBytes);
                 result = BitConverter.ToString(hash).Replace("-", "");
             }
 

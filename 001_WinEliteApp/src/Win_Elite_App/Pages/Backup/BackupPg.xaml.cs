@@ -443,8 +443,8 @@ namespace Win_Elite_App.Pages.Backup
                         break;
                     }
                 }
-                BackupPlan OneSel = (BackupPlan)BackupPlanListView.SelectedItem;
-                if (OneSel == null)
+                BackupPlan selectedPlan = (BackupPlan)BackupPlanListView.SelectedItem;
+                if (selectedPlan == null)
                 {
                     MessageDialog.MessageDialogwithOK(
                         Win_Elite_App.Resources.Resources.LInformation,
@@ -459,14 +459,14 @@ namespace Win_Elite_App.Pages.Backup
                 GA4tracker.trackEventAsync(EventName.CommonAction, ref parameters);
 
                 AppLog.LogCrash(
-                    "Plan Name: " + OneSel.sPlanName + "\r\n" +
-                    "Destination: " + OneSel.sDestination + "\r\n" +
-                    "Folder Counts: " + OneSel.sFolderCount + "\r\n" +
-                    "File Counts: " + OneSel.sFileCount + "\r\n" +
-                    "File Size: " + OneSel.sFileSize + "\r\n" +
-                    "Compress: " + OneSel.sCompress + "\r\n" +
-                    "Encrypt: " + OneSel.sEncrypt + "\r\n" +
-                    "Task Action: " + OneSel.sTaskAction + "\r\n");
+                    "Plan Name: " + selectedPlan.sPlanName + "\r\n" +
+                    "Destination: " + selectedPlan.sDestination + "\r\n" +
+                    "Folder Counts: " + selectedPlan.sFolderCount + "\r\n" +
+                    "File Counts: " + selectedPlan.sFileCount + "\r\n" +
+                    "File Size: " + selectedPlan.sFileSize + "\r\n" +
+                    "Compress: " + selectedPlan.sCompress + "\r\n" +
+                    "Encrypt: " + selectedPlan.sEncrypt + "\r\n" +
+                    "Task Action: " + selectedPlan.sTaskAction + "\r\n");
 
                 if (global_var.bUseSync)
                 {
@@ -484,7 +484,7 @@ namespace Win_Elite_App.Pages.Backup
 
                 (Application.Current as App).Copying = true;
                 global_var.BackupMode = "Backup";
-                BackupNow bkNow = new BackupNow(OneSel.sID);
+                BackupNow bkNow = new BackupNow(selectedPlan.sID);
 
                 bkNowDialog = new ModernDialog
                 {
@@ -574,15 +574,15 @@ namespace Win_Elite_App.Pages.Backup
         private void OTB_Clicked(object sender, RoutedEventArgs e)
         {
             CheckBox cbx = (CheckBox)sender;
-            BackupPlan ooTmp = cbx.DataContext as BackupPlan;
+            BackupPlan clickedPlan = cbx.DataContext as BackupPlan;
 
             if (cbx.IsChecked == true)
             {
-                RwIni.WriteValue(global_var.IniOTBSection, global_var.IniOTBKey, ooTmp.sPlanName);
+                RwIni.WriteValue(global_var.IniOTBSection, global_var.IniOTBKey, clickedPlan.sPlanName);
 
                 foreach (var cc in BackupPlanListView.Items)
                 {
-                    if ((cc as BackupPlan) != ooTmp)
+                    if ((cc as BackupPlan) != clickedPlan)
                         (cc as BackupPlan).bOTB = false;
                 }
             }
@@ -590,8 +590,8 @@ namespace Win_Elite_App.Pages.Backup
 
         private void DoBackupTaskEdit()
         {
-            BackupPlan OneSel = (BackupPlan)BackupPlanListView.SelectedItem;
-            if (OneSel == null)
+            BackupPlan selectedPlan = (BackupPlan)BackupPlanListView.SelectedItem;
+            if (selectedPlan == null)
             {
                 MessageDialog.MessageDialogwithOK(
                     Win_Elite_App.Resources.Resources.LInformation,
@@ -601,7 +601,7 @@ namespace Win_Elite_App.Pages.Backup
             }
 
 
-            using (RegistryKey readKey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Garnovia v3\BackupPlan\" + OneSel.sID))
+            using (RegistryKey readKey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Garnovia v3\BackupPlan\" + selectedPlan.sID))
             {
                 if (readKey != null)
                 {
@@ -613,7 +613,7 @@ namespace Win_Elite_App.Pages.Backup
                                 Win_Elite_App.Resources.Resources.LInformation,
                                 "/Images/ic_log_info.png",
                                 Win_Elite_App.Resources.Resources.LpleaseEnterPassword), 1) !=
-                            OneSel.s_EncryptKey)
+                            selectedPlan.s_EncryptKey)
                         {
                             MessageDialog.MessageDialogwithOK(
                                 Win_Elite_App.Resources.Resources.LInformation,
@@ -631,7 +631,7 @@ namespace Win_Elite_App.Pages.Backup
                 Owner = Application.Current.MainWindow,
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
             };
-            wd.LoadBackupPlan(OneSel.sID);
+            wd.LoadBackupPlan(selectedPlan.sID);
 
             wd.ShowDialog();
             if (wd.DialogResult != false)
@@ -648,8 +648,8 @@ namespace Win_Elite_App.Pages.Backup
 
         private void DoBackupDeleteEdit()
         {
-            BackupPlan OneSel = (BackupPlan)BackupPlanListView.SelectedItem;
-            if (OneSel == null)
+            BackupPlan selectedPlan = (BackupPlan)BackupPlanListView.SelectedItem;
+            if (selectedPlan == null)
             {
                 return;
             }
@@ -662,7 +662,7 @@ namespace Win_Elite_App.Pages.Backup
             // delete plan directory under local angplication data
             try
             {
-                string progrmData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GarnoVia", OneSel.sID);
+                string progrmData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GarnoVia", selectedPlan.sID);
                 if (Directory.Exists(progrmData))
                 {
                     Directory.Delete(progrmData, true);
@@ -675,7 +675,7 @@ namespace Win_Elite_App.Pages.Backup
 
             try
             {
-                string desktopPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop) + @"\" + OneSel.sPlanName + ".lnk";
+                string desktopPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop) + @"\" + selectedPlan.sPlanName + ".lnk";
                 if (File.Exists(desktopPath))
                 {
                     File.Delete(desktopPath);
@@ -693,7 +693,7 @@ namespace Win_Elite_App.Pages.Backup
                 {
                     if (key != null)
                     {
-                        key.DeleteSubKey(OneSel.sID, false);
+                        key.DeleteSubKey(selectedPlan.sID, false);
                     }
                 }
             }
@@ -942,22 +942,22 @@ namespace Win_Elite_App.Pages.Backup
         private void OTB_Checked(object sender, RoutedEventArgs e)
         {
             CheckBox cbx = (CheckBox)sender;
-            BackupPlan ooTmp = cbx.DataContext as BackupPlan;
+            BackupPlan clickedPlan = cbx.DataContext as BackupPlan;
 
             if (cbx.IsChecked == true)
             {
-                RwIni.WriteValue(global_var.IniOTBSection, global_var.IniOTBKey, ooTmp.sPlanName);
+                RwIni.WriteValue(global_var.IniOTBSection, global_var.IniOTBKey, clickedPlan.sPlanName);
 
                 foreach (var cc in BackupPlanListView.Items)
                 {
-                    if ((cc as BackupPlan) != ooTmp)
+                    if ((cc as BackupPlan) != clickedPlan)
                         (cc as BackupPlan).bOTB = false;
                 }
             }
             else
             {
                 RwIni.WriteValue(global_var.IniOTBSection, global_var.IniOTBKey, "");
-                ooTmp.bOTB = false;
+                clickedPlan.bOTB = false;
             }
 
             BackupPlanListView.Items.Refresh();

@@ -73,10 +73,10 @@ namespace Win_Elite_App.Pages.Security
 
         private void EncryptBtnClick(object sender, RoutedEventArgs e)
         {
-            InfodialogFileExplorer IF = new InfodialogFileExplorer(Win_Elite_App.Resources.Resources.LSelectWhat,null);
-            IF.ShowDialog();
+            InfodialogFileExplorer explorerDialog = new InfodialogFileExplorer(Win_Elite_App.Resources.Resources.LSelectWhat,null);
+            explorerDialog.ShowDialog();
 
-            if (IF.DialogResult == false) return;
+            if (explorerDialog.DialogResult == false) return;
 
             if (global_var.FileSystemObjectInfos == null || !global_var.FileSystemObjectInfos.Any())
             {
