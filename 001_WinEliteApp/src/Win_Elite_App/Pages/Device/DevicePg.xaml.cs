@@ -440,7 +440,7 @@ namespace Win_Elite_App.Pages.Device
         }
         public double DiskSpace(string SelectDisk, string phyDrv, ref string diskFreeSpace, ref string diskUsedSpace, ref string diskTotalSpace, ulong MAX_LBA)
         {
-            string llTemp = string.Empty;
+            string driveLettersText = string.Empty;
             Int64 llDeviceSize = 0;
             Int64 llTotal = 0;
 
@@ -476,14 +476,14 @@ namespace Win_Elite_App.Pages.Device
                 // used space is 0 and the whole device counts as free.
                 if (SelectDisk.IndexOf("(") > 0)
                 {
-                    llTemp = SelectDisk.Substring(SelectDisk.IndexOf("("), SelectDisk.Length - SelectDisk.IndexOf("("));
+                    driveLettersText = SelectDisk.Substring(SelectDisk.IndexOf("("), SelectDisk.Length - SelectDisk.IndexOf("("));
                     ManagementObjectSearcher diskQuery = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_LogicalDisk");
                     foreach (ManagementObject drive in diskQuery.Get())
                     {
-                        string tstr = drive["Caption"].ToString();
+                        string driveCaption = drive["Caption"].ToString();
                         // Checks whether the "(E:F:)" text contains each logical disk caption.
                         // Used space is summed over all of this disk's letters.
-                        if (llTemp.Contains(tstr))
+                        if (driveLettersText.Contains(driveCaption))
                         {
                             if (drive["Size"] != null && drive["FreeSpace"] != null)
                             {
@@ -509,7 +509,7 @@ namespace Win_Elite_App.Pages.Device
 
         public string DiskLabelName(string SelectDisk)
         {
-            string llTemp = string.Empty;
+            string driveLettersText = string.Empty;
 
             if (SelectDisk != null)
             {
@@ -517,12 +517,12 @@ namespace Win_Elite_App.Pages.Device
                 // string makes the tab header fall back to a product name.
                 if (SelectDisk.IndexOf("(") > 0)
                 {
-                    llTemp = SelectDisk.Substring(SelectDisk.IndexOf("("), SelectDisk.Length - SelectDisk.IndexOf("("));
+                    driveLettersText = SelectDisk.Substring(SelectDisk.IndexOf("("), SelectDisk.Length - SelectDisk.IndexOf("("));
                     ManagementObjectSearcher diskQuery = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_LogicalDisk");
                     foreach (ManagementObject drive in diskQuery.Get())
                     {
-                        string tstr = drive["Caption"].ToString();
-                        if (llTemp.Contains(tstr))
+                        string driveCaption = drive["Caption"].ToString();
+                        if (driveLettersText.Contains(driveCaption))
                         {
                             if (drive["VolumeName"] != null)
                             {
@@ -1129,7 +1129,7 @@ namespace Win_Elite_App.Pages.Device
                 foreach (ManagementObject item in drivecollection)
                 {
                     String Antecedent = "";
-                    String Dependent = "";
+                    String diskPrefix = "";
                     if (item["Antecedent"] != null)
                     {
                         Antecedent = item["Antecedent"].ToString();
@@ -1138,7 +1138,7 @@ namespace Win_Elite_App.Pages.Device
                     // Builds the "Disk #N," prefix that partition Antecedents carry, e.g.
                     // "\\.\PHYSICALDRIVE2" gives "Disk #2,". The trailing comma stops disk 1 from
                     // also matching disk 10.
-                    Dependent = "Disk #" + DeviceID.ToUpper().Replace("\\\\.\\PHYSICALDRIVE", "") + ",";
+                    diskPrefix = "Disk #" + DeviceID.ToUpper().Replace("\\\\.\\PHYSICALDRIVE", "") + ",";
                     int nidx = Antecedent.IndexOf("PHYSICALDRIVE");
                     // Compares the drive path after its first four characters
                     // ("\\.\PHYSICALDRIVE2" becomes "PHYSICALDRIVE2") with the Antecedent text
@@ -1155,7 +1155,7 @@ namespace Win_Elite_App.Pages.Device
                             {
                                 Antecedent1 = itemdisk["Antecedent"] == null ? "No Detect" : itemdisk["Antecedent"].ToString();
                             }
-                            if (Antecedent1.Contains(Dependent))
+                            if (Antecedent1.Contains(diskPrefix))
                             {
                                 if (itemdisk["Dependent"] != null)
                                 { nidx = itemdisk["Dependent"].ToString().IndexOf("DeviceID="); }
@@ -1199,7 +1199,7 @@ namespace Win_Elite_App.Pages.Device
 
         private void DestinationFolderImage_Click(object sender, RoutedEventArgs e)
         {
-            int llTemp = TBDiskLetter.Text.IndexOf("(");  // Get Disk letter
+            int openParenIndex = TBDiskLetter.Text.IndexOf("(");  // Get Disk letter
 
             
             // Lock Disk
@@ -1209,11 +1209,11 @@ namespace Win_Elite_App.Pages.Device
                 LoremIpsumList fnClass = LoremIpsumList.Current;
                 fnClass.goDisklock();
             }
-            else if (TBDiskLetter.Text.IndexOf(")") - llTemp > 2)
+            else if (TBDiskLetter.Text.IndexOf(")") - openParenIndex > 2)
             {
                 // Takes the two characters after "(", e.g. "E:" from " (E:)". Only the first
                 // letter is opened when a disk has several.
-                var dir = TBDiskLetter.Text.Substring(llTemp + 1, 2);
+                var dir = TBDiskLetter.Text.Substring(openParenIndex + 1, 2);
                 if (Directory.Exists(dir))
                 {
                     Process process = new Process();
