@@ -1298,6 +1298,9 @@ namespace Win_Elite_App.Pages.Backup
             RegistryKey Plankey = null;
             Plankey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\Garnovia v3\\BackupPlan\\" + s_ID);
             Plankey.SetValue("Result", 2);
+            // A copy backup updates the plan folder in place, so after a completed backup the
+            // folder holds that backup, and a task run keeps it.
+            bool keepPlanFolder = s_PlanType == "0" && !string.IsNullOrEmpty(Plankey.GetValue("LastBackupTime") as string);
             if (!CallByUI)
             {
                 AppLog.LogPN(s_PlanName, Win_Elite_App.Resources.Resources.MSG_ThereAreSomeErrorsBackupDidNotCompleted.ToString());
@@ -1327,8 +1330,11 @@ namespace Win_Elite_App.Pages.Backup
                 else
                 {
                     taskUI.FailedUIHandle();
-                    Thread deletetemp = new System.Threading.Thread(this.DeleteFailTemp);
-                    deletetemp.Start();
+                    if (!keepPlanFolder)
+                    {
+                        Thread deletetemp = new System.Threading.Thread(this.DeleteFailTemp);
+                        deletetemp.Start();
+                    }
                 }
 
             }
@@ -1337,7 +1343,7 @@ namespace Win_Elite_App.Pages.Backup
                 AppLog.LogPN(s_PlanName, Win_Elite_App.Resources.Resources.MSG_UserAbortedBackupDidNotCompleted);
             }
             // For a task window, the partial backup is deleted here whatever CallByUI is.
-            if (taskUI != null)
+            if (taskUI != null && !keepPlanFolder)
             {
                 Thread deletetemp = new System.Threading.Thread(this.DeleteFailTemp);
                 deletetemp.Start();
