@@ -115,8 +115,8 @@ namespace Win_Elite_App.Pages.Device
         {
             lock (scanusbdevice_locker1)
             {
-                // Drops the event when a scan is already running. isEliteToolBusy is reset right
-                // after LoadDriveList starts its worker, so it does not cover the whole scan.
+                // Drops the event when a scan is already running. isEliteToolBusy is cleared when
+                // the scan that LoadDriveList starts has finished, so it covers the whole scan.
                 if (global_var.isEliteToolBusy ==false)
                 {
                     global_var.isEliteToolBusy = true;
@@ -138,7 +138,6 @@ namespace Win_Elite_App.Pages.Device
                     {
                         global_var.OTBDevice_Monitor.GetJMOTB();
                     }
-                    global_var.isEliteToolBusy = false;
                 }
             }
 
@@ -165,7 +164,6 @@ namespace Win_Elite_App.Pages.Device
                     {
                         global_var.OTBDevice_Monitor.GetJMOTB();
                     }
-                    global_var.isEliteToolBusy = false;
                 }
             }
         }
@@ -551,6 +549,7 @@ namespace Win_Elite_App.Pages.Device
             catch (Exception ex)
             {
                 AppLog.LogEX("LLoadDriveList Fail", ex.ToString());
+                global_var.isEliteToolBusy = false;
             }
         }
 
@@ -660,7 +659,6 @@ namespace Win_Elite_App.Pages.Device
                 global_var.isEliteToolBusy = true;
                 AppLog.LogCrash("\r\n" + "ReScan Event" + "----------");
                 ReScanDrive();
-                global_var.isEliteToolBusy = false;
             }
         }
 
@@ -671,6 +669,9 @@ namespace Win_Elite_App.Pages.Device
 
         private void LoadDriveList(bool init = false)
         {
+            // The busy flag is held until the scan has finished, so no second scan clears or fills
+            // the list meanwhile.
+            global_var.isEliteToolBusy = true;
             // The list is cleared on the calling thread before the worker fills it. Any UI reading
             // DeviceDiskList in the meantime sees it empty or partly filled.
             global_var.DeviceDiskList.Clear();
@@ -766,6 +767,7 @@ namespace Win_Elite_App.Pages.Device
                     ReScanDriveButton.Visibility = Visibility.Visible;
                     deviceRing.IsActive = false;
                     ResolveDeviceDiskList();
+                    global_var.isEliteToolBusy = false;
                 }));
                 // Runs on the worker's completion thread, after the UI work has been queued but
                 // not necessarily run.
@@ -1273,7 +1275,6 @@ namespace Win_Elite_App.Pages.Device
                 AppLog.LogCrash("===============================================================================" + "\r\n" + "[DevicePg]");
                 global_var.isEliteToolBusy = true;
                 ReScanDrive();
-                global_var.isEliteToolBusy = false;
             }
         }
     }
