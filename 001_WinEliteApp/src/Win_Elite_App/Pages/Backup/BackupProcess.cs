@@ -115,7 +115,8 @@ namespace Win_Elite_App.Pages.Backup
                 s_Encrypt = "1";
                 string key = regKey.GetValue("EncryptKey") as string;
                 // The archive password is this hash of the stored key, not the key itself. The raw
-                // key is kept in s_Encryptkey and written to the ini files as "Module".
+                // key is kept in s_Encryptkey; the ini files get only a hash of the archive
+                // password as "Module", to check a password against.
                 EncryptKey = TextEncrypt.MD5Hasher(key, 2);
             }
             regKey.Close();
@@ -850,7 +851,7 @@ namespace Win_Elite_App.Pages.Backup
             RWIni.WriteValue(INI_SECTION, "Destination", s_PlanDest);
             RWIni.WriteValue(INI_SECTION, "Compress", s_Compress);
             RWIni.WriteValue(INI_SECTION, "Encrypt", s_Encrypt);
-            RWIni.WriteValue(INI_SECTION, "Module", s_Encryptkey);
+            RWIni.WriteValue(INI_SECTION, "Module", TextEncrypt.MD5Hasher(s_Encryptkey, 3));
             RWIni.WriteValue(INI_SECTION, "PlanName", s_PlanName);
 
             AppLog.LogPN(s_PlanName, Win_Elite_App.Resources.Resources.MSG_BackupCompleted);
@@ -919,7 +920,7 @@ namespace Win_Elite_App.Pages.Backup
             taskINI.WriteValue(INI_SECTION_TASK, "Destination", s_PlanDest);
             taskINI.WriteValue(INI_SECTION_TASK, "Compress", Plankey.GetValue("Compress").ToString());
             taskINI.WriteValue(INI_SECTION_TASK, "Encrypt", Plankey.GetValue("Encrypt").ToString());
-            taskINI.WriteValue(INI_SECTION_TASK, "Module", s_Encryptkey);
+            taskINI.WriteValue(INI_SECTION_TASK, "Module", TextEncrypt.MD5Hasher(s_Encryptkey, 3));
             taskINI.WriteValue(INI_SECTION_TASK, "Name", s_PlanName);
             // Each of these ToString calls throws if the value is missing from the plan key.
             taskINI.WriteValue(INI_SECTION_TASK, "Description", Plankey.GetValue("Description").ToString());

@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
+using Microsoft.Win32;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using AppResources = Win_Elite_App.Resources.Resources;
 
@@ -82,7 +83,9 @@ namespace Win_Elite_App.Pages.Restore
                 EncryptTB.Text = AppResources.LNo;
             }
             DestinationTB.Text = s_currentDrive + ini.ReadValue("Backup Information", "Destination").Remove(0, 3);
-            s_PW = ini.ReadValue("Backup Information", "Module");
+            // The ini keeps only a check value. The key is the plan's own, whose password the
+            // restore page has checked before opening this window.
+            s_PW = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Garnovia v3\\BackupPlan\\" + s_ID)?.GetValue("EncryptKey") as string;
             int.TryParse(ini.ReadValue("Backup Information", "FileCount"), out i_fileCount);
             s_SourceDir = ini.ReadValue("Backup Information", "Destination");
             s_PlanName = ini.ReadValue("Backup Information", "PlanName");
@@ -152,11 +155,14 @@ namespace Win_Elite_App.Pages.Restore
                     MessageDialog.MessageDialogwithOK(AppResources.LInformation, "/Images/ic_log_fail.png", AppResources.MSG_PasswordCannotBeBlank);
                     return;
                 }
-                if (!TextEncrypt.MD5Hasher(PWBox.Password, 1).Equals(s_PW))
+                // Module holds a hash of the archive password (older backups hold the key itself);
+                // the key is made again from the password.
+                if (!TextEncrypt.MD5Hasher(PWBox.Password, 4).Equals(s_PW) && !TextEncrypt.MD5Hasher(PWBox.Password, 1).Equals(s_PW))
                 {
                     MessageDialog.MessageDialogwithOK(AppResources.LInformation, "/Images/ic_log_fail.png", AppResources.MSG_PasswordDoesNotMatch);
                     return;
                 }
+                s_PW = TextEncrypt.MD5Hasher(PWBox.Password, 1);
             }
 
             FirstGrid.Visibility = Visibility.Collapsed;
