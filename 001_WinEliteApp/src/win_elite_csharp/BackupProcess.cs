@@ -618,7 +618,7 @@ namespace win_elite_csharp
             backupInfoIni.WriteValue(section, "Destination", s_PlanDest);
             backupInfoIni.WriteValue(section, "Compress", s_Compress);
             backupInfoIni.WriteValue(section, "Encrypt", s_Encrypt);
-            backupInfoIni.WriteValue(section, "Module", s_Encryptkey);
+            backupInfoIni.WriteValue(section, "Module", TextEncrypt.MD5Hasher(s_Encryptkey, 3));
             backupInfoIni.WriteValue(section, "PlanName", s_PlanName);
 
             AppLog.LogPN(s_PlanName, Application.Current.FindResource("MSG_BackupCompleted").ToString());
@@ -674,7 +674,7 @@ namespace win_elite_csharp
             dataIni.WriteValue(section2, "Destination", s_PlanDest);
             dataIni.WriteValue(section2, "Compress", regKey.GetValue("Compress").ToString());
             dataIni.WriteValue(section2, "Encrypt", regKey.GetValue("Encrypt").ToString());
-            dataIni.WriteValue(section2, "Module", s_Encryptkey);
+            dataIni.WriteValue(section2, "Module", TextEncrypt.MD5Hasher(s_Encryptkey, 3));
             dataIni.WriteValue(section2, "Name", s_PlanName);
             // Each of these values must exist in the registry, or ToString throws after the backup
             // data is already written.

@@ -209,12 +209,15 @@ namespace win_elite_csharp
                 sPWD = TextEncrypt.MD5Hasher(sPWD, 1);
 
                 // careful !! only fits s_PW and sPWD are both 32 digit
-                if (!sPWD.Equals(s_PW))
+                // Module holds a hash of the archive password (older backups hold the key itself).
+                if (!TextEncrypt.MD5Hasher(sPWD, 3).Equals(s_PW) && !sPWD.Equals(s_PW))
                 {
                     MessageBox.Show(System.Windows.Application.Current.FindResource("MSG_PasswordDoesNotMatch") as string,
                     "GarnoVia", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
+                // The restore opens the archive with the key made again from the password.
+                s_PW = sPWD;
             }
             if (rs_process != null && !IsRestoreFinished)
                 rs_process.RestoreCanceled();
