@@ -1065,7 +1065,9 @@ namespace Win_Elite_App.Pages.Backup
                     CompressionMode = CompressionMode.Create,
                     DirectoryStructure = true,
                     PreserveDirectoryRoot = false,
-                    ArchiveFormat = OutArchiveFormat.Zip
+                    ArchiveFormat = OutArchiveFormat.Zip,
+                    // AES-256 rather than the legacy zip cipher; the restore reads either.
+                    ZipEncryptionMethod = ZipEncryptionMethod.Aes256
                 };
                 // The UI window gets per-file events with names, while the task window gets
                 // overall percentages.
