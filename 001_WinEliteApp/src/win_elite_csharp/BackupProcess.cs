@@ -769,6 +769,8 @@ namespace win_elite_csharp
                 compressor.DirectoryStructure = true;
                 compressor.PreserveDirectoryRoot = false;
                 compressor.ArchiveFormat = OutArchiveFormat.Zip;
+                // AES-256 rather than the legacy zip cipher; extraction reads either.
+                compressor.ZipEncryptionMethod = ZipEncryptionMethod.Aes256;
                 if(bkUI != null) {
                     compressor.FileCompressionStarted += UpdateCompressFile;
                 } 

@@ -222,6 +222,8 @@ namespace win_elite_csharp
                         compressor.DirectoryStructure = true;
                         compressor.PreserveDirectoryRoot = false;
                         compressor.ArchiveFormat = OutArchiveFormat.Zip;
+                        // AES-256 rather than the legacy zip cipher; extraction reads either.
+                        compressor.ZipEncryptionMethod = ZipEncryptionMethod.Aes256;
                     };
 
                     System.Windows.MessageBox.Show((String)System.Windows.Application.Current.FindResource("MSG_StayThisPage"), AppName, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
@@ -263,6 +265,8 @@ namespace win_elite_csharp
                         compressor.DirectoryStructure = true;
                         compressor.PreserveDirectoryRoot = false;
                         compressor.ArchiveFormat = OutArchiveFormat.Zip;
+                        // AES-256 rather than the legacy zip cipher; extraction reads either.
+                        compressor.ZipEncryptionMethod = ZipEncryptionMethod.Aes256;
                     };
 
                     System.Windows.MessageBox.Show((String)System.Windows.Application.Current.FindResource("MSG_StayThisPage"), AppName, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
