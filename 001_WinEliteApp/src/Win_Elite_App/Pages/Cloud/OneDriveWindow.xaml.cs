@@ -35,6 +35,7 @@ namespace Win_Elite_App.Pages.Cloud
         public string s_AccountMail = "";
         public string s_AccountPhoto = "";
         public double OneDriveCapacity;
+        private bool sizeScanFailed;
         public string ODCapacity = "";
         public static RWIni RwIni = new RWIni(AppDomain.CurrentDomain.BaseDirectory + "\\Setting.ini");
         public OneDriveWindow()
@@ -142,6 +143,9 @@ namespace Win_Elite_App.Pages.Cloud
             catch (Exception exception)
             {
                 PresentServiceException(exception);
+                // The listing worker never starts, so its completion does not clear these.
+                LoadingIndicator.IsBusy = false;
+                OKBtn.IsEnabled = true;
             }
         }
 
@@ -343,8 +347,9 @@ namespace Win_Elite_App.Pages.Cloud
                 {
                     Expand = "thumbnails,children($expand=thumbnails)";
                 }
-                // This overwrites the shared folder field, the same one LoadFolderFromPath sets.
-                folder = await graphClient.Drive.Items[ID].Request().Expand(Expand).GetAsync();
+                // A local, so the recursion below into child folders does not change the folder
+                // whose pages this call goes on reading.
+                DriveItem folder = await graphClient.Drive.Items[ID].Request().Expand(Expand).GetAsync();
                 if (folder?.Children != null)
                 {
                     await ProcessDriveItems(folder.Children.CurrentPage);
@@ -384,6 +389,7 @@ namespace Win_Elite_App.Pages.Cloud
         }
         private void HandleFolderInfoError()
         {
+            sizeScanFailed = true;
             AuthenticationHelper.SignOut();
             // This runs on the size worker's thread: the window and the dialog are the UI thread's.
             this.Dispatcher.Invoke(() =>
@@ -407,6 +413,11 @@ namespace Win_Elite_App.Pages.Cloud
                     LoadingIndicator.IsBusy = false;
                     OKBtn.IsEnabled = true;
                 }));
+            if (e.Error != null)
+                HandleFolderInfoError();
+            // A failed count has closed the window, so no path or capacity is handed back.
+            if (sizeScanFailed)
+                return;
 
             //  trim the > 和 space
 
