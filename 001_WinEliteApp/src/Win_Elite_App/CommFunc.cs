@@ -103,8 +103,7 @@ namespace Win_Elite_App
 
             if (btnFlag == false)
             {
-                // OK does not touch global_var.bYesNo, so in this mode the return value is
-                // whatever an earlier dialog left there.
+                // OK does not touch global_var.bYesNo, so in this mode the result is false.
                 Dialog.Buttons = new[] { btnOk };
             }
             else
@@ -113,9 +112,9 @@ namespace Win_Elite_App
                 Dialog.Buttons = new[] { btnNo, btnYes };
             }
 
+            global_var.bYesNo = false;
             Dialog.ShowDialog();
-            // If the window is closed without pressing a button, bYesNo keeps its previous value,
-            // so the result is not reset to false.
+            // Closing the window without pressing a button leaves bYesNo false.
             return global_var.bYesNo;
         }
 
