@@ -297,6 +297,12 @@ namespace Win_Elite_App.Pages.Backup
         private void DTUOnValueChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
             var dtu = (Xceed.Wpf.Toolkit.DateTimeUpDown)sender;
+            // A cleared picker takes its previous time back, since saving the plan reads the time.
+            if (!dtu.Value.HasValue)
+            {
+                dtu.Value = e.OldValue as DateTime?;
+                return;
+            }
             DateTime dt = dtu.Value.Value;
             string time = dtu.Value.Value.ToString("hh:mm tt", System.Globalization.CultureInfo.CreateSpecificCulture("en-US"));
             DateTime date = DateTime.ParseExact(time, "hh:mm tt", System.Globalization.CultureInfo.InvariantCulture);
