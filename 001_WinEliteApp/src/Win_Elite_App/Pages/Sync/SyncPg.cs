@@ -176,9 +176,9 @@ namespace Win_Elite_App.Pages.Sync
                 // Total work is one step per source file, counted whether or not the file was
                 // copied.
                 d_total = sourceFiles.Length;
-                try
+                foreach (System.IO.FileInfo sourceFile in sourceFiles)
                 {
-                    foreach (System.IO.FileInfo sourceFile in sourceFiles)
+                    try
                     {
                         string srcFile = sourceFile.FullName;
                         // Worked example with source "D:\Data" and destination "E:\Bak".
@@ -214,13 +214,14 @@ namespace Win_Elite_App.Pages.Sync
                             System.IO.File.Copy(srcFile, destFile);
                         }
 
-                        // One failed copy jumps to the catch and ends the whole file loop. The
-                        // files after it are not copied in this pass.
                         d_sourceCount += 1.0;
                     }
-                }
-                catch (Exception)
-                {
+                    catch (Exception ex)
+                    {
+                        // One failed copy, a locked file say, is logged and the files after it
+                        // are still copied.
+                        AppLog.LogEX("ReSync copy Error", ex.ToString());
+                    }
                 }
 
                 // A second pass recreates folders, including empty ones, that the file pass never
@@ -377,9 +378,9 @@ namespace Win_Elite_App.Pages.Sync
                 // Total steps are the source count plus the destination count. For example, 40 +
                 // 60 gives 100.
                 d_total = sourceFiles.Length + destFiles.Length;
-                try
+                foreach (System.IO.FileInfo sourceFile in sourceFiles)
                 {
-                    foreach (System.IO.FileInfo sourceFile in sourceFiles)
+                    try
                     {
                         string srcFile = sourceFile.FullName;
                         string relativePath = srcFile.Remove(0, s_SourcePath.Length);
@@ -411,16 +412,19 @@ namespace Win_Elite_App.Pages.Sync
 
                         d_sourceCount += 1.0;
                     }
-                }
-                catch (Exception)
-                {
+                    catch (Exception ex)
+                    {
+                        // One failed copy, a locked file say, is logged and the files after it
+                        // are still copied.
+                        AppLog.LogEX("ReSync copy Error", ex.ToString());
+                    }
                 }
 
                 // Files already copied from source into destination are listed again after the
                 // destination was read. They have the same time on both sides, so this pass skips them.
-                try
+                foreach (System.IO.FileInfo destFileInfo in destFiles)
                 {
-                    foreach (System.IO.FileInfo destFileInfo in destFiles)
+                    try
                     {
                         string fromFile = destFileInfo.FullName;
                         string relativePath = fromFile.Remove(0, s_DestPath.Length);
@@ -453,9 +457,12 @@ namespace Win_Elite_App.Pages.Sync
                         // Both directions add to d_sourceCount. Progress is only a combined count.
                         d_sourceCount += 1.0;
                     }
-                }
-                catch (Exception)
-                {
+                    catch (Exception ex)
+                    {
+                        // One failed copy, a locked file say, is logged and the files after it
+                        // are still copied.
+                        AppLog.LogEX("ReSync copy Error", ex.ToString());
+                    }
                 }
 
                 try
