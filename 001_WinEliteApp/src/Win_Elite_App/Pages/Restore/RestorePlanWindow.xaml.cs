@@ -164,6 +164,11 @@ namespace Win_Elite_App.Pages.Restore
                 }
                 s_PW = TextEncrypt.MD5Hasher(PWBox.Password, 1);
             }
+            // A restore still running from before is stopped, so only one writes at a time.
+            if (rs_process != null && !IsRestoreFinished)
+                rs_process.RestoreCanceled();
+            if (timer != null)
+                timer.Stop();
 
             FirstGrid.Visibility = Visibility.Collapsed;
             SecondGrid.Visibility = Visibility.Visible;
