@@ -670,7 +670,7 @@ namespace win_elite_csharp
             dataIni.WriteValue(section2, "ID", s_ID);
             dataIni.WriteValue(section2, "FileCount", d_PlanFileCount.ToString());
             dataIni.WriteValue(section2, "FileSize", l_PlanSize.ToString());
-            dataIni.WriteValue(section2, "FolderCount", regKey.GetValue("Encrypt").ToString());
+            dataIni.WriteValue(section2, "FolderCount", regKey.GetValue("FolderCount").ToString());
             dataIni.WriteValue(section2, "Destination", s_PlanDest);
             dataIni.WriteValue(section2, "Compress", regKey.GetValue("Compress").ToString());
             dataIni.WriteValue(section2, "Encrypt", regKey.GetValue("Encrypt").ToString());

@@ -915,8 +915,7 @@ namespace Win_Elite_App.Pages.Backup
             taskINI.WriteValue(INI_SECTION_TASK, "ID", s_ID);
             taskINI.WriteValue(INI_SECTION_TASK, "FileCount", d_PlanFileCount.ToString());
             taskINI.WriteValue(INI_SECTION_TASK, "FileSize", l_PlanSize.ToString());
-            // FolderCount in the task ini receives the registry Encrypt value.
-            taskINI.WriteValue(INI_SECTION_TASK, "FolderCount", Plankey.GetValue("Encrypt").ToString());
+            taskINI.WriteValue(INI_SECTION_TASK, "FolderCount", Plankey.GetValue("FolderCount").ToString());
             taskINI.WriteValue(INI_SECTION_TASK, "Destination", s_PlanDest);
             taskINI.WriteValue(INI_SECTION_TASK, "Compress", Plankey.GetValue("Compress").ToString());
             taskINI.WriteValue(INI_SECTION_TASK, "Encrypt", Plankey.GetValue("Encrypt").ToString());
