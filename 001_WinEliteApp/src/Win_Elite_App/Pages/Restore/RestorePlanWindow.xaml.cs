@@ -157,12 +157,13 @@ namespace Win_Elite_App.Pages.Restore
                 }
                 // Module holds a hash of the archive password (older backups hold the key itself);
                 // the key is made again from the password.
-                if (!TextEncrypt.MD5Hasher(PWBox.Password, 4).Equals(s_PW) && !TextEncrypt.MD5Hasher(PWBox.Password, 1).Equals(s_PW))
+                string key = TextEncrypt.MD5Hasher(PWBox.Password, 1);
+                if (!TextEncrypt.MD5Hasher(key, 3).Equals(s_PW) && !key.Equals(s_PW))
                 {
                     MessageDialog.MessageDialogwithOK(AppResources.LInformation, "/Images/ic_log_fail.png", AppResources.MSG_PasswordDoesNotMatch);
                     return;
                 }
-                s_PW = TextEncrypt.MD5Hasher(PWBox.Password, 1);
+                s_PW = key;
             }
             // A restore still running from before is stopped, so only one writes at a time.
             if (rs_process != null && !IsRestoreFinished)
